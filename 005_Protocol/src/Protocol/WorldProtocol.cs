@@ -387,12 +387,12 @@ public sealed class WorldProtocol
                 throw new ProtocolFault("invalid_command_id");
             var attributes = Points(request, "attributes", 6);
             var focus = Points(request, "focus", 21);
-            var result = allocation.AllocateHeroPoints(actor, commandId,
+            var allocated = allocation.AllocateHeroPoints(actor, commandId,
                 Wire.Number(request, "expectedRevision"), attributes, focus);
-            if (PublishReceipt(result.seq, result.replay))
+            if (PublishReceipt(allocated.seq, allocated.replay))
                 LiveStream(peer)?.Invalidate();
             return Wire.Json(new { ok = true, type = op, commandId,
-                appliedSeq = result.seq, replay = result.replay });
+                appliedSeq = allocated.seq, replay = allocated.replay });
         }
         if (!HasLiveProof(peer) || data is not IWorldAdministration administration)
             throw new ProtocolFault("proof_required");

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Zalvono.World.Game;
 
 namespace Zalvono.World.Protocol;
 

@@ -12,6 +12,9 @@ public interface IInventoryWorldData:IWorldData
 		string toActorId,string itemId,string? modifierId,int quantity);
 }
 
+/// <summary>Marks a data store whose authority reads may run outside the gate.</summary>
+public interface IConcurrentAuthorityReads{}
+
 public interface ITownMarketData
 {TownMarket ReadTownOffers(string actorId,long sessionEpoch);}
 
@@ -91,24 +94,24 @@ public interface IPlayerMarketData
 public interface IHeroProgress
 {
 	JsonElement ReadHeroProgress(ActorSession actor);
-	(long Revision,bool Applied) AdminGrantSkillXp(ActorSession actor,Guid command,
+	(long seq,bool replay) AdminGrantSkillXp(ActorSession actor,Guid command,
 		Guid target,long? targetSession,string skill,int rawXp);
 }
 
 public interface IHeroNames
 {
-	(long Revision,bool Applied) ChooseHeroName(
+	(long seq,bool replay) ChooseHeroName(
 		ActorSession actor,Guid command,string name);
 }
 
 public interface IHeroAllocation:IHeroProgress
 {
-	(long Revision,bool Applied) AllocateHeroPoints(
+	(long seq,bool replay) AllocateHeroPoints(
 		ActorSession actor,Guid command,long revision,JsonElement attributes,JsonElement focus);
 }
 
 public interface IPlayerCulture
 {
 	CultureView ReadPlayerCulture(ActorSession actor);
-	(long Revision,bool Applied) ChoosePlayerCulture(ActorSession actor,Guid command,string culture);
+	(long AppliedSeq,bool Replay) ChoosePlayerCulture(ActorSession actor,Guid command,string culture);
 }
