@@ -53,16 +53,16 @@ internal sealed class Subscription
         var towns = visibleTowns.Values.OrderBy(t => t.Id, StringComparer.Ordinal);
         var snapshot = version switch
         {
-            5 => Wire.Json(new { actorId = actor, gold, itemStacks = OwnStacks(view), currentSettlementId = view.CurrentSettlementId, troopStacks = view.OwnTroops, recruitOffers = view.RecruitOffers, ownEncounter = view.OwnEncounter, originX = center.X, originY = center.Y, generation, parties, towns }),
-            4 => Wire.Json(new { actorId = actor, gold, itemStacks = OwnStacks(view), currentSettlementId = view.CurrentSettlementId, troopStacks = view.OwnTroops, recruitOffers = view.RecruitOffers, originX = center.X, originY = center.Y, generation, parties, towns }),
-            2 => Wire.Json(new { actorId = actor, gold, itemStacks = OwnStacks(view), originX = center.X, originY = center.Y, generation, parties, towns }),
-            1 => Wire.Json(new { actorId = actor, gold, inventory = view.Inventory, originX = center.X, originY = center.Y, generation, parties, towns }),
-            _ => Wire.Json(new { actorId = actor, gold, itemStacks = OwnStacks(view), currentSettlementId = view.CurrentSettlementId, originX = center.X, originY = center.Y, generation, parties, towns })
+            5 => Wire.Json(new { actorId = actor, gold, itemStacks = OwnStacks(view), currentSettlementId = view.CurrentSettlementId, ownTroops = view.OwnTroops, recruitOffers = view.RecruitOffers, ownEncounter = view.OwnEncounter, cellX = center.X, cellY = center.Y, generation, parties, towns }),
+            4 => Wire.Json(new { actorId = actor, gold, itemStacks = OwnStacks(view), currentSettlementId = view.CurrentSettlementId, ownTroops = view.OwnTroops, recruitOffers = view.RecruitOffers, cellX = center.X, cellY = center.Y, generation, parties, towns }),
+            2 => Wire.Json(new { actorId = actor, gold, itemStacks = OwnStacks(view), cellX = center.X, cellY = center.Y, generation, parties, towns }),
+            1 => Wire.Json(new { actorId = actor, gold, inventory = view.Inventory, cellX = center.X, cellY = center.Y, generation, parties, towns }),
+            _ => Wire.Json(new { actorId = actor, gold, itemStacks = OwnStacks(view), currentSettlementId = view.CurrentSettlementId, cellX = center.X, cellY = center.Y, generation, parties, towns })
         };
         var snapshotBytes = Wire.Bytes(snapshot);
         if (snapshotBytes.Length > options.MaxSnapshotBytes) throw new ProtocolFault("snapshot_too_large");
         Hash = Wire.Hash(snapshotBytes);
-        Snapshot = Wire.Json(new { ok = true, type = "snapshot", subscriptionId = SnapshotId, epoch = Epoch, worldId = options.WorldId, buildHash = options.BuildHash, contentHash = options.ContentHash, protocol = version, writerEpoch = view.WriterEpoch, appliedSeq = view.AppliedSeq, worldTick = tick, snapshotHash = Hash, snapshotBytes = snapshotBytes.Length, snapshot });
+        Snapshot = Wire.Json(new { ok = true, type = "snapshot", snapshotId = SnapshotId, streamEpoch = Epoch, worldId = options.WorldId, buildHash = options.BuildHash, contentHash = options.ContentHash, schemaVersion = version, writerEpoch = view.WriterEpoch, appliedSeq = view.AppliedSeq, tick, hash = Hash, snapshotBytes = snapshotBytes.Length, body = snapshot });
     }
 
     private IReadOnlyList<ItemStack> OwnStacks(WorldView view)
@@ -110,7 +110,7 @@ internal sealed class Subscription
         if (p.Count + t.Count > options.MaxSnapshotEntities) { Invalidate(); return; }
         var events = new List<JsonElement>();
         SealPositions();
-        center = target; generation++; events.Add(Event("change", "interest", actor, new { generation, originX = center.X, originY = center.Y }, seq, tick));
+        center = target; generation++; events.Add(Event("change", "interest", actor, new { generation, cellX = center.X, cellY = center.Y }, seq, tick));
         Reconcile("party", visibleParties, p, events, seq, tick); Reconcile("town", visibleTowns, t, events, seq, tick); visibleParties = p; visibleTowns = t; Enqueue(events);
     }
 
@@ -134,7 +134,7 @@ internal sealed class Subscription
         if (version == 1) { if (wallet is not null && gold != wallet.Value) GoldChanged(seq, tick, wallet.Value, false); return; }
         var key = (item, modifier); int value = wallet is null ? checked(stacks.GetValueOrDefault(key) + quantity) : quantity;
         if (value == 0) stacks.Remove(key); else stacks[key] = value; gold = wallet ?? gold;
-        Enqueue(new() { Event("update", "private", actor, new { gold, itemStack = new ItemStack(item, modifier, value) }, seq, tick) });
+        Enqueue(new() { Event("update", "private", actor, new { gold, stack = new ItemStack(item, modifier, value) }, seq, tick) });
     }
     internal void SettlementChanged(long seq, long tick, string? currentSettlementId, IReadOnlyList<RecruitOffer> offers)
     {
@@ -150,7 +150,7 @@ internal sealed class Subscription
     }
     internal void HouseRecruited(long seq, long tick, string troopId, HouseHire result)
     {
-        gold = result.Balance; Enqueue(new() { Event("update", "private", actor, new { troopStack = new TroopStack(troopId, result.Quantity), gold }, seq, tick) });
+        gold = result.Balance; Enqueue(new() { Event("update", "private", actor, new { houseTroop = new TroopStack(troopId, result.Quantity), gold }, seq, tick) });
     }
 
     private JsonElement Event(string kind, string entity, string id, object? value, long appliedSeq, long tick)
@@ -206,9 +206,9 @@ internal sealed class Subscription
         }
         offered = Math.Max(offered, through);
         if (npcs is not null)
-            return Wire.Json(new { ok = true, type = "delta", epoch = Epoch, through, events = new WireEvents(events), snapshotAgeMs = options.WorldTime.AgeMs, fragment = new WireFragment(npcs.Value) });
-        if (version >= 4) return Wire.Json(new { ok = true, type = "delta", epoch = Epoch, through, events, snapshotAgeMs = options.WorldTime.AgeMs });
-        return Wire.Json(new { ok = true, type = "delta", epoch = Epoch, through, events });
+            return Wire.Json(new { ok = true, type = "delta", streamEpoch = Epoch, through, events = new WireEvents(events), worldAgeMs = options.WorldTime.AgeMs, npcs = new WireFragment(npcs.Value) });
+        if (version >= 4) return Wire.Json(new { ok = true, type = "delta", streamEpoch = Epoch, through, events, worldAgeMs = options.WorldTime.AgeMs });
+        return Wire.Json(new { ok = true, type = "delta", streamEpoch = Epoch, through, events });
     }
     internal void ValidateAck(long through)
     {

@@ -199,7 +199,7 @@ public sealed class WorldProtocol
         {
             Wire.Fields(request, "steamId");
             return Wire.Json(new { ok = true, type = op,
-                account = administration.AdminResolve(actor,
+                actorId = administration.AdminResolve(actor,
                     Wire.Str(request, "steamId", 17))
             });
         }
@@ -373,7 +373,7 @@ public sealed class WorldProtocol
             VerifyFence(new(Wire.Number(state, "writerEpoch"),
                 Wire.Number(state, "appliedSeq")));
             if (stream.Overflow) throw new ProtocolFault("resync_required");
-            return Wire.Json(new { ok = true, type = op, progress = state });
+            return Wire.Json(new { ok = true, type = op, view = state });
         }
         if (op == "allocateHeroPoints")
         {
@@ -642,7 +642,7 @@ public sealed class WorldProtocol
             VerifyFence(new(Wire.Number(status, "writerEpoch"),
                 Wire.Number(status, "appliedSeq")));
             if (stream.Overflow) throw new ProtocolFault("resync_required");
-            return Wire.Json(new { ok = true, type = op, special = status });
+            return Wire.Json(new { ok = true, type = op, view = status });
         }
         var meeting = op == "meetSpecialRecruiter";
         if (meeting)
@@ -797,7 +797,7 @@ public sealed class WorldProtocol
                 maxReplayBytes = options.MaxReplayBytes,
                 maxDeltaBytes = options.MaxDeltaBytes,
                 maxSnapshotEntities = options.MaxSnapshotEntities,
-                capability
+                capabilities = capability
             });
         }
         if (!peer.Negotiated) throw new ProtocolFault("hello_required");
@@ -1433,8 +1433,8 @@ public sealed class WorldProtocol
             });
             var movement = Dispatch(peer, move);
             if (stream.Overflow) throw new ProtocolFault("resync_required");
-            return Wire.Json(new { ok = true, type = op, movement,
-                events = stream.Delta() });
+            return Wire.Json(new { ok = true, type = op, receipt = movement,
+                delta = stream.Delta() });
         }
         if (op == "move")
         {

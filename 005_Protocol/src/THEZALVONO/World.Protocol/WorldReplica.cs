@@ -56,7 +56,7 @@ public sealed class WorldReplica
 	{
 		// A protocol fault aborts the caller's command without mutating this
 		// replica.
-		Require(StreamEpoch is null&&Wire.Get(packet,"ok").ValueKind==JsonValueKind.True&&Wire.Str(packet,"op")=="snapshot"&&
+		Require(StreamEpoch is null&&Wire.Get(packet,"ok").ValueKind==JsonValueKind.True&&Wire.Str(packet,"type")=="snapshot"&&
 			Wire.Str(packet,"worldId")==wi.WorldId&&Wire.Str(packet,"buildHash")==wi.BuildHash&&
 			Wire.Str(packet,"contentHash")==wi.ContentHash&&wj is>=1 and<=5&&
 			Wire.Int(packet,"schemaVersion")==wj&&Wire.Number(packet,"writerEpoch")>0);
@@ -135,7 +135,7 @@ public sealed class WorldReplica
 	{
 		// Local exception aborts preserve the prior state; no partial object reaches
 		// the actor-bound projection contract.
-		Require(StreamEpoch is not null&&Wire.Get(packet,"ok").ValueKind==JsonValueKind.True&&Wire.Str(packet,"op")=="delta"&&
+		Require(StreamEpoch is not null&&Wire.Get(packet,"ok").ValueKind==JsonValueKind.True&&Wire.Str(packet,"type")=="delta"&&
 			Wire.Str(packet,"streamEpoch")==StreamEpoch);
 		var through=Wire.Number(packet,"through");
 		long? age=WorldAgeMs;

@@ -40,7 +40,7 @@ internal sealed class NpcCursor
         var reset = known is null || restart || after == 0 || after != through;
         var delta = reset ? image.Full : image.Since(known);
         var responseThrough = through;
-        JsonElement Encode() => Wire.Json(new { ok = true, type = "npcParties", epoch, ack = after, through =
+        JsonElement Encode() => Wire.Json(new { ok = true, type = "npcParties", streamEpoch = epoch, ack = after, through =
             responseThrough, reset, available = area.Available, limited = area.Limited,
             parties = new WireFragment(delta.Upserts), removed = new WireFragment(delta.Removed) });
         if (reset || delta.Changed || area.Limited != limited) responseThrough = checked(through + 1);

@@ -199,7 +199,7 @@ internal class Program {
         ? await RequestSteamProof()
         : Call(new {
             op = "auth",
-            token = Environment.GetEnvironmentVariable("WRP_PEER_TOKEN") ?? throw new ArgumentException("WRP_PEER_TOKEN")
+            ticket = Environment.GetEnvironmentVariable("WRP_PEER_TOKEN") ?? throw new ArgumentException("WRP_PEER_TOKEN")
           });
       JsonElement? difficulty = steamAccount && authenticated.TryGetProperty("difficulty", out var difficultyValue)
         ? difficultyValue.Clone()
@@ -273,9 +273,9 @@ internal class Program {
           try {
             var admission = fieldId == weddingField && weddingField.HasValue
               ? Call(new { op = "weddingAdmission" }, allowRefusal: true)
-              : Call(new { op = "fieldAdmission", fieldId }, allowRefusal: true);
-            if (admission.GetProperty("ok").GetBoolean() && !admission.GetProperty("pending").GetBoolean()) {
-              var offer = admission.GetProperty("admission");
+              : Call(new { op = "fieldAdmission", encounterId = fieldId }, allowRefusal: true);
+            if (admission.GetProperty("ok").GetBoolean() && !admission.GetProperty("closed").GetBoolean()) {
+              var offer = admission.GetProperty("field");
               if (offer.GetProperty("actorId").GetGuid() != actorGuid ||
                   offer.GetProperty("partyId").GetGuid().ToString("D") != replica.Parties[actor].PartyId) {
                 throw new InvalidDataException("Wrong private field owner");
@@ -315,12 +315,12 @@ internal class Program {
             var next = checked(movementSequence + 1);
             var useDelta = capabilities.Contains("move-delta");
             var response = await IssueCommand(
-              new { op = "move", expectedX, expectedY, commandSeq = next },
+              new { op = "move", x = expectedX, y = expectedY, commandSeq = next },
               useDelta
                 ? new Func<object>(() => new {
                     op = "moveDelta",
-                    expectedX,
-                    expectedY,
+                    x = expectedX,
+                    y = expectedY,
                     commandSeq = next,
                     streamEpoch = replica.StreamEpoch,
                     through = replica.Through
@@ -565,7 +565,7 @@ internal class Program {
             } else {
               result = await IssueCommand(request);
               if (op == "storyStatus" && result.GetProperty("ok").GetBoolean()) {
-                if (Str(result, "op") != op || result.GetProperty("stories").ValueKind != JsonValueKind.Array) {
+                if (Str(result, "type") != op || result.GetProperty("stories").ValueKind != JsonValueKind.Array) {
                   throw new InvalidDataException("Unexpected story catalogue");
                 }
                 if (result.GetProperty("canStart").GetBoolean()) {
@@ -575,7 +575,7 @@ internal class Program {
                 }
               }
               if (op == "startStory" && result.GetProperty("ok").GetBoolean()) {
-                if (Str(result, "op") != op || Str(result, "storyId") != Str(action, "storyId") ||
+                if (Str(result, "type") != op || Str(result, "storyId") != Str(action, "storyId") ||
                     result.GetProperty("commandId").GetGuid() != commandId) {
                   throw new InvalidDataException("Unexpected story receipt");
                 }
@@ -588,7 +588,7 @@ internal class Program {
                 }
               }
               if (op == "marketLots" && result.GetProperty("ok").GetBoolean()) {
-                if (Str(result, "op") != op ||
+                if (Str(result, "type") != op ||
                     Str(result, "townId") != replica.CurrentSettlementId ||
                     result.GetProperty("lots").ValueKind != JsonValueKind.Array) {
                   throw new InvalidDataException("Unexpected auction page");
@@ -596,7 +596,7 @@ internal class Program {
                 marketPage = result;
               }
               if (op == "siegeTargets" && result.GetProperty("ok").GetBoolean()) {
-                if (Str(result, "op") != op ||
+                if (Str(result, "type") != op ||
                     Str(result, "townId") != Str(action, "townId") ||
                     result.GetProperty("targets").ValueKind != JsonValueKind.Array) {
                   throw new InvalidDataException("Unexpected siege target list");
@@ -625,7 +625,7 @@ internal class Program {
             if (result.GetProperty("ok").GetBoolean()) {
               if (op is not ("adminRoster" or "adminResolve" or "siegeTargets" or "marketLots" or "storyStatus") &&
                   (result.GetProperty("commandId").GetGuid() != commandId ||
-                   Str(result, "op") != (op == "adminBan" ? "adminAction" : op))) {
+                   Str(result, "type") != (op == "adminBan" ? "adminAction" : op))) {
                 throw new InvalidDataException("Unexpected map acknowledgement");
               }
               if (op is not ("adminAction" or "adminRoster" or "storyStatus" or "joinWedding" or "adminBan" or
@@ -643,7 +643,7 @@ internal class Program {
               var pollAck = capabilities.Contains("poll-ack");
               var withNpcs = pollAck && capabilities.Contains("poll-npcs") && NpcsDue();
               var poll = withNpcs
-                ? Call(new { op = "poll", streamEpoch = replica.StreamEpoch, through = replica.Through, npcThrough = npcs.Through })
+                ? Call(new { op = "poll", streamEpoch = replica.StreamEpoch, through = replica.Through, npcAfter = npcs.Through })
                 : pollAck
                   ? Call(new { op = "poll", streamEpoch = replica.StreamEpoch, through = replica.Through })
                   : Call(new { op = "poll", streamEpoch = replica.StreamEpoch });
@@ -673,7 +673,7 @@ internal class Program {
         if (!capabilities.Contains("poll-npcs") && NpcsDue()) {
           var resync = false;
           try {
-            var npcParties = Call(new { op = "npcParties", streamEpoch = replica.StreamEpoch, npcThrough = npcs.Through });
+            var npcParties = Call(new { op = "npcParties", streamEpoch = replica.StreamEpoch, after = npcs.Through });
             if (ApplyNpcs(npcParties)) {
               await Render();
             }
@@ -853,13 +853,13 @@ internal class Program {
             }
             await Render(options.MaxJoinAge);
             var ready = capabilities.Contains("snapshot-ready")
-              ? Call(new { op = "snapshotApplied", snapshotId = replica.SnapshotId, streamEpoch = replica.StreamEpoch, hash = replica.Hash, deltaCatchUp = true })
+              ? Call(new { op = "snapshotApplied", snapshotId = replica.SnapshotId, streamEpoch = replica.StreamEpoch, hash = replica.Hash, readyIfCurrent = true })
               : Call(new { op = "snapshotApplied", snapshotId = replica.SnapshotId, streamEpoch = replica.StreamEpoch, hash = replica.Hash });
-            while (Str(ready, "op") == "delta") {
+            while (Str(ready, "type") == "delta") {
               if (ApplyDelta(ready)) await Render(options.MaxJoinAge);
               ready = Call(new { op = "ready", streamEpoch = replica.StreamEpoch, through = replica.Through });
             }
-            if (Str(ready, "op") != "ready" || Str(ready, "streamEpoch") != replica.StreamEpoch || ready.GetProperty("through").GetInt64() != replica.Through) {
+            if (Str(ready, "type") != "ready" || Str(ready, "streamEpoch") != replica.StreamEpoch || ready.GetProperty("through").GetInt64() != replica.Through) {
               throw new InvalidDataException("Unexpected ready response");
             }
             var refresh = capabilities.Contains("town-offers") && replica.CurrentSettlementId is not null &&
@@ -867,7 +867,7 @@ internal class Program {
             if (navalMovement && RefreshFleet()) refresh = true;
             if (heroCultures) {
               var culture = Call(new { op = "heroCulture" });
-              if (Str(culture, "op") != "heroCulture" || culture.GetProperty("allowed").ValueKind != JsonValueKind.Array) {
+              if (Str(culture, "type") != "heroCulture" || culture.GetProperty("allowed").ValueKind != JsonValueKind.Array) {
                 throw new InvalidDataException("Invalid private character culture");
               }
               personalCulture = JsonSerializer.SerializeToElement(new {
@@ -879,7 +879,7 @@ internal class Program {
             if (heroProgress) {
               var progress = Call(new { op = "heroProgress" });
               var details = progress.GetProperty("view");
-              if (Str(progress, "op") != "heroProgress" || details.GetProperty("skills").ValueKind != JsonValueKind.Array) {
+              if (Str(progress, "type") != "heroProgress" || details.GetProperty("skills").ValueKind != JsonValueKind.Array) {
                 throw new InvalidDataException("Invalid private hero development");
               }
               development = details.Clone();
@@ -951,7 +951,7 @@ internal class Program {
           throw new InvalidDataException("Market view refused: " + code);
         }
         var townId = Str(response, "townId");
-        if (townId != replica.CurrentSettlementId || Str(response, "op") != "townOffers" ||
+        if (townId != replica.CurrentSettlementId || Str(response, "type") != "townOffers" ||
             !response.TryGetProperty("items", out var items) || items.ValueKind != JsonValueKind.Array) {
           throw new InvalidDataException("Market view differs from settlement");
         }
@@ -1145,7 +1145,7 @@ internal class Program {
           }
           await Task.Delay(250, timeout.Token);
         } while (!ClosedCycle());
-        if (Str(challenge, "op") != "steamChallenge" ||
+        if (Str(challenge, "type") != "steamChallenge" ||
             challenge.GetProperty("virtualPort").GetInt32() != 17 ||
             !ulong.TryParse(Str(challenge, "serverSteamId"), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var serverValue)) {
           throw new InvalidDataException("Invalid Steam challenge");

@@ -1,0 +1,79 @@
+using System.Buffers.Binary;
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Zalvono.World.Protocol;
+
+namespace Zalvono.Tests.Protocol;
+
+public class JoinTests
+{
+    [Fact]
+    public void AFixtureTicketJoinsOverLoopbackThroughTheStandInServer()
+    {
+        var server = Path.Combine(Repo.Root, "stubs", "WorldServer", "bin", Repo.Configuration, "net10.0", "WorldServer.dll");
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, ArgumentList = { server, "0", "--ticket", "t11=" + Worlds.First } };
+        using var process = Process.Start(start)!;
+        try
+        {
+            using var profile = JsonDocument.Parse(process.StandardOutput.ReadLine()!);
+            var options = new ProtocolOptions
+            {
+                WorldId = profile.RootElement.GetProperty("worldId").GetString()!,
+                BuildHash = profile.RootElement.GetProperty("buildHash").GetString()!,
+                ContentHash = profile.RootElement.GetProperty("contentHash").GetString()!
+            };
+            using var tcp = new TcpClient("127.0.0.1", profile.RootElement.GetProperty("port").GetInt32());
+            var stream = tcp.GetStream();
+            JsonElement Frame(JsonElement request)
+            {
+                var bytes = Encoding.UTF8.GetBytes(request.GetRawText());
+                var header = new byte[4];
+                BinaryPrimitives.WriteInt32BigEndian(header, bytes.Length);
+                stream.Write(header);
+                stream.Write(bytes);
+                stream.ReadExactly(header);
+                var payload = new byte[BinaryPrimitives.ReadInt32BigEndian(header)];
+                stream.ReadExactly(payload);
+                return JsonDocument.Parse(payload).RootElement.Clone();
+            }
+            var client = new WorldClient(null!, Frame);
+            var hello = client.Hello(options, 1);
+            Assert.Contains("ordered-delta", hello.GetProperty("capabilities").EnumerateArray().Select(c => c.GetString()));
+            Assert.Equal(Worlds.First, client.Ok(new { op = "auth", ticket = "t11" }).GetProperty("actorId").GetString());
+            client.Subscribe(options, Worlds.First, 1);
+            Assert.Equal(1000, client.Replica.Gold);
+            Assert.Equal(["grain"], client.Replica.Inventory);
+            Assert.Equal([Worlds.First, Worlds.Second], client.Replica.Parties.Keys.Order());
+            Assert.True(client.Replica.Towns.ContainsKey("lab_town"));
+        }
+        finally { process.Kill(); }
+    }
+
+    [Theory]
+    [InlineData(1)]
+    [InlineData(2)]
+    [InlineData(3)]
+    [InlineData(4)]
+    [InlineData(5)]
+    public void EachVersionsSnapshotIsAppliedWithItsOwnShape(int version)
+    {
+        var (protocol, options) = Worlds.Start();
+        var client = WorldClient.Join(protocol, options, version, ticket: "t11");
+        Assert.Equal((500, 500), (client.Own.X, client.Own.Y));
+        Assert.Equal(version == 1 ? [] : new[] { ("grain", 5) }, client.Replica.ItemStacks.Values.Select(s => (s.ItemId, s.Quantity)));
+        Assert.Equal(version >= 4 ? 4 : 0, client.Replica.OwnTroops.Values.Sum(t => t.Quantity));
+    }
+
+    [Fact]
+    public void AVerifiedSteamSubjectJoinsAsItsActor()
+    {
+        var (protocol, options) = Worlds.Start();
+        var client = WorldClient.Join(protocol, options, 5, steam: Worlds.Steam);
+        Assert.Equal("00000000-0000-0000-0000-000000000013", client.ActorId);
+        Assert.Equal(250, client.Replica.Gold);
+        Assert.Equal(["town_B2"], client.Replica.Towns.Keys);
+        Assert.Equal(2, client.Replica.CellX);
+    }
+}
