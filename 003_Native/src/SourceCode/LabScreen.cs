@@ -149,8 +149,8 @@ namespace Zalvono.LabMap
                         {
                             cycle,
                             streamEpoch,
-                            xAxis,
-                            yAxis
+                            dx = xAxis,
+                            dy = yAxis
                         });
                     }
                 }

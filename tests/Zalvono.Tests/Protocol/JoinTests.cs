@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
@@ -12,12 +11,9 @@ public class JoinTests
     [Fact]
     public void AFixtureTicketJoinsOverLoopbackThroughTheStandInServer()
     {
-        var server = Path.Combine(Repo.Root, "stubs", "WorldServer", "bin", Repo.Configuration, "net10.0", "WorldServer.dll");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, ArgumentList = { server, "0", "--ticket", "t11=" + Worlds.First } };
-        using var process = Process.Start(start)!;
-        try
+        using var server = new StandInServer();
         {
-            using var profile = JsonDocument.Parse(process.StandardOutput.ReadLine()!);
+            using var profile = JsonDocument.Parse(server.Profile);
             var options = new ProtocolOptions
             {
                 WorldId = profile.RootElement.GetProperty("worldId").GetString()!,
@@ -41,14 +37,13 @@ public class JoinTests
             var client = new WorldClient(null!, Frame);
             var hello = client.Hello(options, 1);
             Assert.Contains("ordered-delta", hello.GetProperty("capabilities").EnumerateArray().Select(c => c.GetString()));
-            Assert.Equal(Worlds.First, client.Ok(new { op = "auth", ticket = "t11" }).GetProperty("actorId").GetString());
+            Assert.Equal(Worlds.First, client.Ok(new { op = "auth", ticket = StandInServer.FixtureTicket }).GetProperty("actorId").GetString());
             client.Subscribe(options, Worlds.First, 1);
             Assert.Equal(1000, client.Replica.Gold);
             Assert.Equal(["grain"], client.Replica.Inventory);
             Assert.Equal([Worlds.First, Worlds.Second], client.Replica.Parties.Keys.Order());
             Assert.True(client.Replica.Towns.ContainsKey("lab_town"));
         }
-        finally { process.Kill(); }
     }
 
     [Theory]

@@ -1072,7 +1072,7 @@ namespace Zalvono.LabMap {
             int x = (int)owned.Position.X, y = (int)owned.Position.Y;
             if (owned.IsCurrentlyAtSea && !NativeSeaNavigation.CanStep(x, y, dx, dy))
               return;
-            Write("move.json", new { cycle, streamEpoch = epoch, dx, dy, x, y });
+            Write("move.json", new { cycle, streamEpoch = epoch, dx, dy, fromX = x, fromY = y });
             requestedPosition = (x + dx, y + dy);
           } else {
             Write("move.json", new { cycle, streamEpoch = epoch, dx, dy });

@@ -21,7 +21,7 @@ internal class Program {
       order = orderSource.RootElement.Clone();
     }
     var folder = Handoff.FolderFor(order);
-    var cycle = Guid.NewGuid().ToString("N");
+    var cycle = "";
     var selftest = bool.Parse(Environment.GetEnvironmentVariable("WRP_SELFTEST") ?? "false");
     var steamAccount = order.TryGetProperty("steamAccount", out var steamValue) && steamValue.ValueKind == JsonValueKind.True;
     var bagReferences = order.TryGetProperty("bagReferences", out var bagValue) && bagValue.ValueKind == JsonValueKind.True;
@@ -55,7 +55,8 @@ internal class Program {
     var scene = await WaitFor("scene.json", s =>
         !File.Exists(Path.Combine(folder, "closed.json")) || Str(ReadJson("closed.json"), "cycle") != Str(s, "cycle"),
       waitTimeout, gameLifetime.Token);
-    var records = scene.GetProperty("records").EnumerateArray().ToArray();
+    cycle = Str(scene, "cycle");
+    var records = ReadJson("import.json").GetProperty("entities").EnumerateArray().ToArray();
     var primaryId = Str(order, "targetId");
     var town = records.First(r => Str(r, "kind") == "settlement");
     var neighbor = records.First(r => Str(r, "kind") == "party" && Str(r, "id") != primaryId);
@@ -549,11 +550,11 @@ internal class Program {
                 if (result.GetProperty("ok").GetBoolean()) {
                   actionStatus = JsonSerializer.SerializeToElement(new {
                     role = Str(status, "role"),
-                    actorId = actor,
+                    selfActorId = actor,
                     online = result.GetProperty("online"),
-                    skillIds = development?.GetProperty("skills").EnumerateArray().Select(skill => Str(skill, "skillId")).ToArray(),
-                    gameplayAllowed = capabilities.Contains("admin-gameplay"),
-                    storyAllowed = capabilities.Contains("story-control"),
+                    adminSkillIds = development?.GetProperty("skills").EnumerateArray().Select(skill => Str(skill, "skillId")).ToArray(),
+                    gameplayAvailable = capabilities.Contains("admin-gameplay"),
+                    storyAvailable = capabilities.Contains("story-control"),
                     personalMode = status.TryGetProperty("personalMode", out var personalMode) && personalMode.GetBoolean(),
                     adminItemIds = status.TryGetProperty("adminItemIds", out var adminItems) ? adminItems : (JsonElement?)null,
                     restrictions = result.GetProperty("restrictions"),
@@ -721,9 +722,9 @@ internal class Program {
             requestStreamEpoch = actionEpoch,
             commandId,
             ok,
-            status = actionStatus,
-            siegeTargets,
-            marketPage,
+            adminResult = actionStatus,
+            siegeResult = siegeTargets,
+            marketResult = marketPage,
             code = ok ? null : Str(ack, "code"),
             appliedSeq = ok && ack.TryGetProperty("appliedSeq", out var appliedSeq) ? appliedSeq.GetInt64() : (long?)null,
             encounterId = ack.TryGetProperty("encounterId", out var encounterValue) ? encounterValue.GetGuid() : (Guid?)null,
@@ -811,7 +812,7 @@ internal class Program {
       async Task Resubscribe() {
         WriteJson("ready.json", new {
           cycle,
-          agent = ""
+          connection = "reconnecting"
         });
         var busyWait = Stopwatch.StartNew();
         var busyReplies = 0;
@@ -890,7 +891,7 @@ internal class Program {
                 streamEpoch = developmentEpoch,
                 actorId = actor,
                 revision = developmentRevision,
-                allocate = heroAllocation,
+                heroAllocation = heroAllocation,
                 view = development
               });
               refresh = true;
@@ -1052,31 +1053,31 @@ internal class Program {
           difficulty,
           streamEpoch = replica.StreamEpoch,
           worldAgeMs = replica.WorldAgeMs,
-          identity = steamAccount ? "account" : "fixture",
-          banditAllowed = (fieldChannel?.Enabled ?? false) && capabilities.Contains("bandit-encounters"),
-          marketAllowed = capabilities.Contains("player-market"),
-          fieldAllowed = fieldChannel?.Enabled ?? false,
-          siegeAllowed = (fieldChannel?.Enabled ?? false) && capabilities.Contains("dedicated-siege"),
+          bindingMode = steamAccount ? "account" : "fixture",
+          banditAvailable = (fieldChannel?.Enabled ?? false) && capabilities.Contains("bandit-encounters"),
+          marketAvailable = capabilities.Contains("player-market"),
+          dedicatedFieldAvailable = fieldChannel?.Enabled ?? false,
+          siegeAvailable = (fieldChannel?.Enabled ?? false) && capabilities.Contains("dedicated-siege"),
           fleet = fleet.Town == replica.CurrentSettlementId ? fleet.View : (JsonElement?)null,
-          adminAllowed = capabilities.Contains("world-administration"),
-          heroNameRequired = heroNames && selfParty.HeroName == null,
-          personalCulture,
-          heroDevelopmentRevision = developmentEpoch == replica.StreamEpoch ? developmentRevision : (long?)null,
-          partyId = PartyIdentity(replica.Parties[actor]),
+          adminAvailable = capabilities.Contains("world-administration"),
+          canChooseHeroName = heroNames && selfParty.HeroName == null,
+          heroCulture = personalCulture,
+          heroProgressRevision = developmentEpoch == replica.StreamEpoch ? developmentRevision : (long?)null,
+          self = PartyIdentity(replica.Parties[actor]),
           heroId = steamAccount ? actor : actor == "00000000-0000-0000-0000-000000000011" ? Str(hero, "id") : "fixture-hero-b",
-          storeItems = replica.CurrentSettlementId is not null && replica.CurrentSettlementId == shopTown ? shopItems : (JsonElement?)null,
+          shopItems = replica.CurrentSettlementId is not null && replica.CurrentSettlementId == shopTown ? shopItems : (JsonElement?)null,
           saleOffers = replica.CurrentSettlementId is not null && replica.CurrentSettlementId == shopTown ? saleOffers : (JsonElement?)null,
           townGold = replica.CurrentSettlementId is not null && replica.CurrentSettlementId == shopTown ? townGold : (long?)null,
-          houseOffer = replica.CurrentSettlementId is not null && replica.CurrentSettlementId == shopTown ? houseOffer : (JsonElement?)null,
+          houseRecruitment = replica.CurrentSettlementId is not null && replica.CurrentSettlementId == shopTown ? houseOffer : (JsonElement?)null,
           specialOffer = replica.CurrentSettlementId is not null && replica.CurrentSettlementId == specialTown ? specialOffer : (JsonElement?)null,
-          nearest,
+          nearbyTownId = nearest,
           gold = replica.Gold,
-          townId = replica.CurrentSettlementId,
+          currentSettlementId = replica.CurrentSettlementId,
           through = replica.AppliedSeq,
-          weddingParticipant = weddingEnabled,
-          weddingRescue = wedding,
-          encounter = replica.OwnEncounter is { } ownEncounter ? new {
-            id = ownEncounter.EncounterId,
+          weddingEnabled = weddingEnabled,
+          wedding = wedding,
+          ownEncounter = replica.OwnEncounter is { } ownEncounter ? new {
+            encounterId = ownEncounter.EncounterId,
             attackerActorId = ownEncounter.AttackerActorId,
             defenderActorId = ownEncounter.DefenderActorId,
             attackerPartyId = ownEncounter.AttackerPartyId,
@@ -1084,18 +1085,18 @@ internal class Program {
             phase = ownEncounter.Phase,
             winnerPartyId = ownEncounter.WinnerPartyId
           } : null,
-          troops = replica.OwnTroops.Values.Select(t => new { templateId = t.TroopId, quantity = t.Quantity }).ToArray(),
+          ownTroops = replica.OwnTroops.Values.Select(t => new { troopId = t.TroopId, quantity = t.Quantity }).ToArray(),
           recruitOffers = replica.RecruitOffers.Values.Select(o => new {
             townId = o.TownId,
             troopId = o.TroopId,
             unitPrice = o.UnitPrice,
             available = o.Available
           }).ToArray(),
-          bagRevision = bagReferences ? bagRevision : (long?)null,
-          items = bagChanged ? replica.ItemStacks.Values.Select(s => new { itemId = s.ItemId, modifierId = s.ModifierId, quantity = s.Quantity }).ToArray() : null,
-          targetAllowed = replica.Towns.ContainsKey(steamAccount ? Str(town, "nativeId") : "lab_town"),
+          inventoryRevision = bagReferences ? bagRevision : (long?)null,
+          itemStacks = bagChanged ? replica.ItemStacks.Values.Select(s => new { itemId = s.ItemId, modifierId = s.ModifierId, quantity = s.Quantity }).ToArray() : null,
+          townVisible = replica.Towns.ContainsKey(steamAccount ? Str(town, "nativeId") : "lab_town"),
           nativeNpcRevision = npcs.Initialized ? nativeNpcFileRevision : (long?)null,
-          nativeTownId = Str(town, "nativeId"),
+          townKey = Str(town, "nativeId"),
           parties
         });
         if (selftest) {

@@ -1,0 +1,93 @@
+using System.Diagnostics;
+using System.Text.Json;
+
+namespace Zalvono.Tests;
+
+/// <summary>The stand-in world server started as its own process, as the README starts it.</summary>
+sealed class StandInServer : IDisposable
+{
+    public const string FixtureTicket = "fixture-a";
+    readonly Process process;
+    public string Profile { get; }
+    public JsonElement ProfileJson => JsonDocument.Parse(Profile).RootElement;
+
+    public StandInServer()
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        foreach (var arg in new[] { Program("stubs/WorldServer", "WorldServer"), "0", "--ticket", FixtureTicket + "=00000000-0000-0000-0000-000000000011" })
+            start.ArgumentList.Add(arg);
+        process = Process.Start(start)!;
+        Profile = process.StandardOutput.ReadLine()!;
+    }
+
+    public static string Program(string folder, string name) =>
+        Path.Combine(Repo.Root, folder, "bin", Repo.Configuration, "net10.0", name + ".dll");
+
+    public void Dispose() { process.Kill(); process.Dispose(); }
+}
+
+/// <summary>A handoff folder as the game leaves it for the bridge: scene.json with the game's cycle
+/// and the entity catalog import.json; the test plays the renderer through its files.</summary>
+sealed class HandoffFolder : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("wrp-handoff-").FullName;
+    public string Cycle { get; } = Guid.NewGuid().ToString("N");
+
+    public HandoffFolder()
+    {
+        Write("import.json", new
+        {
+            entities = new object[]
+            {
+                new { kind = "settlement", id = "winterfell", nativeId = "town_B2", fields = new { x = 212.5, y = 318.0 } },
+                new { kind = "party", id = "party-a", nativeId = "lord_party_a" },
+                new { kind = "party", id = "party-b", nativeId = "lord_party_b" },
+                new { kind = "hero", id = "hero-a", nativeId = "lord_a" }
+            }
+        });
+        Write("scene.json", new { cycle = Cycle });
+    }
+
+    public void Write(string name, object value)
+    {
+        var file = System.IO.Path.Combine(Path, name);
+        File.WriteAllText(file + ".test.tmp", JsonSerializer.Serialize(value));
+        File.Move(file + ".test.tmp", file, true);
+    }
+
+    public bool Exists(string name) => File.Exists(System.IO.Path.Combine(Path, name));
+
+    public JsonElement WaitFor(string name, Func<JsonElement, bool> match, int timeoutMs = 20_000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (watch.ElapsedMilliseconds < timeoutMs)
+        {
+            try
+            {
+                if (Exists(name) && JsonDocument.Parse(File.ReadAllText(System.IO.Path.Combine(Path, name))).RootElement is var value && match(value))
+                    return value.Clone();
+            }
+            catch (Exception exception) when (exception is IOException or JsonException) { }
+            Thread.Sleep(20);
+        }
+        throw new TimeoutException(name);
+    }
+
+    /// <summary>Starts the bridge as the launcher does: order on stdin (or an order file), settings in the environment.</summary>
+    public Process StartBridge(StandInServer server, bool selftest = false, string? orderFile = null)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(StandInServer.Program("004_tools", "Zalvono.Bridge"));
+        if (orderFile is not null) foreach (var arg in new[] { "--wait-order", "_", orderFile }) start.ArgumentList.Add(arg);
+        start.Environment["WRP_HANDOFF_FOLDER"] = Path;
+        start.Environment["WRP_PEER_SERVER"] = server.Profile;
+        start.Environment["WRP_PEER_TOKEN"] = StandInServer.FixtureTicket;
+        start.Environment["WRP_SELFTEST"] = selftest ? "true" : "false";
+        var bridge = Process.Start(start)!;
+        if (orderFile is null) bridge.StandardInput.Write("""{"targetId":"party-a"}""");
+        bridge.StandardInput.Close();
+        return bridge;
+    }
+
+    public void Dispose() => Directory.Delete(Path, true);
+}
