@@ -25,7 +25,7 @@ static class Repo
     {
         var start = new ProcessStartInfo(file) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) start.ArgumentList.Add(arg);
-        if (env is not null) foreach (var (key, value) in env) start.Environment[key] = value;
+        if (env is not null) foreach (var (key, value) in env) if (value is null) start.Environment.Remove(key); else start.Environment[key] = value;
         using var process = Process.Start(start)!;
         process.StandardInput.Write(input);
         process.StandardInput.Close();
