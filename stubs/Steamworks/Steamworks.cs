@@ -4,11 +4,47 @@
 //   steamapps/workshop/content/<appId>/<publishedFileId>/  the install folders
 // DownloadItem really copies a published item into its install folder and posts DownloadItemResult_t
 // on RunCallbacks. The licence check answers "not subscribed"; only a test's own call may grant it.
+// The logged-in account is the SteamID64 in the file user; a message to another account is delivered as a file
+//   messages/<to SteamID64>/<virtual port>/<from SteamID64>-<n>.bin   which the receiver reads.
 namespace Steamworks;
 
 public struct AppId_t(uint value)
 {
     public uint m_AppId = value;
+}
+
+public struct CSteamID(ulong value)
+{
+    public ulong m_SteamID = value;
+}
+
+public struct SteamNetworkingIdentity
+{
+    public ulong SteamID64 { get; private set; }
+    public void SetSteamID(CSteamID steamID) => SteamID64 = steamID.m_SteamID;
+}
+
+public static class SteamUser
+{
+    public static CSteamID GetSteamID() => new(ulong.Parse(File.ReadAllText(Path.Combine(SteamAPI.Running, "user")).Trim()));
+}
+
+public static class SteamNetworkingMessages
+{
+    static long sent;
+
+    /// <summary>Delivers the bytes to the account's message folder for that virtual port.</summary>
+    public static EResult SendMessageToUser(ref SteamNetworkingIdentity identityRemote, IntPtr pubData, uint cubData, int nSendFlags, int nRemoteChannel)
+    {
+        var bytes = new byte[cubData];
+        System.Runtime.InteropServices.Marshal.Copy(pubData, bytes, 0, (int)cubData);
+        var box = Path.Combine(SteamAPI.Running, "messages", identityRemote.SteamID64.ToString(), nRemoteChannel.ToString());
+        Directory.CreateDirectory(box);
+        var name = $"{SteamUser.GetSteamID().m_SteamID}-{Interlocked.Increment(ref sent)}";
+        File.WriteAllBytes(Path.Combine(box, name + ".tmp"), bytes);
+        File.Move(Path.Combine(box, name + ".tmp"), Path.Combine(box, name + ".bin"));
+        return EResult.k_EResultOK;
+    }
 }
 
 public struct PublishedFileId_t(ulong value) : IEquatable<PublishedFileId_t>

@@ -91,3 +91,43 @@ sealed class HandoffFolder : IDisposable
 
     public void Dispose() => Directory.Delete(Path, true);
 }
+
+/// <summary>The Bannerlord stand-in's runner with the mod, started as the README starts it; the test reads
+/// its window (stdout) and types into it (stdin).</summary>
+sealed class GameRunner : IDisposable
+{
+    readonly Process process;
+    readonly List<string> lines = [];
+
+    public GameRunner(string handoff)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.ArgumentList.Add(StandInServer.Program("stubs/Bannerlord", "TaleWorlds.StandIn"));
+        start.ArgumentList.Add(Path.Combine(Repo.Root, "003_Native", "bin", Repo.Configuration, "net10.0"));
+        start.Environment["WRP_HANDOFF_FOLDER"] = handoff;
+        process = Process.Start(start)!;
+        process.OutputDataReceived += (_, e) => { if (e.Data is { } line) lock (lines) lines.Add(line); };
+        process.BeginOutputReadLine();
+    }
+
+    public void Send(string command) => process.StandardInput.WriteLine(command);
+
+    public string WaitFor(Func<string, bool> match, int timeoutMs = 20_000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (watch.ElapsedMilliseconds < timeoutMs)
+        {
+            lock (lines) if (lines.FirstOrDefault(match) is { } line) return line;
+            Thread.Sleep(20);
+        }
+        lock (lines) throw new TimeoutException(string.Join("\n", lines));
+    }
+
+    public string[] Lines { get { lock (lines) return [.. lines]; } }
+
+    public void Dispose()
+    {
+        if (!process.HasExited) { Send("quit"); if (!process.WaitForExit(10_000)) process.Kill(); }
+        process.Dispose();
+    }
+}

@@ -9,7 +9,7 @@ using Zalvono.FieldContent;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.Core;
 using TaleWorlds.MountAndBlade;
-using TaleWorlds.MountAndBlade.MultiplayerClassDivisions;
+using static TaleWorlds.MountAndBlade.MultiplayerClassDivisions;
 using TaleWorlds.ObjectSystem;
 using NetworkMessage = TaleWorlds.MountAndBlade.Network.Messages.GameNetworkMessage;
 using CompressionInfo = TaleWorlds.MountAndBlade.CompressionInfo.UnsignedInteger;

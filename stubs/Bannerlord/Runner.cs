@@ -1,0 +1,133 @@
+// The stand-in's host, in place of the game's executable: loads a module from its SubModule.xml the way the
+// game does, shows the initial state, ticks frames, and is the game window on the console: it prints
+// messages, inquiries, menus, screens and moved entities, and takes key presses and choices from stdin:
+//   key <InputKey> | choose <n> | yes | no | text <value> | quit
+//   dotnet TaleWorlds.StandIn.dll <module folder>
+using System.Collections.Concurrent;
+using System.Runtime.Loader;
+using System.Xml.Linq;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.GameState;
+using TaleWorlds.Core;
+using TaleWorlds.Engine;
+using TaleWorlds.Engine.Screens;
+using TaleWorlds.InputSystem;
+using TaleWorlds.Library;
+using TaleWorlds.Localization;
+using TaleWorlds.MountAndBlade;
+using TaleWorlds.ScreenSystem;
+
+namespace TaleWorlds.StandIn;
+
+public static class Runner
+{
+    static readonly Dictionary<string, string> shown = [];
+    static int messages;
+
+    public static void Main(string[] args)
+    {
+        var folder = Path.GetFullPath(args[0]);
+        AssemblyLoadContext.Default.Resolving += (context, name) =>
+            File.Exists(Path.Combine(folder, name.Name + ".dll")) ? context.LoadFromAssemblyPath(Path.Combine(folder, name.Name + ".dll")) : null;
+        ModuleContent.Load(Path.Combine(AppContext.BaseDirectory, "content.json"));
+        var module = Module.CurrentModule;
+        module.AddInitialStateOption(new InitialStateOption("SandBoxNewGame", new TextObject("Песочница"), 1, () => Print("[message] Песочница недоступна в этом мире"), null));
+        module.AddInitialStateOption(new InitialStateOption("Join Coop Game", new TextObject("Join Coop Game"), 2, null, null));
+        module.AddInitialStateOption(new InitialStateOption("Exit", new TextObject("Выход"), 9, () => quit = true, null));
+        foreach (var sub in XDocument.Load(Path.Combine(folder, "SubModule.xml")).Descendants("SubModule"))
+        {
+            var dll = sub.Element("DLLName")!.Attribute("value")!.Value;
+            var binary = Path.Combine(folder, "bin", "Win64_Shipping_Client", dll);
+            var assembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(File.Exists(binary) ? binary : Path.Combine(folder, dll));
+            var type = assembly.GetType(sub.Element("SubModuleClassType")!.Attribute("value")!.Value, true)!;
+            var instance = (MBSubModuleBase)Activator.CreateInstance(type, true)!;
+            module.SubModules.Add(instance);
+            instance.OnSubModuleLoad();
+        }
+        foreach (var sub in module.SubModules) sub.OnBeforeInitialModuleScreenSetAsRoot();
+        module.GlobalGameStateManager.PushState(module.GlobalGameStateManager.CreateState<InitialState>());
+        var commands = new BlockingCollection<string>();
+        new Thread(() => { string line; while ((line = Console.ReadLine()) != null) commands.Add(line); commands.CompleteAdding(); }) { IsBackground = true }.Start();
+        const float dt = 0.02f;
+        while (!quit)
+        {
+            while (commands.TryTake(out var command)) Execute(command);
+            if (commands.IsCompleted) quit = true;
+            foreach (var sub in module.SubModules) sub.OnApplicationTick(dt);
+            if (Game.Current?.GameStateManager.ActiveState is MapState) { Campaign.Current?.TickMapTime(dt); Campaign.Current?.Tick(); }
+            ScreenManager.Tick(dt);
+            Show();
+            Input.EndFrame();
+            Thread.Sleep(20);
+        }
+        foreach (var sub in module.SubModules) sub.OnSubModuleUnloaded();
+    }
+
+    static bool quit;
+
+    static GameState Active => Game.Current?.GameStateManager.ActiveState ?? Module.CurrentModule.GlobalGameStateManager.ActiveState;
+
+    static void Execute(string command)
+    {
+        var (verb, rest) = command.Trim().Split(' ', 2) is [var v, .. var r] ? (v, r.FirstOrDefault() ?? "") : ("", "");
+        try
+        {
+            switch (verb)
+            {
+                case "key": Input.Press(Enum.Parse<InputKey>(rest, true)); break;
+                case "yes": InformationManager.Answer(true); break;
+                case "no": InformationManager.Answer(false); break;
+                case "text": InformationManager.Answer(true, rest); break;
+                case "quit": quit = true; break;
+                case "choose":
+                    var index = int.Parse(rest) - 1;
+                    if (InformationManager.ActiveInquiry is MultiSelectionInquiryData) InformationManager.Answer(true, chosen: [index]);
+                    else if (Active is InitialState) Module.CurrentModule.GetInitialStateOptions().ElementAt(index).DoAction();
+                    else if (Active is MapState { MenuContext: { } menu }) menu.Choose(index);
+                    break;
+                default: Print("[error] unknown command: " + command); break;
+            }
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or FormatException)
+        {
+            Print("[error] " + exception.Message);
+        }
+    }
+
+    static void Print(string line) { Console.WriteLine(line); Console.Out.Flush(); }
+
+    /// <summary>Prints what changed in the window since the last frame.</summary>
+    static void Show()
+    {
+        lock (InformationManager.Messages)
+            while (messages < InformationManager.Messages.Count) Print("[message] " + InformationManager.Messages[messages++]);
+        Section("state", Active?.GetType().FullName ?? "");
+        Section("screen", ScreenManager.TopScreen?.GetType().FullName ?? "");
+        Section("inquiry", InformationManager.ActiveInquiry switch
+        {
+            InquiryData plain => $"{plain.TitleText}: {plain.Text} [yes: {plain.AffirmativeText} / no: {plain.NegativeText}]",
+            TextInquiryData text => $"{text.TitleText}: {text.Text} [text <value> / no]",
+            MultiSelectionInquiryData multi => $"{multi.TitleText}: {multi.DescriptionText}" +
+                string.Concat(multi.InquiryElements.Select((e, i) => $"\n[choice {i + 1}] {e.Title}")),
+            _ => ""
+        });
+        Section("menu", Active switch
+        {
+            InitialState => "Главное меню" + string.Concat(Module.CurrentModule.GetInitialStateOptions().Select((o, i) => $"\n[option {i + 1}] {o.Name}")),
+            MapState { MenuContext: { } menu } => $"{menu.Title}" + string.Concat(menu.Shown.Select((o, i) => $"\n[option {i + 1}] {o.Text}{(o.Enabled ? "" : " (недоступно)")}")),
+            _ => ""
+        });
+        if (ScreenManager.TopScreen?.Layers.OfType<SceneLayer>().FirstOrDefault()?.Scene is { } scene)
+            foreach (var entity in scene.Entities.ToList())
+                Section("entity " + entity.Name, $"{entity.Name} ({entity.Position.x:0.##}, {entity.Position.y:0.##})");
+        if (Campaign.Current?.MainParty is { } main)
+            Section("party", $"{main.StringId} ({main.Position.X:0.##}, {main.Position.Y:0.##})");
+    }
+
+    static void Section(string name, string text)
+    {
+        if (shown.TryGetValue(name, out var before) && before == text) return;
+        shown[name] = text;
+        if (text.Length > 0) Print($"[{name.Split(' ')[0]}] {text}");
+    }
+}
