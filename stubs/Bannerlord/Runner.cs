@@ -24,12 +24,33 @@ public static class Runner
     static readonly Dictionary<string, string> shown = [];
     static int messages;
 
+    static TextWriter window = Console.Out;
+    static bool quit;
+
     public static void Main(string[] args)
     {
-        var folder = Path.GetFullPath(args[0]);
-        AssemblyLoadContext.Default.Resolving += (context, name) =>
+        Start(args[0], Console.Out);
+        var commands = new BlockingCollection<string>();
+        new Thread(() => { string line; while ((line = Console.ReadLine()) != null) commands.Add(line); commands.CompleteAdding(); }) { IsBackground = true }.Start();
+        while (!quit)
+        {
+            while (commands.TryTake(out var command)) Execute(command);
+            if (commands.IsCompleted) quit = true;
+            Frame();
+            Thread.Sleep(20);
+        }
+        Stop();
+    }
+
+    /// <summary>Loads the module from its folder and shows the initial state.</summary>
+    public static void Start(string moduleFolder, TextWriter output)
+    {
+        window = output;
+        var folder = Path.GetFullPath(moduleFolder);
+        var context = AssemblyLoadContext.GetLoadContext(typeof(Runner).Assembly)!;
+        context.Resolving += (context, name) =>
             File.Exists(Path.Combine(folder, name.Name + ".dll")) ? context.LoadFromAssemblyPath(Path.Combine(folder, name.Name + ".dll")) : null;
-        ModuleContent.Load(Path.Combine(AppContext.BaseDirectory, "content.json"));
+        ModuleContent.Load(Path.Combine(Path.GetDirectoryName(typeof(Runner).Assembly.Location)!, "content.json"));
         var module = Module.CurrentModule;
         module.AddInitialStateOption(new InitialStateOption("SandBoxNewGame", new TextObject("Песочница"), 1, () => Print("[message] Песочница недоступна в этом мире"), null));
         module.AddInitialStateOption(new InitialStateOption("Join Coop Game", new TextObject("Join Coop Game"), 2, null, null));
@@ -38,7 +59,7 @@ public static class Runner
         {
             var dll = sub.Element("DLLName")!.Attribute("value")!.Value;
             var binary = Path.Combine(folder, "bin", "Win64_Shipping_Client", dll);
-            var assembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(File.Exists(binary) ? binary : Path.Combine(folder, dll));
+            var assembly = context.LoadFromAssemblyPath(File.Exists(binary) ? binary : Path.Combine(folder, dll));
             var type = assembly.GetType(sub.Element("SubModuleClassType")!.Attribute("value")!.Value, true)!;
             var instance = (MBSubModuleBase)Activator.CreateInstance(type, true)!;
             module.SubModules.Add(instance);
@@ -46,28 +67,27 @@ public static class Runner
         }
         foreach (var sub in module.SubModules) sub.OnBeforeInitialModuleScreenSetAsRoot();
         module.GlobalGameStateManager.PushState(module.GlobalGameStateManager.CreateState<InitialState>());
-        var commands = new BlockingCollection<string>();
-        new Thread(() => { string line; while ((line = Console.ReadLine()) != null) commands.Add(line); commands.CompleteAdding(); }) { IsBackground = true }.Start();
-        const float dt = 0.02f;
-        while (!quit)
-        {
-            while (commands.TryTake(out var command)) Execute(command);
-            if (commands.IsCompleted) quit = true;
-            foreach (var sub in module.SubModules) sub.OnApplicationTick(dt);
-            if (Game.Current?.GameStateManager.ActiveState is MapState) { Campaign.Current?.TickMapTime(dt); Campaign.Current?.Tick(); }
-            ScreenManager.Tick(dt);
-            Show();
-            Input.EndFrame();
-            Thread.Sleep(20);
-        }
-        foreach (var sub in module.SubModules) sub.OnSubModuleUnloaded();
     }
 
-    static bool quit;
+    /// <summary>One frame: sub-modules, the campaign, the top screen; then the window shows what changed.</summary>
+    public static void Frame(float dt = 0.02f)
+    {
+        foreach (var sub in Module.CurrentModule.SubModules) sub.OnApplicationTick(dt);
+        if (Game.Current?.GameStateManager.ActiveState is MapState) { Campaign.Current?.TickMapTime(dt); Campaign.Current?.Tick(); }
+        ScreenManager.Tick(dt);
+        Show();
+        Input.EndFrame();
+    }
+
+    public static void Stop()
+    {
+        foreach (var sub in Module.CurrentModule.SubModules) sub.OnSubModuleUnloaded();
+    }
+
 
     static GameState Active => Game.Current?.GameStateManager.ActiveState ?? Module.CurrentModule.GlobalGameStateManager.ActiveState;
 
-    static void Execute(string command)
+    public static void Execute(string command)
     {
         var (verb, rest) = command.Trim().Split(' ', 2) is [var v, .. var r] ? (v, r.FirstOrDefault() ?? "") : ("", "");
         try
@@ -94,7 +114,7 @@ public static class Runner
         }
     }
 
-    static void Print(string line) { Console.WriteLine(line); Console.Out.Flush(); }
+    static void Print(string line) { window.WriteLine(line); window.Flush(); }
 
     /// <summary>Prints what changed in the window since the last frame.</summary>
     static void Show()

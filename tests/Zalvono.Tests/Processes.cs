@@ -33,7 +33,8 @@ sealed class HandoffFolder : IDisposable
     public string Path { get; } = Directory.CreateTempSubdirectory("wrp-handoff-").FullName;
     public string Cycle { get; } = Guid.NewGuid().ToString("N");
 
-    public HandoffFolder()
+    /// <summary>scene: false leaves scene.json to the game (the lab screen or the campaign map).</summary>
+    public HandoffFolder(bool scene = true)
     {
         Write("import.json", new
         {
@@ -45,7 +46,7 @@ sealed class HandoffFolder : IDisposable
                 new { kind = "hero", id = "hero-a", nativeId = "lord_a" }
             }
         });
-        Write("scene.json", new { cycle = Cycle });
+        if (scene) Write("scene.json", new { cycle = Cycle });
     }
 
     public void Write(string name, object value)
