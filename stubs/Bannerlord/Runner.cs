@@ -1,7 +1,7 @@
 // The stand-in's host, in place of the game's executable: loads a module from its SubModule.xml the way the
 // game does, shows the initial state, ticks frames, and is the game window on the console: it prints
 // messages, inquiries, menus, screens and moved entities, and takes key presses and choices from stdin:
-//   key <InputKey> | choose <n> | yes | no | text <value> | quit
+//   key <InputKey> | choose <n> | yes | no | text <value> | click <x> <y> | quit
 //   dotnet TaleWorlds.StandIn.dll <module folder>
 using System.Collections.Concurrent;
 using System.Runtime.Loader;
@@ -51,6 +51,7 @@ public static class Runner
         context.Resolving += (context, name) =>
             File.Exists(Path.Combine(folder, name.Name + ".dll")) ? context.LoadFromAssemblyPath(Path.Combine(folder, name.Name + ".dll")) : null;
         ModuleContent.Load(Path.Combine(Path.GetDirectoryName(typeof(Runner).Assembly.Location)!, "content.json"));
+        Steamworks.SteamAPI.Init();
         var module = Module.CurrentModule;
         module.AddInitialStateOption(new InitialStateOption("SandBoxNewGame", new TextObject("Песочница"), 1, () => Print("[message] Песочница недоступна в этом мире"), null));
         module.AddInitialStateOption(new InitialStateOption("Join Coop Game", new TextObject("Join Coop Game"), 2, null, null));
@@ -82,6 +83,7 @@ public static class Runner
     public static void Stop()
     {
         foreach (var sub in Module.CurrentModule.SubModules) sub.OnSubModuleUnloaded();
+        Steamworks.SteamAPI.Shutdown();
     }
 
 
@@ -99,6 +101,7 @@ public static class Runner
                 case "no": InformationManager.Answer(false); break;
                 case "text": InformationManager.Answer(true, rest); break;
                 case "quit": quit = true; break;
+                case "click": Click(rest.Split(' ').Select(float.Parse).ToArray()); break;
                 case "choose":
                     var index = int.Parse(rest) - 1;
                     if (InformationManager.ActiveInquiry is MultiSelectionInquiryData) InformationManager.Answer(true, chosen: [index]);
@@ -112,6 +115,22 @@ public static class Runner
         {
             Print("[error] " + exception.Message);
         }
+    }
+
+    /// <summary>A left click on the campaign map at a point: on the party or settlement standing there, if any.</summary>
+    static void Click(float[] at)
+    {
+        if (ScreenManager.TopScreen is not SandBox.View.Map.MapScreen map) throw new InvalidOperationException("No campaign map");
+        var point = new Vec2(at[0], at[1]);
+        bool Here(CampaignVec2 p) => Math.Abs(p.X - point.X) < 0.5f && Math.Abs(p.Y - point.Y) < 0.5f;
+        SandBox.View.Map.MapEntityVisual visual =
+            TaleWorlds.CampaignSystem.Party.MobileParty.All.FirstOrDefault(p => p.IsVisible && Here(p.Position)) is { } party
+                ? new SandBox.View.Map.Visuals.MobilePartyVisual(party)
+                : TaleWorlds.CampaignSystem.Settlements.Settlement.All.FirstOrDefault(s => Here(s.GatePosition)) is { } settlement
+                    ? new SandBox.View.Map.Visuals.SettlementVisual(settlement) : null;
+        var land = new CampaignVec2(point, true);
+        var clicked = new CampaignVec2(point, Campaign.Current.MapSceneWrapper.GetFaceTerrainType(land.Face) != TerrainType.Water);
+        map.HandleLeftMouseButtonClick(visual, clicked, clicked.Face, false);
     }
 
     static void Print(string line) { window.WriteLine(line); window.Flush(); }
@@ -141,7 +160,9 @@ public static class Runner
             foreach (var entity in scene.Entities.ToList())
                 Section("entity " + entity.Name, $"{entity.Name} ({entity.Position.x:0.##}, {entity.Position.y:0.##})");
         if (Campaign.Current?.MainParty is { } main)
-            Section("party", $"{main.StringId} ({main.Position.X:0.##}, {main.Position.Y:0.##})");
+            Section("party", $"{main.StringId} ({main.Position.X:0.##}, {main.Position.Y:0.##}) {main.CurrentSettlement?.StringId} gold {main.LeaderHero?.Gold}, " +
+                $"items {string.Join(" ", main.ItemRoster.Select(i => $"{i.EquipmentElement.Item.StringId}×{i.Amount}"))}, " +
+                $"troops {string.Join(" ", main.MemberRoster.GetTroopRoster().Where(t => !t.Character.IsHero).Select(t => $"{t.Character.StringId}×{t.Number}"))}");
     }
 
     static void Section(string name, string text)

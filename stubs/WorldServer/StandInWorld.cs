@@ -6,7 +6,7 @@ using Zalvono.World.Protocol;
 
 namespace Zalvono.WorldServer;
 
-public sealed class StandInWorld : IEncounterWorldData
+public sealed class StandInWorld : IEncounterWorldData, ITownMarketData, IQuotedPurchaseData
 {
     sealed class Town
     {
@@ -36,12 +36,15 @@ public sealed class StandInWorld : IEncounterWorldData
     public string WorldId { get; }
     public string BuildHash { get; }
     public string ContentHash { get; }
+    /// <summary>The world's difficulty profile, released to version 5 sessions.</summary>
+    public JsonElement? Difficulty { get; }
 
     public StandInWorld(JsonElement seed)
     {
         WorldId = seed.GetProperty("worldId").GetString()!;
         BuildHash = seed.GetProperty("buildHash").GetString()!;
         ContentHash = seed.GetProperty("contentHash").GetString()!;
+        Difficulty = seed.TryGetProperty("difficulty", out var difficulty) ? difficulty.Clone() : null;
         Fill(prices, seed.GetProperty("items"));
         Fill(troopPrices, seed.GetProperty("troops"));
         foreach (var row in seed.GetProperty("towns").EnumerateArray())
@@ -68,6 +71,12 @@ public sealed class StandInWorld : IEncounterWorldData
             actors.Add(actor.Id, actor);
         }
     }
+
+    /// <summary>Each actor as the world holds it now, one JSON line each.</summary>
+    public IEnumerable<string> Describe() => actors.Values.ToArray().Select(a => JsonSerializer.Serialize(new
+    {
+        actorId = a.Id, a.X, a.Y, gold = a.Gold, settlement = a.Settlement, items = a.Items, troops = a.Troops, encounter = a.Encounter?.EncounterId
+    }));
 
     public static StandInWorld Load(string path)
     {
@@ -158,7 +167,15 @@ public sealed class StandInWorld : IEncounterWorldData
     }
 
     public ItemReceipt BuyItem(string actorId, long sessionEpoch, Guid commandId, string townId,
-        string itemId, string? modifierId, int quantity)
+        string itemId, string? modifierId, int quantity) =>
+        Buy(actorId, sessionEpoch, commandId, townId, itemId, modifierId, quantity, null);
+
+    public ItemReceipt BuyItemQuoted(string actorId, long sessionEpoch, Guid commandId, string townId,
+        string itemId, string? modifierId, int quantity, int acceptedUnitPrice) =>
+        Buy(actorId, sessionEpoch, commandId, townId, itemId, modifierId, quantity, acceptedUnitPrice);
+
+    ItemReceipt Buy(string actorId, long sessionEpoch, Guid commandId, string townId,
+        string itemId, string? modifierId, int quantity, int? acceptedUnitPrice)
     {
         var actor = Live(actorId, sessionEpoch);
         return Once(actorId, commandId, r => r with { Replay = true }, () =>
@@ -166,6 +183,7 @@ public sealed class StandInWorld : IEncounterWorldData
             Refuse(actor.Settlement != townId, "not_in_settlement");
             var town = towns[townId];
             Refuse(modifierId is not null || !town.Stock.ContainsKey(itemId), "offer_unavailable");
+            Refuse(acceptedUnitPrice is { } accepted && accepted != prices[itemId], "price_changed");
             Refuse(town.Stock[itemId] < quantity, "insufficient_stock");
             var cost = Cost(prices[itemId], quantity);
             Refuse(actor.Gold < cost, "insufficient_gold");
@@ -174,6 +192,15 @@ public sealed class StandInWorld : IEncounterWorldData
             var held = actor.Items[itemId] = actor.Items.GetValueOrDefault(itemId) + quantity;
             return new ItemReceipt(++seq, actor.Gold, held, false);
         });
+    }
+
+    public TownMarket ReadTownOffers(string actorId, long sessionEpoch)
+    {
+        var actor = Live(actorId, sessionEpoch);
+        var town = towns[actor.Settlement ?? throw new ProtocolFault("not_in_settlement")];
+        return new TownMarket(Writer, seq, town.Id,
+            town.Stock.Select(s => new MarketItem(s.Key, null!, prices[s.Key], s.Value)).ToArray(),
+            town.Recruits.Select(r => new RecruitOffer(town.Id, r.Key, troopPrices[r.Key], r.Value)).ToArray());
     }
 
     public ItemReceipt TransferItem(string actorId, long sessionEpoch, Guid commandId,

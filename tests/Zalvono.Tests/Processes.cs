@@ -11,14 +11,18 @@ sealed class StandInServer : IDisposable
     public string Profile { get; }
     public JsonElement ProfileJson => JsonDocument.Parse(Profile).RootElement;
 
-    public StandInServer()
+    public StandInServer(string? steam = null, params string[] options)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { Program("stubs/WorldServer", "WorldServer"), "0", "--ticket", FixtureTicket + "=00000000-0000-0000-0000-000000000011" })
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
+        if (steam is not null) start.Environment["STEAMWORKS_STANDIN_FOLDER"] = steam;
+        foreach (var arg in (string[])[Program("stubs/WorldServer", "WorldServer"), "0", "--ticket", FixtureTicket + "=00000000-0000-0000-0000-000000000011", .. options])
             start.ArgumentList.Add(arg);
         process = Process.Start(start)!;
         Profile = process.StandardOutput.ReadLine()!;
     }
+
+    /// <summary>Closes every connection, as a server that lost them.</summary>
+    public void Drop() => process.StandardInput.WriteLine("drop");
 
     public static string Program(string folder, string name) =>
         Path.Combine(Repo.Root, folder, "bin", Repo.Configuration, "net10.0", name + ".dll");
@@ -75,7 +79,7 @@ sealed class HandoffFolder : IDisposable
     }
 
     /// <summary>Starts the bridge as the launcher does: order on stdin (or an order file), settings in the environment.</summary>
-    public Process StartBridge(StandInServer server, bool selftest = false, string? orderFile = null)
+    public Process StartBridge(StandInServer server, bool selftest = false, string? orderFile = null, string order = """{"targetId":"party-a"}""")
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(StandInServer.Program("004_tools", "Zalvono.Bridge"));
@@ -85,7 +89,7 @@ sealed class HandoffFolder : IDisposable
         start.Environment["WRP_PEER_TOKEN"] = StandInServer.FixtureTicket;
         start.Environment["WRP_SELFTEST"] = selftest ? "true" : "false";
         var bridge = Process.Start(start)!;
-        if (orderFile is null) bridge.StandardInput.Write("""{"targetId":"party-a"}""");
+        if (orderFile is null) bridge.StandardInput.Write(order);
         bridge.StandardInput.Close();
         return bridge;
     }
@@ -93,42 +97,68 @@ sealed class HandoffFolder : IDisposable
     public void Dispose() => Directory.Delete(Path, true);
 }
 
-/// <summary>The Bannerlord stand-in's runner with the mod, started as the README starts it; the test reads
-/// its window (stdout) and types into it (stdin).</summary>
+/// <summary>The Bannerlord stand-in's runner with the mod, started as the README starts it, or (host) the tests'
+/// GameHost, the same runner with a "begin" of the tests' own behind the seed check. The test reads its window
+/// (stdout) and types into it (stdin).</summary>
 sealed class GameRunner : IDisposable
 {
     readonly Process process;
     readonly List<string> lines = [];
+    int mark;
 
-    public GameRunner(string handoff)
+    public GameRunner(string handoff, bool host = false, string? steam = null)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        start.ArgumentList.Add(StandInServer.Program("stubs/Bannerlord", "TaleWorlds.StandIn"));
+        start.ArgumentList.Add(host ? StandInServer.Program("tests/GameHost", "GameHost") : StandInServer.Program("stubs/Bannerlord", "TaleWorlds.StandIn"));
         start.ArgumentList.Add(Path.Combine(Repo.Root, "003_Native", "bin", Repo.Configuration, "net10.0"));
         start.Environment["WRP_HANDOFF_FOLDER"] = handoff;
+        if (steam is not null) start.Environment["STEAMWORKS_STANDIN_FOLDER"] = steam;
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, e) => { if (e.Data is { } line) lock (lines) lines.Add(line); };
         process.BeginOutputReadLine();
     }
 
-    public void Send(string command) => process.StandardInput.WriteLine(command);
+    public int ProcessId => process.Id;
+
+    /// <summary>Types a command; later expectations look at the lines shown after it.</summary>
+    public void Send(string command)
+    {
+        lock (lines) mark = lines.Count;
+        process.StandardInput.WriteLine(command);
+    }
 
     public string WaitFor(Func<string, bool> match, int timeoutMs = 20_000)
     {
+        string? found = null;
+        Until(() => { lock (lines) return (found = lines.Skip(mark).FirstOrDefault(match)) is not null; }, timeoutMs);
+        return found!;
+    }
+
+    /// <summary>Waits for a line since the last command that is the text ("[...") or contains it.</summary>
+    public string Expect(string text) => WaitFor(l => text.StartsWith('[') ? l.TrimEnd() == text : l.Contains(text));
+
+    public string Do(string command, string expected)
+    {
+        Send(command);
+        return Expect(expected);
+    }
+
+    public void Until(Func<bool> done, int timeoutMs = 20_000)
+    {
         var watch = Stopwatch.StartNew();
-        while (watch.ElapsedMilliseconds < timeoutMs)
+        while (!done())
         {
-            lock (lines) if (lines.FirstOrDefault(match) is { } line) return line;
+            if (watch.ElapsedMilliseconds > timeoutMs) throw new TimeoutException(Window);
             Thread.Sleep(20);
         }
-        lock (lines) throw new TimeoutException(string.Join("\n", lines));
     }
 
     public string[] Lines { get { lock (lines) return [.. lines]; } }
+    public string Window => string.Join("\n", Lines);
 
     public void Dispose()
     {
-        if (!process.HasExited) { Send("quit"); if (!process.WaitForExit(10_000)) process.Kill(); }
+        if (!process.HasExited) { process.StandardInput.WriteLine("quit"); process.StandardInput.Close(); if (!process.WaitForExit(10_000)) process.Kill(); }
         process.Dispose();
     }
 }

@@ -6,6 +6,7 @@ namespace Zalvono.Tests;
 
 /// <summary>WorkshopBridge over the Steam stand-in: a game folder with a placeholder steam_api64.dll
 /// and a Steam folder whose published items can be downloaded.</summary>
+[Collection("environment")]
 public sealed class WorkshopBridgeTests : IDisposable
 {
     readonly string game = Directory.CreateTempSubdirectory("wrp-game-").FullName;

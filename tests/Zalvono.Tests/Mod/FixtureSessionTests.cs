@@ -1,6 +1,5 @@
 namespace Zalvono.Tests.Mod;
 
-[Collection("game")]
 public class FixtureSessionTests
 {
     [Fact]
@@ -33,22 +32,17 @@ public class FixtureSessionTests
         using var server = new StandInServer();
         using var handoff = new HandoffFolder(scene: false);
         File.WriteAllText(Path.Combine(handoff.Path, "fixture-projection"), "");
-        using var game = new IsolatedGame(handoff.Path);
-        game.BeginBehindTheSeedCheck();
-        game.FrameUntil(() => handoff.Exists("scene.json"));
+        using var game = new GameRunner(handoff.Path, host: true);
+        game.Send("begin");
+        game.Until(() => handoff.Exists("scene.json"));
         using var bridge = handoff.StartBridge(server);
-        game.FrameUntil(() => handoff.Exists("native-binding.json") && handoff.Exists("applied.json"));
         var binding = handoff.WaitFor("native-binding.json", _ => true);
         Assert.True(binding.GetProperty("party").GetBoolean() && binding.GetProperty("leader").GetBoolean());
         Assert.Equal((212.5f, 318f), (binding.GetProperty("x").GetSingle(), binding.GetProperty("y").GetSingle()));
-        game.FrameUntil(() => handoff.Exists("ready.json") && handoff.WaitFor("ready.json", _ => true).TryGetProperty("streamEpoch", out _));
-        var moved = false;
-        game.FrameUntil(() =>
-        {
-            if (!moved && !handoff.Exists("move.json")) { game.Execute("key Right"); moved = true; }
-            return handoff.WaitFor("native-binding.json", _ => true).GetProperty("x").GetSingle() > 212.51f;
-        });
-        Assert.Contains("[party] lord_party_a (212.52, 318)", game.Window.ToString());
+        handoff.WaitFor("applied.json", _ => true);
+        handoff.WaitFor("ready.json", r => r.TryGetProperty("streamEpoch", out _));
+        Thread.Sleep(300);
+        game.Do("key Right", "lord_party_a (212.52, 318)");
         handoff.Write("closed.json", new { cycle = handoff.WaitFor("scene.json", _ => true).GetProperty("cycle").GetString() });
         Assert.True(bridge.WaitForExit(20_000));
     }

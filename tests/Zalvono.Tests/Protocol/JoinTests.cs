@@ -67,8 +67,8 @@ public class JoinTests
         var (protocol, options) = Worlds.Start();
         var client = WorldClient.Join(protocol, options, 5, steam: Worlds.Steam);
         Assert.Equal("00000000-0000-0000-0000-000000000013", client.ActorId);
-        Assert.Equal(250, client.Replica.Gold);
-        Assert.Equal(["town_B2"], client.Replica.Towns.Keys);
+        Assert.Equal(100, client.Replica.Gold);
+        Assert.Equal(["town_B2", "village_B2_1"], client.Replica.Towns.Keys.Order());
         Assert.Equal(2, client.Replica.CellX);
     }
 }

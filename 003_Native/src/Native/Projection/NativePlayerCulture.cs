@@ -19,12 +19,13 @@ internal sealed class NativePlayerCulture
 
     internal void Observe(Guid actor, MobileParty owner, JToken heroCulture)
     {
-        var cultureId = (string)heroCulture?["cultureId"];
+        var culture = heroCulture as JObject;
+        var cultureId = (string)culture?["cultureId"];
         if (cultureId != null)
         {
             NativeBinding.ApplyAccountCulture(actor, owner, cultureId);
         }
-        var next = cultureId == null && heroCulture?["allowed"] is JArray choices ? choices.Values<string>().ToArray() : [];
+        var next = cultureId == null && culture?["allowed"] is JArray choices ? choices.Values<string>().ToArray() : [];
         if (!next.SequenceEqual(allowed))
         {
             asked = false;

@@ -1,0 +1,32 @@
+// Test host: the Bannerlord stand-in's runner with the mod, as its own process, plus two commands of the
+// tests' own: "begin" does what the mod's Begin does once the digest of day-one.sav matched (the session is
+// selected and the campaign is loaded through the Coop mod's GameStateInterface, here the stand-in's save),
+// and "value <type> <property>" prints a static engine value as "[value] ...".
+using System.Collections.Concurrent;
+using System.Reflection;
+using TaleWorlds.StandIn;
+
+Runner.Start(args[0], Console.Out);
+var commands = new BlockingCollection<string>();
+new Thread(() => { while (Console.ReadLine() is { } line) commands.Add(line); commands.CompleteAdding(); }) { IsBackground = true }.Start();
+while (!commands.IsCompleted)
+{
+    while (commands.TryTake(out var command))
+    {
+        if (command == "begin") Begin();
+        else if (command.StartsWith("value ")) Console.WriteLine("[value] " + typeof(Runner).Assembly.GetType(command.Split(' ')[1])!.GetProperty(command.Split(' ')[2])!.GetValue(null));
+        else Runner.Execute(command);
+    }
+    Runner.Frame();
+    Thread.Sleep(20);
+}
+Runner.Stop();
+
+static void Begin()
+{
+    var sub = TaleWorlds.MountAndBlade.Module.CurrentModule.SubModules[0];
+    var session = sub.GetType().GetField("session", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(sub)!;
+    session.GetType().GetField("selected", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(session, true);
+    GameInterface.Services.GameState.Interfaces.GameStateInterface.LoadTransferredSave(
+        File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "campaign.json")));
+}

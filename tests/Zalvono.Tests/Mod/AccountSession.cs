@@ -1,0 +1,92 @@
+using System.Diagnostics;
+using System.Text.Json;
+
+namespace Zalvono.Tests.Mod;
+
+/// <summary>An account session as the launcher starts one: Steam (the stand-in's folder) logged in as the
+/// account of actor ...13, the stand-in world server, the game begun behind the seed check (the tests'
+/// GameHost), and the bridge with steamAccount and the game's process id.</summary>
+sealed class AccountSession : IDisposable
+{
+    public const string SteamId = "76561197960265741", OtherSteamId = "76561197960265742";
+    public string Steam { get; } = Directory.CreateTempSubdirectory("wrp-steam-").FullName;
+    public StandInServer Server { get; }
+    public HandoffFolder Handoff { get; } = new(scene: false);
+    public GameRunner Game { get; }
+    public Process Bridge { get; }
+
+    public AccountSession(params string[] serverOptions)
+    {
+        System.IO.File.WriteAllText(Path.Combine(Steam, "user"), SteamId);
+        Server = new StandInServer(Steam, serverOptions);
+        Game = new GameRunner(Handoff.Path, host: true, steam: Steam);
+        Game.Send("begin");
+        Game.Until(() => Handoff.Exists("scene.json"));
+        Bridge = Handoff.StartBridge(Server, order: $$"""{"targetId":"party-a","steamAccount":true,"parentProcessId":{{Game.ProcessId}}}""");
+        Game.Until(() => Handoff.Exists("native-binding.json") && Handoff.Exists("ready.json") &&
+            File("ready.json").TryGetProperty("streamEpoch", out var epoch) &&
+            File("native-binding.json").GetProperty("streamEpoch").GetString() == epoch.GetString() && Handoff.Exists("applied.json"));
+    }
+
+    public string Window => Game.Window;
+    public JsonElement File(string name) => Handoff.WaitFor(name, _ => true);
+
+    public void Dispose()
+    {
+        Game.Dispose();
+        if (!Bridge.WaitForExit(3_000)) Bridge.Kill();
+        Bridge.Dispose();
+        Server.Dispose();
+        Handoff.Dispose();
+        Directory.Delete(Steam, true);
+    }
+}
+
+/// <summary>Another player online in the same world: a connection that signs in with Steam (its proof delivered
+/// through the Steam stand-in's folder as Steam would) and keeps a ready version 5 stream.</summary>
+sealed class SteamPlayer : IDisposable
+{
+    readonly System.Net.Sockets.TcpClient tcp;
+    readonly Stream stream;
+    readonly string steam;
+
+    public SteamPlayer(StandInServer server, string steam, string steamId, bool prove = true)
+    {
+        this.steam = steam;
+        var profile = server.ProfileJson;
+        tcp = new System.Net.Sockets.TcpClient("127.0.0.1", profile.GetProperty("port").GetInt32());
+        stream = tcp.GetStream();
+        Call(new { op = "hello", version = 5, worldId = profile.GetProperty("worldId").GetString(), buildHash = profile.GetProperty("buildHash").GetString(), contentHash = profile.GetProperty("contentHash").GetString() });
+        Challenge = Call(new { op = "steamBegin", steamId });
+        if (!prove) return;
+        Deliver(steamId, Convert.FromBase64String(Challenge.GetProperty("nonce").GetString()!));
+        Call(new { op = "steamFinish" });
+        var snapshot = Call(new { op = "subscribe" });
+        Call(new { op = "snapshotApplied", snapshotId = snapshot.GetProperty("snapshotId").GetString(), streamEpoch = snapshot.GetProperty("streamEpoch").GetString(), hash = snapshot.GetProperty("hash").GetString(), readyIfCurrent = true });
+    }
+
+    public JsonElement Challenge { get; }
+
+    /// <summary>Steam delivering bytes from an account to the world server on the proof port.</summary>
+    public void Deliver(string from, byte[] bytes)
+    {
+        var box = Path.Combine(steam, "messages", Challenge.GetProperty("serverSteamId").GetString()!, "17");
+        Directory.CreateDirectory(box);
+        System.IO.File.WriteAllBytes(Path.Combine(box, from + "-test.bin"), bytes);
+    }
+
+    public JsonElement Call(object request)
+    {
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(request);
+        var header = new byte[4];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, bytes.Length);
+        stream.Write(header);
+        stream.Write(bytes);
+        stream.ReadExactly(header);
+        var payload = new byte[System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header)];
+        stream.ReadExactly(payload);
+        return JsonDocument.Parse(payload).RootElement.Clone();
+    }
+
+    public void Dispose() => tcp.Dispose();
+}
