@@ -6,13 +6,14 @@ using Zalvono.World.Protocol;
 
 namespace Zalvono.WorldServer;
 
-public sealed class StandInWorld : IEncounterWorldData, ITownMarketData, IQuotedPurchaseData
+public sealed partial class StandInWorld : IEncounterWorldData, ITownMarketData, IQuotedPurchaseData
 {
     sealed class Town
     {
         public required string Id;
-        public int X, Y;
+        public int X, Y, Gold;
         public Dictionary<string, int> Stock = [], Recruits = [];
+        public JsonElement Row;
     }
 
     sealed class Actor
@@ -24,6 +25,7 @@ public sealed class StandInWorld : IEncounterWorldData, ITownMarketData, IQuoted
         public long Session;
         public Dictionary<string, int> Items = [], Troops = [];
         public EncounterView? Encounter;
+        public readonly HashSet<string> Met = [];
     }
 
     const long Writer = 1;
@@ -49,11 +51,18 @@ public sealed class StandInWorld : IEncounterWorldData, ITownMarketData, IQuoted
         Fill(troopPrices, seed.GetProperty("troops"));
         foreach (var row in seed.GetProperty("towns").EnumerateArray())
         {
-            var town = new Town { Id = row.GetProperty("id").GetString()!, X = row.GetProperty("x").GetInt32(), Y = row.GetProperty("y").GetInt32() };
+            var town = new Town
+            {
+                Id = row.GetProperty("id").GetString()!, X = row.GetProperty("x").GetInt32(), Y = row.GetProperty("y").GetInt32(),
+                Gold = row.TryGetProperty("gold", out var gold) ? gold.GetInt32() : 0, Row = row.Clone()
+            };
             Fill(town.Stock, row.GetProperty("stock"));
             Fill(town.Recruits, row.GetProperty("recruits"));
             towns.Add(town.Id, town);
         }
+        foreach (var row in seed.TryGetProperty("sea", out var sea) ? sea.EnumerateArray() : default)
+            for (var x = row[0].GetInt32(); x < row[2].GetInt32(); x++)
+                for (var y = row[1].GetInt32(); y < row[3].GetInt32(); y++) this.sea.Add((x, y));
         foreach (var row in seed.GetProperty("actors").EnumerateArray())
         {
             var actor = new Actor
@@ -133,7 +142,10 @@ public sealed class StandInWorld : IEncounterWorldData, ITownMarketData, IQuoted
             ? towns[here].Recruits.Select(r => new RecruitOffer(here, r.Key, troopPrices[r.Key], r.Value)).ToArray()
             : [];
         return new WorldView(seq, Writer,
-            actors.Values.Select(a => new WorldParty(a.Id, a.X, a.Y, a.PartyId) { PlayerOwned = a.PlayerOwned }).ToArray(),
+            actors.Values.Select(a => new WorldParty(a.Id, a.X, a.Y, a.PartyId)
+            {
+                PlayerOwned = a.PlayerOwned, ShipHull = Afloat(a)?.Hull, ShipModel = Afloat(a)?.Model
+            }).ToArray(),
             towns.Values.Select(t => new WorldTown(t.Id, t.X, t.Y)).ToArray(),
             actor.Gold,
             actor.Items.Keys.ToArray(),
@@ -148,6 +160,7 @@ public sealed class StandInWorld : IEncounterWorldData, ITownMarketData, IQuoted
     {
         var actor = Live(actorId, sessionEpoch);
         Refuse(actor.Settlement is not null, "in_settlement");
+        Refuse(Afloat(actor) is not null != sea.Contains((x, y)), "sea_step_blocked");
         Refuse(actor.Encounter is not null, "party_in_encounter");
         (actor.X, actor.Y) = (x, y);
         return ++seq;
@@ -200,7 +213,8 @@ public sealed class StandInWorld : IEncounterWorldData, ITownMarketData, IQuoted
         var town = towns[actor.Settlement ?? throw new ProtocolFault("not_in_settlement")];
         return new TownMarket(Writer, seq, town.Id,
             town.Stock.Select(s => new MarketItem(s.Key, null!, prices[s.Key], s.Value)).ToArray(),
-            town.Recruits.Select(r => new RecruitOffer(town.Id, r.Key, troopPrices[r.Key], r.Value)).ToArray());
+            town.Recruits.Select(r => new RecruitOffer(town.Id, r.Key, troopPrices[r.Key], r.Value)).ToArray(),
+            House(town)) { Sales = Sales(actor, town) };
     }
 
     public ItemReceipt TransferItem(string actorId, long sessionEpoch, Guid commandId,
@@ -226,6 +240,7 @@ public sealed class StandInWorld : IEncounterWorldData, ITownMarketData, IQuoted
             var town = towns.GetValueOrDefault(townId) ?? throw new ProtocolFault("offer_unavailable");
             Refuse(actor.Settlement is not null, "in_settlement");
             Refuse(actor.Encounter is not null, "party_in_encounter");
+            Refuse(Afloat(actor) is not null, "party_at_sea");
             Refuse(!Near(actor.X, actor.Y, town.X, town.Y), "party_not_nearby");
             actor.Settlement = townId;
             return new SettlementReceipt(++seq, townId, false);

@@ -53,19 +53,21 @@ public class AccountOrderTests
         game.Send("key Enter");
         game.Until(() => session.Handoff.Exists("action.json") || session.Handoff.Exists("action-result.json"));
         var first = session.File(session.Handoff.Exists("action.json") ? "action.json" : "action-result.json").GetProperty("commandId").GetString();
-        game.Do("key Enter", "[option 1] Нанять: Пехотинец — 80 золота (доступно 6)");
+        game.Do("key Enter", "[message] Вы вошли в поселение.");
+        game.Expect("Нанять: Пехотинец — 80 золота (доступно 6)");
         Assert.Equal(first, session.File("action-result.json").GetProperty("commandId").GetString());
         Assert.Single(game.Lines, l => l.StartsWith("[message] Вы вошли"));
-        game.Do("choose 1", "[message] Боец поступил в отряд.");
+        game.Choose("Нанять: Пехотинец", "[message] Боец поступил в отряд.");
         game.Expect("gold 20, items grain×2, troops imperial_recruit×1 vlandian_footman×1");
-        game.Do("choose 2", "[message] Вы покинули поселение.");
+        game.Choose("Покинуть поселение", "[message] Вы покинули поселение.");
         game.Do("click 2602 543", "[message] Войти: Зимний городок — Enter.");
         game.Expect(Party + " (2602, 543)");
-        game.Do("key Enter", "[option 1] Купить: Зерно — 10 золота (в наличии 30)");
-        game.Do("choose 1", "[message] Товар куплен.");
+        game.Do("key Enter", "[message] Вы вошли в поселение.");
+        game.Expect("Купить: Зерно — 10 золота (в наличии 30)");
+        game.Choose("Купить: Зерно", "[message] Товар куплен.");
         game.Expect("gold 10, items grain×3");
-        game.Do("choose 2", "[option 1] Купить: Лён — 60 золота (в наличии 4)");
-        game.Do("choose 1", "[message] Недостаточно золота.");
+        game.Choose("Другой товар", "Купить: Лён — 60 золота (в наличии 4)");
+        game.Choose("Купить: Лён", "[message] Недостаточно золота.");
         Assert.DoesNotContain("Для полевого боя", session.Window);
     }
 
