@@ -143,12 +143,14 @@ sealed class GameRunner : IDisposable
         return Expect(expected);
     }
 
-    /// <summary>Chooses the option of the menu shown last whose text starts so, then waits for the expected text.</summary>
+    /// <summary>Waits until the menu shown last offers an enabled option starting so, chooses it, then waits for
+    /// the expected text.</summary>
     public string Choose(string option, string expected)
     {
-        var menu = Lines.Reverse().TakeWhile(l => !l.StartsWith("[menu]")).Reverse().Where(l => l.StartsWith("[option ")).ToArray();
-        var chosen = menu.First(l => l[(l.IndexOf(']') + 2)..].StartsWith(option, StringComparison.Ordinal));
-        return Do("choose " + chosen[8..chosen.IndexOf(']')], expected);
+        string? chosen = null;
+        Until(() => (chosen = Lines.Reverse().TakeWhile(l => !l.StartsWith("[menu]")).FirstOrDefault(l => l.StartsWith("[option ") &&
+            l[(l.IndexOf(']') + 2)..].StartsWith(option, StringComparison.Ordinal) && !l.EndsWith("(недоступно)"))) is not null);
+        return Do("choose " + chosen![8..chosen.IndexOf(']')], expected);
     }
 
     public void Until(Func<bool> done, int timeoutMs = 20_000)

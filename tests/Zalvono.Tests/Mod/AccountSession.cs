@@ -26,6 +26,7 @@ sealed class AccountSession : IDisposable
         Game.Until(() => Handoff.Exists("native-binding.json") && Handoff.Exists("ready.json") &&
             File("ready.json").TryGetProperty("streamEpoch", out var epoch) &&
             File("native-binding.json").GetProperty("streamEpoch").GetString() == epoch.GetString() && Handoff.Exists("applied.json"));
+        Game.Expect("[message] Войти: Винтерфелл — Enter.");
     }
 
     public string Window => Game.Window;

@@ -47,12 +47,11 @@ internal sealed class NativeSpecialRecruiters : IDisposable
 
     internal void Observe(JObject packet)
     {
-        var next = packet["specialOffer"] as JObject;
-        if (!JToken.DeepEquals(next, offer)) asked = false;
-        offer = next;
+        offer = packet["specialOffer"] as JObject;
+        asked = false;
     }
 
-    /// <summary>In the trader's location: asks to meet, or which number of troops to recruit.</summary>
+    /// <summary>In the trader's location: asks to meet, or which number of troops to recruit, again after each view.</summary>
     internal void Tick()
     {
         if (!InMission || asked || InformationManager.IsAnyInquiryActive() || !available()) return;
