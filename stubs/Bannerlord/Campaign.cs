@@ -26,6 +26,7 @@ namespace TaleWorlds.CampaignSystem
         public double ToHours => (double)NumTicks / TicksPerHour;
         public static CampaignTime Milliseconds(long milliseconds) => new(milliseconds);
         public static CampaignTime YearsFromNow(float years) => new(Now.NumTicks + (long)(years * 84 * 24 * TicksPerHour));
+        public override string ToString() => $"{ToHours:0.####} h";
     }
 
     /// <summary>The campaign clock: ticks are milliseconds of campaign time.</summary>

@@ -26,6 +26,10 @@ public sealed partial class StandInWorld : IEncounterWorldData, ITownMarketData,
         public Dictionary<string, int> Items = [], Troops = [];
         public EncounterView? Encounter;
         public readonly HashSet<string> Met = [];
+        public string? HeroName, Culture;
+        public Dictionary<string, int> Attributes = [], Focus = [], Skills = [];
+        public int Level = 1, AttributePoints, FocusPoints;
+        public long AllocationRevision = 1;
     }
 
     const long Writer = 1;
@@ -63,6 +67,7 @@ public sealed partial class StandInWorld : IEncounterWorldData, ITownMarketData,
         foreach (var row in seed.TryGetProperty("sea", out var sea) ? sea.EnumerateArray() : default)
             for (var x = row[0].GetInt32(); x < row[2].GetInt32(); x++)
                 for (var y = row[1].GetInt32(); y < row[3].GetInt32(); y++) this.sea.Add((x, y));
+        SeedNpcs(seed);
         foreach (var row in seed.GetProperty("actors").EnumerateArray())
         {
             var actor = new Actor
@@ -77,6 +82,7 @@ public sealed partial class StandInWorld : IEncounterWorldData, ITownMarketData,
             };
             Fill(actor.Items, row.GetProperty("items"));
             Fill(actor.Troops, row.GetProperty("troops"));
+            Develop(actor, row, seed.GetProperty("hero"));
             actors.Add(actor.Id, actor);
         }
     }
@@ -144,7 +150,7 @@ public sealed partial class StandInWorld : IEncounterWorldData, ITownMarketData,
         return new WorldView(seq, Writer,
             actors.Values.Select(a => new WorldParty(a.Id, a.X, a.Y, a.PartyId)
             {
-                PlayerOwned = a.PlayerOwned, ShipHull = Afloat(a)?.Hull, ShipModel = Afloat(a)?.Model
+                PlayerOwned = a.PlayerOwned, ShipHull = Afloat(a)?.Hull, ShipModel = Afloat(a)?.Model, HeroName = a.HeroName
             }).ToArray(),
             towns.Values.Select(t => new WorldTown(t.Id, t.X, t.Y)).ToArray(),
             actor.Gold,

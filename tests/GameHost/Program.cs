@@ -1,7 +1,9 @@
 // Test host: the Bannerlord stand-in's runner with the mod, as its own process, plus two commands of the
 // tests' own: "begin" does what the mod's Begin does once the digest of day-one.sav matched (the session is
 // selected and the campaign is loaded through the Coop mod's GameStateInterface, here the stand-in's save),
-// and "value <type> <property>" prints a static engine value as "[value] ...".
+// "value <type> <property>" prints a static engine value as "[value] ...", "age <heroId>" lets a hero die of
+// old age and prints its state, and "allocate <attribute> <skill>" raises one attribute point and one focus point
+// on the character screen of the main hero and applies them.
 using System.Collections.Concurrent;
 using System.Reflection;
 using TaleWorlds.StandIn;
@@ -15,6 +17,13 @@ while (!commands.IsCompleted)
     {
         if (command == "begin") Begin();
         else if (command.StartsWith("value ")) Console.WriteLine("[value] " + typeof(Runner).Assembly.GetType(command.Split(' ')[1])!.GetProperty(command.Split(' ')[2])!.GetValue(null));
+        else if (command.StartsWith("age "))
+        {
+            var hero = TaleWorlds.CampaignSystem.Hero.Find(command[4..])!;
+            TaleWorlds.CampaignSystem.Actions.KillCharacterAction.ApplyByOldAge(hero);
+            Console.WriteLine("[value] " + hero.HeroState);
+        }
+        else if (command.StartsWith("allocate ")) Allocate(command.Split(' ')[1], command.Split(' ')[2]);
         else Runner.Execute(command);
     }
     Runner.Frame();
@@ -29,4 +38,15 @@ static void Begin()
     session.GetType().GetField("selected", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(session, true);
     GameInterface.Services.GameState.Interfaces.GameStateInterface.LoadTransferredSave(
         File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "campaign.json")));
+}
+
+static void Allocate(string attribute, string skill)
+{
+    var screen = new TaleWorlds.CampaignSystem.ViewModelCollection.CharacterDeveloper.CharacterDeveloperHeroItemVM(TaleWorlds.CampaignSystem.Hero.MainHero);
+    screen.Attributes.Single(a => a.AttributeType.StringId == attribute).AttributeValue++;
+    screen.Skills.Single(s => s.SkillId == skill).CurrentFocusLevel++;
+    screen.ApplyChanges();
+    var hero = TaleWorlds.CampaignSystem.Hero.MainHero;
+    Console.WriteLine($"[value] {attribute} {hero.GetAttributeValue(screen.Attributes.Single(a => a.AttributeType.StringId == attribute).AttributeType)}, " +
+        $"{skill} focus {hero.HeroDeveloper.GetFocus(screen.Skills.Single(s => s.SkillId == skill).Skill)}");
 }

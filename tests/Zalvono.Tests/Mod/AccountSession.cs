@@ -8,16 +8,17 @@ namespace Zalvono.Tests.Mod;
 /// GameHost), and the bridge with steamAccount and the game's process id.</summary>
 sealed class AccountSession : IDisposable
 {
-    public const string SteamId = "76561197960265741", OtherSteamId = "76561197960265742";
+    public const string SteamId = "76561197960265741", OtherSteamId = "76561197960265742", NewSteamId = "76561197960265743";
     public string Steam { get; } = Directory.CreateTempSubdirectory("wrp-steam-").FullName;
     public StandInServer Server { get; }
     public HandoffFolder Handoff { get; } = new(scene: false);
     public GameRunner Game { get; }
     public Process Bridge { get; }
 
-    public AccountSession(params string[] serverOptions)
+    /// <summary>Signs in as the user and waits until the game shows the expected text.</summary>
+    public AccountSession(string user = SteamId, string expect = "[message] Войти: Винтерфелл — Enter.", params string[] serverOptions)
     {
-        System.IO.File.WriteAllText(Path.Combine(Steam, "user"), SteamId);
+        System.IO.File.WriteAllText(Path.Combine(Steam, "user"), user);
         Server = new StandInServer(Steam, serverOptions);
         Game = new GameRunner(Handoff.Path, host: true, steam: Steam);
         Game.Send("begin");
@@ -26,7 +27,7 @@ sealed class AccountSession : IDisposable
         Game.Until(() => Handoff.Exists("native-binding.json") && Handoff.Exists("ready.json") &&
             File("ready.json").TryGetProperty("streamEpoch", out var epoch) &&
             File("native-binding.json").GetProperty("streamEpoch").GetString() == epoch.GetString() && Handoff.Exists("applied.json"));
-        Game.Expect("[message] Войти: Винтерфелл — Enter.");
+        Game.Expect(expect);
     }
 
     public string Window => Game.Window;

@@ -21,7 +21,7 @@ public class AccountSessionTests
     [Fact]
     public void ATlsWorldPortIsJoinedThroughItsPinnedCertificate()
     {
-        using var session = new AccountSession("--tls");
+        using var session = new AccountSession(serverOptions: "--tls");
         Assert.Equal("tls", session.Server.ProfileJson.GetProperty("transport").GetString());
         session.Game.Expect(Party + " (2600, 540)");
     }
