@@ -90,8 +90,17 @@ public sealed partial class StandInWorld : IHeroNames, IPlayerCulture, IHeroAllo
         }).Tuple;
     }
 
-    public (long seq, bool replay) AdminGrantSkillXp(ActorSession session, Guid command, Guid target, long? targetSession, string skill, int rawXp) =>
-        throw new ProtocolFault("forbidden");
+    public (long seq, bool replay) AdminGrantSkillXp(ActorSession session, Guid command, Guid target, long? targetSession, string skill, int rawXp)
+    {
+        var issuer = Live(session.ActorId, session.SessionEpoch);
+        return Once(issuer.Id, command, r => new Applied(r.Seq, true), () =>
+        {
+            var subject = actors.GetValueOrDefault(target.ToString("D")) ?? throw new ProtocolFault("unknown_actor");
+            Refuse(!subject.Skills.ContainsKey(skill) || rawXp <= 0, "invalid_message");
+            subject.Skills[skill] += Math.Max(1, rawXp / 10);
+            return new Applied(++seq, false);
+        }).Tuple;
+    }
 
     public NpcArea ReadNativeParties(ActorSession session, int cellX, int cellY)
     {

@@ -27,6 +27,9 @@ public sealed partial class StandInWorld : IEncounterWorldData, ITownMarketData,
         public EncounterView? Encounter;
         public readonly HashSet<string> Met = [];
         public string? HeroName, Culture;
+        public string Role = "player";
+        public bool PersonalMode;
+        public DateTimeOffset? BannedUntil;
         public Dictionary<string, int> Attributes = [], Focus = [], Skills = [];
         public int Level = 1, AttributePoints, FocusPoints;
         public long AllocationRevision = 1;
@@ -68,6 +71,7 @@ public sealed partial class StandInWorld : IEncounterWorldData, ITownMarketData,
             for (var x = row[0].GetInt32(); x < row[2].GetInt32(); x++)
                 for (var y = row[1].GetInt32(); y < row[3].GetInt32(); y++) this.sea.Add((x, y));
         SeedNpcs(seed);
+        SeedStories(seed);
         foreach (var row in seed.GetProperty("actors").EnumerateArray())
         {
             var actor = new Actor
@@ -83,6 +87,7 @@ public sealed partial class StandInWorld : IEncounterWorldData, ITownMarketData,
             Fill(actor.Items, row.GetProperty("items"));
             Fill(actor.Troops, row.GetProperty("troops"));
             Develop(actor, row, seed.GetProperty("hero"));
+            actor.Role = row.TryGetProperty("role", out var role) ? role.GetString()! : "player";
             actors.Add(actor.Id, actor);
         }
     }
@@ -138,6 +143,7 @@ public sealed partial class StandInWorld : IEncounterWorldData, ITownMarketData,
     {
         var actor = actors.GetValueOrDefault(identity) ?? actors.Values.FirstOrDefault(a => a.SteamId == identity)
             ?? throw new ProtocolFault("auth_failed");
+        Refuse(actor.BannedUntil > DateTimeOffset.UtcNow, "banned");
         return new ActorSession(actor.Id, ++actor.Session);
     }
 

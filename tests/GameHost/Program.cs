@@ -3,7 +3,7 @@
 // selected and the campaign is loaded through the Coop mod's GameStateInterface, here the stand-in's save),
 // "value <type> <property>" prints a static engine value as "[value] ...", "age <heroId>" lets a hero die of
 // old age and prints its state, and "allocate <attribute> <skill>" raises one attribute point and one focus point
-// on the character screen of the main hero and applies them.
+// on the character screen of the main hero and applies them, "xp <skill>" gains the main hero 100 skill XP locally.
 using System.Collections.Concurrent;
 using System.Reflection;
 using TaleWorlds.StandIn;
@@ -24,6 +24,13 @@ while (!commands.IsCompleted)
             Console.WriteLine("[value] " + hero.HeroState);
         }
         else if (command.StartsWith("allocate ")) Allocate(command.Split(' ')[1], command.Split(' ')[2]);
+        else if (command.StartsWith("xp "))
+        {
+            var developer = TaleWorlds.CampaignSystem.Hero.MainHero.HeroDeveloper;
+            var skill = TaleWorlds.ObjectSystem.MBObjectManager.Instance.GetObject<TaleWorlds.Core.SkillObject>(command[3..])!;
+            developer.AddSkillXp(skill, 100);
+            Console.WriteLine("[value] xp " + developer.GetSkillXpProgress(skill));
+        }
         else Runner.Execute(command);
     }
     Runner.Frame();

@@ -33,6 +33,7 @@ public class HeroTests
         Thread.Sleep(500);
         session.Game.Do("allocate vigor OneHanded", "[value] vigor 3, OneHanded focus 1");
         session.Game.Expect("[message] Недостаточно свободных очков характеристик или фокуса.");
+        session.Game.Do("xp OneHanded", "[value] xp 0");
     }
 
     [Fact]
