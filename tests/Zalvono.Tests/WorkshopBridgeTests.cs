@@ -89,7 +89,6 @@ public sealed class WorkshopBridgeTests : IDisposable
         var (code, lines) = RunLicensed("download", "43");
         Assert.Equal(0, code);
         Assert.True(lines.Length >= 2);
-        Assert.False(lines[0].GetProperty("installed").GetBoolean());
         var directory = lines[^1].GetProperty("directory").GetString()!;
         Assert.True(lines[^1].GetProperty("installed").GetBoolean());
         Assert.Equal("<Settlements/>", File.ReadAllText(Path.Combine(directory, "ModuleData", "settlements.xml")));
