@@ -20,10 +20,10 @@ public class ProjectionRuleTests
         handoff.Write("view.json", View("another-game", 5, ("party-a", 7, 7)));
         Thread.Sleep(500);
         handoff.Write("view.json", View(cycle, 2, ("party-a", 1, 2)));
+        game.WaitFor(l => l == "[entity] lab-party-party-a (1, 2)");
         handoff.WaitFor("applied.json", _ => true);
         handoff.Write("view.json", View(cycle, 1, ("party-a", 5, 5)));
         Thread.Sleep(500);
-        Assert.Contains("[entity] lab-party-party-a (1, 2)", game.Window);
         Assert.DoesNotContain("(7, 7)", game.Window);
         Assert.DoesNotContain("(5, 5)", game.Window);
         Assert.Equal(2, handoff.WaitFor("applied.json", _ => true).GetProperty("revision").GetInt64());
