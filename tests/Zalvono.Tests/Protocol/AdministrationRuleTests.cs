@@ -39,3 +39,15 @@ public class AdministrationRuleTests
         Assert.Equal(PlayerActor, Assert.Single(second.GetProperty("restrictions").EnumerateArray()).GetProperty("actorId").GetString());
     }
 }
+
+public class DevelopmentRuleTests
+{
+    [Fact]
+    public void AnAllocationAgainstAnOlderRevisionIsRefused()
+    {
+        var (protocol, options) = Worlds.Start();
+        var hero = WorldClient.Join(protocol, options, 5, steam: Worlds.Steam);
+        Assert.Equal("stale_allocation", hero.Refused(new { op = "allocateHeroPoints", commandId = Guid.NewGuid(), expectedRevision = 5, attributes = new { vigor = 1 }, focus = new { } }));
+        hero.Ok(new { op = "allocateHeroPoints", commandId = Guid.NewGuid(), expectedRevision = 1, attributes = new { vigor = 1 }, focus = new { } });
+    }
+}
