@@ -45,6 +45,8 @@ public sealed partial class StandInWorld : IEncounterWorldData, ITownMarketData,
     public string WorldId { get; }
     public string BuildHash { get; }
     public string ContentHash { get; }
+    /// <summary>The fingerprint of the field content the dedicated fields play.</summary>
+    public string FieldContentSha256 { get; }
     /// <summary>The world's difficulty profile, released to version 5 sessions.</summary>
     public JsonElement? Difficulty { get; }
 
@@ -53,6 +55,7 @@ public sealed partial class StandInWorld : IEncounterWorldData, ITownMarketData,
         WorldId = seed.GetProperty("worldId").GetString()!;
         BuildHash = seed.GetProperty("buildHash").GetString()!;
         ContentHash = seed.GetProperty("contentHash").GetString()!;
+        FieldContentSha256 = seed.GetProperty("fieldContentSha256").GetString()!;
         Difficulty = seed.TryGetProperty("difficulty", out var difficulty) ? difficulty.Clone() : null;
         Fill(prices, seed.GetProperty("items"));
         Fill(troopPrices, seed.GetProperty("troops"));

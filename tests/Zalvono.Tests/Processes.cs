@@ -24,6 +24,9 @@ sealed class StandInServer : IDisposable
     /// <summary>Closes every connection, as a server that lost them.</summary>
     public void Drop() => process.StandardInput.WriteLine("drop");
 
+    /// <summary>Closes every open dedicated field.</summary>
+    public void CloseFields() => process.StandardInput.WriteLine("close");
+
     public static string Program(string folder, string name) =>
         Path.Combine(Repo.Root, folder, "bin", Repo.Configuration, "net10.0", name + ".dll");
 
@@ -79,7 +82,8 @@ sealed class HandoffFolder : IDisposable
     }
 
     /// <summary>Starts the bridge as the launcher does: order on stdin (or an order file), settings in the environment.</summary>
-    public Process StartBridge(StandInServer server, bool selftest = false, string? orderFile = null, string order = """{"targetId":"party-a"}""")
+    public Process StartBridge(StandInServer server, bool selftest = false, string? orderFile = null, string order = """{"targetId":"party-a"}""",
+        string? fieldChannel = null)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(StandInServer.Program("004_tools", "Zalvono.Bridge"));
@@ -88,6 +92,7 @@ sealed class HandoffFolder : IDisposable
         start.Environment["WRP_PEER_SERVER"] = server.Profile;
         start.Environment["WRP_PEER_TOKEN"] = StandInServer.FixtureTicket;
         start.Environment["WRP_SELFTEST"] = selftest ? "true" : "false";
+        if (fieldChannel is not null) start.Environment["WRP_NATIVE_FIELD_CHANNEL"] = fieldChannel;
         var bridge = Process.Start(start)!;
         if (orderFile is null) bridge.StandardInput.Write(order);
         bridge.StandardInput.Close();
@@ -106,13 +111,14 @@ sealed class GameRunner : IDisposable
     readonly List<string> lines = [];
     int mark;
 
-    public GameRunner(string handoff, bool host = false, string? steam = null)
+    public GameRunner(string handoff, bool host = false, string? steam = null, string? fieldChannel = null)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
         start.ArgumentList.Add(host ? StandInServer.Program("tests/GameHost", "GameHost") : StandInServer.Program("stubs/Bannerlord", "TaleWorlds.StandIn"));
         start.ArgumentList.Add(Path.Combine(Repo.Root, "003_Native", "bin", Repo.Configuration, "net10.0"));
         start.Environment["WRP_HANDOFF_FOLDER"] = handoff;
         if (steam is not null) start.Environment["STEAMWORKS_STANDIN_FOLDER"] = steam;
+        if (fieldChannel is not null) start.Environment["WRP_NATIVE_FIELD_CHANNEL"] = fieldChannel;
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, e) => { if (e.Data is { } line) lock (lines) lines.Add(line); };
         process.BeginOutputReadLine();

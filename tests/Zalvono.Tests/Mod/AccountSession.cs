@@ -16,14 +16,16 @@ sealed class AccountSession : IDisposable
     public Process Bridge { get; }
 
     /// <summary>Signs in as the user and waits until the game shows the expected text.</summary>
-    public AccountSession(string user = SteamId, string expect = "[message] Войти: Винтерфелл — Enter.", params string[] serverOptions)
+    public AccountSession(string user = SteamId, string expect = "Войти: Винтерфелл — Enter.", string? fieldChannel = null,
+        params string[] serverOptions)
     {
         System.IO.File.WriteAllText(Path.Combine(Steam, "user"), user);
         Server = new StandInServer(Steam, serverOptions);
-        Game = new GameRunner(Handoff.Path, host: true, steam: Steam);
+        Game = new GameRunner(Handoff.Path, host: true, steam: Steam, fieldChannel: fieldChannel);
         Game.Send("begin");
         Game.Until(() => Handoff.Exists("scene.json"));
-        Bridge = Handoff.StartBridge(Server, order: $$"""{"targetId":"party-a","steamAccount":true,"parentProcessId":{{Game.ProcessId}}}""");
+        Bridge = Handoff.StartBridge(Server, order: $$"""{"targetId":"party-a","steamAccount":true,"parentProcessId":{{Game.ProcessId}}}""",
+            fieldChannel: fieldChannel);
         Game.Until(() => Handoff.Exists("native-binding.json") && Handoff.Exists("ready.json") &&
             File("ready.json").TryGetProperty("streamEpoch", out var epoch) &&
             File("native-binding.json").GetProperty("streamEpoch").GetString() == epoch.GetString() && Handoff.Exists("applied.json"));
@@ -52,7 +54,7 @@ sealed class SteamPlayer : IDisposable
     readonly Stream stream;
     readonly string steam;
 
-    public SteamPlayer(StandInServer server, string steam, string steamId, bool prove = true)
+    public SteamPlayer(StandInServer server, string steam, string steamId, bool prove = true, bool fields = false)
     {
         this.steam = steam;
         var profile = server.ProfileJson;
@@ -63,7 +65,9 @@ sealed class SteamPlayer : IDisposable
         if (!prove) return;
         Deliver(steamId, Convert.FromBase64String(Challenge.GetProperty("nonce").GetString()!));
         Call(new { op = "steamFinish" });
-        var snapshot = Call(new { op = "subscribe" });
+        var snapshot = fields
+            ? Call(new { op = "subscribe", siegeMissions = true, fieldContentSha256 = File.ReadAllText(Path.Combine(Repo.Root, "004_tools", "rot-field-contract.sha256")).Trim() })
+            : Call(new { op = "subscribe" });
         Call(new { op = "snapshotApplied", snapshotId = snapshot.GetProperty("snapshotId").GetString(), streamEpoch = snapshot.GetProperty("streamEpoch").GetString(), hash = snapshot.GetProperty("hash").GetString(), readyIfCurrent = true });
     }
 
