@@ -16,9 +16,13 @@ sealed class AccountSession : IDisposable
     public Process Bridge { get; }
 
     /// <summary>Signs in as the user and waits until the game shows the expected text.</summary>
-    public AccountSession(string user = SteamId, string expect = "Войти: Винтерфелл — Enter.", string? fieldChannel = null,
+    /// <summary>fields: the world fights encounters on dedicated fields, and game and bridge share a fresh local
+    /// field channel key.</summary>
+    public AccountSession(string user = SteamId, string expect = "Войти: Винтерфелл — Enter.", bool fields = false,
         params string[] serverOptions)
     {
+        var fieldChannel = fields ? Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)) : null;
+        if (fields) serverOptions = [.. serverOptions, "--fields", "127.0.0.1"];
         System.IO.File.WriteAllText(Path.Combine(Steam, "user"), user);
         Server = new StandInServer(Steam, serverOptions);
         Game = new GameRunner(Handoff.Path, host: true, steam: Steam, fieldChannel: fieldChannel);
@@ -68,8 +72,15 @@ sealed class SteamPlayer : IDisposable
         var snapshot = fields
             ? Call(new { op = "subscribe", siegeMissions = true, fieldContentSha256 = File.ReadAllText(Path.Combine(Repo.Root, "004_tools", "rot-field-contract.sha256")).Trim() })
             : Call(new { op = "subscribe" });
-        Call(new { op = "snapshotApplied", snapshotId = snapshot.GetProperty("snapshotId").GetString(), streamEpoch = snapshot.GetProperty("streamEpoch").GetString(), hash = snapshot.GetProperty("hash").GetString(), readyIfCurrent = true });
+        epoch = snapshot.GetProperty("streamEpoch").GetString();
+        through = Call(new { op = "snapshotApplied", snapshotId = snapshot.GetProperty("snapshotId").GetString(), streamEpoch = epoch, hash = snapshot.GetProperty("hash").GetString(), readyIfCurrent = true }).GetProperty("through").GetInt64();
     }
+
+    string? epoch;
+    long through;
+
+    /// <summary>Acknowledges what the stream sent, as a player's bridge polls.</summary>
+    public void Poll() => through = Call(new { op = "poll", streamEpoch = epoch, through }).GetProperty("through").GetInt64();
 
     public JsonElement Challenge { get; }
 

@@ -3,12 +3,10 @@ namespace Zalvono.Tests.Mod;
 /// <summary>Encounters fought on dedicated fields: game and bridge share the local field channel key.</summary>
 public class FieldBattleTests
 {
-    const string Channel = "5a1f0c0de5a1f0c0de5a1f0c0de5a1f0c0de5a1f0c0de5a1f0c0de5a1f0c0de0";
-
     [Fact]
     public void AFieldGrantedThroughThePipeIsJoinedLeftWhenItClosesAndTheResultReturned()
     {
-        using var session = new AccountSession(fieldChannel: Channel, serverOptions: ["--fields", "127.0.0.1"]);
+        using var session = new AccountSession(fields: true);
         using var other = new SteamPlayer(session.Server, session.Steam, AccountSession.OtherSteamId, fields: true);
         var game = session.Game;
         game.Do("click 2601 541", "[message] Отряд рядом. G — передать предметы, F — начать сражение.");
@@ -19,5 +17,34 @@ public class FieldBattleTests
         game.Expect("[state] TaleWorlds.CampaignSystem.GameState.MapState");
         game.Expect("[message] Соединение восстановлено. Отряд снова под вашим управлением.");
         game.Do("key Enter", "[message] Ваш отряд вернулся на карту.");
+    }
+}
+
+public class SiegeAndBanditTests
+{
+    [Fact]
+    public void AtTheGateHListsTheDefendersAndTheChosenOneIsBesieged()
+    {
+        using var session = new AccountSession(fields: true);
+        using var defender = new SteamPlayer(session.Server, session.Steam, AccountSession.OtherSteamId, fields: true);
+        defender.Call(new { op = "enterSettlement", commandId = Guid.NewGuid(), townId = "town_B2" });
+        defender.Poll();
+        var game = session.Game;
+        game.Do("key H", "Штурм Винтерфелла: Выберите отряд защитников.");
+        game.Expect("[choice 1] Отряд a1f0c0de");
+        defender.Poll();
+        game.Do("choose 1", "[message] Сервер готовит штурм Винтерфелла.");
+        game.Expect("[state] TaleWorlds.MountAndBlade.MissionState");
+    }
+
+    [Fact]
+    public void FAttacksANearbyBanditPartyOnItsField()
+    {
+        using var session = new AccountSession(fields: true);
+        var game = session.Game;
+        game.Expect("[map] looters_1 Разбойники (2605, 548)");
+        game.Do("click 2605 548", "[message] Разбойники рядом. F — напасть.");
+        game.Do("key F", "[message] Сервер готовит сражение.");
+        game.Expect("[state] TaleWorlds.MountAndBlade.MissionState");
     }
 }
