@@ -172,7 +172,7 @@ namespace Zalvono.LabMap {
 				leftMap = false;
 				closingState = null;
 				InField = true;
-			} catch (Exception ex) when (ex is IOException || ex is InvalidOperationException ||
+			} catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is InvalidOperationException ||
 					ex is TypeLoadException || ex is MissingMethodException ||
 					ex is NotSupportedException) {
 				NativeFieldObjects.Close();
