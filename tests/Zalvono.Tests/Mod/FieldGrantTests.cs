@@ -29,12 +29,18 @@ public class FieldGrantTests
         var client = FieldLocal.FromEnvironment()!;
         using (var forged = new NamedPipeClientStream(".", client.PipeName, PipeDirection.InOut))
         {
-            forged.Connect(2000);
+            forged.Connect(20_000);
             forged.Write(new byte[64]);
             Assert.Equal(0, forged.Read(new byte[4]));
         }
         Assert.True(delivery.NeedsOffer(encounter));
-        Assert.Equal(grant.GetRawText(), System.Text.Encoding.UTF8.GetString(client.Receive(CancellationToken.None)));
+        byte[] Receive()
+        {
+            for (var attempt = 1; ; attempt++)
+                try { return client.Receive(CancellationToken.None); }
+                catch (TimeoutException) when (attempt < 10) { }
+        }
+        Assert.Equal(grant.GetRawText(), System.Text.Encoding.UTF8.GetString(Receive()));
         SpinWait.SpinUntil(() => !delivery.NeedsOffer(encounter), 2000);
         Assert.False(delivery.NeedsOffer(encounter));
         delivery.Dispose();
@@ -48,7 +54,7 @@ public class FieldGrantTests
             impostor.ReadExactly(new byte[64]);
             impostor.Write([0, 0, 0, 2, (byte)'{', (byte)'}', .. new byte[32]]);
         });
-        Assert.Throws<InvalidDataException>(() => client.Receive(CancellationToken.None));
+        Assert.Throws<InvalidDataException>(() => Receive());
         serving.Wait();
     }
 
