@@ -139,7 +139,6 @@ namespace TaleWorlds.CampaignSystem
             StringId = stringId;
             CharacterObject = character;
             character.HeroObject = this;
-            BirthDay = birthDay;
             HeroDeveloper = new HeroDeveloper(this);
             Campaign.Current?.Heroes.Add(this);
         }
@@ -149,9 +148,7 @@ namespace TaleWorlds.CampaignSystem
         public static Hero Find(string stringId) => Campaign.Current?.Heroes.FirstOrDefault(h => h.StringId == stringId);
 
         public CharacterObject CharacterObject { get; }
-        public CampaignTime BirthDay { get; }
         public TextObject Name { get; private set; } = new();
-        public TextObject FirstName { get; private set; } = new();
         public CharacterStates HeroState { get; private set; }
         public CultureObject Culture { get; set; }
         public HeroDeveloper HeroDeveloper { get; }
@@ -165,12 +162,11 @@ namespace TaleWorlds.CampaignSystem
             set { clan?.Heroes.Remove(this); clan = value; value?.Heroes.Add(this); }
         }
 
-        public void SetName(TextObject fullName, TextObject firstName) { Name = fullName; FirstName = firstName; }
+        public void SetName(TextObject fullName, TextObject firstName) => Name = fullName;
         public void ChangeState(CharacterStates newState) => HeroState = newState;
         public void ChangeHeroGold(int changeAmount) => Gold = checked(Gold + changeAmount);
         public int GetAttributeValue(CharacterAttribute charAttribute) => attributes.GetValueOrDefault(charAttribute);
         void SetAttributeValueInternal(CharacterAttribute charAttribute, int value) => attributes[charAttribute] = value;
-        public int GetSkillValue(SkillObject skill) => skills.GetValueOrDefault(skill);
         public void SetSkillValue(SkillObject skill, int value) => skills[skill] = value;
     }
 
@@ -469,7 +465,6 @@ namespace TaleWorlds.CampaignSystem.GameMenus
         public delegate void OnConsequenceDelegate(MenuCallbackArgs args);
         public string IdString { get; } = id;
         public TextObject Text { get; } = text;
-        public bool IsLeave { get; } = isLeave;
         internal readonly OnConditionDelegate Condition = condition;
         internal readonly OnConsequenceDelegate Consequence = consequence;
     }
@@ -525,10 +520,7 @@ namespace TaleWorlds.CampaignSystem.GameMenus
                 var args = new MenuCallbackArgs(menuContext) { Text = option.Text };
                 if (option.Condition?.Invoke(args) ?? true) menuContext.Shown.Add((option, args.Text, args.IsEnabled));
             }
-            MenuVersion++;
         }
-
-        public long MenuVersion { get; private set; }
     }
 }
 

@@ -29,8 +29,6 @@ namespace TaleWorlds.ObjectSystem
             id == null ? null : objects.Where(o => o.Key.Item2 == id).Select(o => o.Value).OfType<T>().FirstOrDefault();
 
         public List<T> GetObjectTypeList<T>() where T : MBObjectBase => objects.Values.OfType<T>().ToList();
-
-        public void UnregisterObject(MBObjectBase value) => objects.Remove((value.GetType(), value.StringId));
     }
 }
 
@@ -69,8 +67,6 @@ namespace TaleWorlds.Core
             if (states.Count > 0) states.RemoveAt(states.Count - 1);
             ActiveState?.OnActivate();
         }
-
-        public void CleanStates(int level = 0) => states.Clear();
     }
 
     public sealed class Game

@@ -95,7 +95,6 @@ namespace TaleWorlds.Localization
     {
         readonly string value = value ?? "";
         public override string ToString() => value;
-        public bool IsEmpty() => value.Length == 0;
     }
 }
 
@@ -169,12 +168,11 @@ namespace TaleWorlds.Engine
         public string Name { get; set; }
         public Vec3 Position { get; private set; }
         public bool Visible { get; private set; } = true;
-        public string Prefab { get; private init; }
 
         /// <summary>Places a prefab's entity; prefabs are blank placeholders here.</summary>
         public static GameEntity Instantiate(Scene scene, string prefabName, bool callScriptCallbacks)
         {
-            var entity = new GameEntity { Scene = scene, Prefab = prefabName, Name = prefabName };
+            var entity = new GameEntity { Scene = scene, Name = prefabName };
             scene.Entities.Add(entity);
             return entity;
         }
@@ -189,15 +187,13 @@ namespace TaleWorlds.Engine
     public sealed class Scene
     {
         public readonly List<GameEntity> Entities = [];
-        public string Name { get; private set; }
         Scene() { }
 
         public static Scene CreateNewScene(bool initialize_physics = true, bool use_hardcoded_configuration = true,
-            DecalAtlasGroup atlasGroup = DecalAtlasGroup.All, string sceneName = "mono_renderscene") => new() { Name = sceneName };
+            DecalAtlasGroup atlasGroup = DecalAtlasGroup.All, string sceneName = "mono_renderscene") => new();
 
         public void Read(string sceneName, string moduleId, ref SceneInitializationData initData, string forcedAtmoName = "")
         {
-            Name = sceneName;
             foreach (var settlement in TaleWorlds.ObjectSystem.MBObjectManager.Instance.GetObjectTypeList<TaleWorlds.CampaignSystem.Settlements.Settlement>())
                 Entities.Add(new GameEntity { Scene = this, Name = settlement.StringId }.At(settlement.Position2D));
         }

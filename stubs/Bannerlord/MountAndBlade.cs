@@ -23,7 +23,6 @@ namespace TaleWorlds.MountAndBlade
         public string Id { get; } = id;
         public TextObject Name { get; } = name;
         public int OrderIndex { get; } = orderIndex;
-        public (bool Disabled, TextObject Reason) IsDisabledAndReason() => isDisabledAndReason?.Invoke() ?? (false, null);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DoAction() => action?.Invoke();
@@ -81,8 +80,7 @@ namespace TaleWorlds.MountAndBlade
             return state.CurrentMission;
         }
 
-        public bool DisconnectRequested { get; private set; }
-        public void BeginDelayedDisconnectFromMission() { DisconnectRequested = true; CurrentMission?.EndMission(); }
+        public void BeginDelayedDisconnectFromMission() => CurrentMission?.EndMission();
     }
 
     public static class BannerlordConfig

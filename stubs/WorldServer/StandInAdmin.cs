@@ -93,7 +93,7 @@ public sealed partial class StandInWorld : IWorldAdministration, IStoryControl
             if (action == "setPersonalMode") issuer.PersonalMode = enabled == true;
             if (action is "grantGold" or "personalGold") subject.Gold = checked(subject.Gold + quantity);
             if (action is "grantItem" or "personalItem") subject.Items[item] = subject.Items.GetValueOrDefault(item) + quantity;
-            return new GameplayReceipt(Json(new
+            return new StoredReply(Json(new
             {
                 appliedSeq = ++seq, replay = false, personalMode = issuer.PersonalMode,
                 landing = moved is null ? null : new { x = moved.X, y = moved.Y },
@@ -103,13 +103,13 @@ public sealed partial class StandInWorld : IWorldAdministration, IStoryControl
         }).Reply;
     }
 
-    sealed record GameplayReceipt(JsonElement Reply)
+    sealed record StoredReply(JsonElement Reply)
     {
-        public GameplayReceipt Replayed()
+        public StoredReply Replayed()
         {
             var row = Reply.EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value);
             row["replay"] = true;
-            return new GameplayReceipt(JsonSerializer.SerializeToElement(row));
+            return new StoredReply(JsonSerializer.SerializeToElement(row));
         }
     }
 
@@ -128,7 +128,7 @@ public sealed partial class StandInWorld : IWorldAdministration, IStoryControl
             Refuse(story["status"]?.ToString() != "waiting" || story["eligible"]?.ToString() != "True", "story_unavailable");
             story["status"] = "pending";
             story["allowRobbDeath"] = allowRobbDeath;
-            return new GameplayReceipt(Json(new { ok = true, type = "startStory", storyId = id, commandId = command }));
+            return new StoredReply(Json(new { ok = true, type = "startStory", storyId = id, commandId = command }));
         }).Reply;
     }
 }

@@ -21,6 +21,20 @@ sealed class StandInServer : IDisposable
         Profile = process.StandardOutput.ReadLine()!;
     }
 
+    /// <summary>One request and its reply in the world port's frames (4-byte big-endian length + UTF-8 JSON).</summary>
+    public static JsonElement Call(Stream stream, object request)
+    {
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(request);
+        var header = new byte[4];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, bytes.Length);
+        stream.Write(header);
+        stream.Write(bytes);
+        stream.ReadExactly(header);
+        var payload = new byte[System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header)];
+        stream.ReadExactly(payload);
+        return JsonDocument.Parse(payload).RootElement.Clone();
+    }
+
     /// <summary>Closes every connection, as a server that lost them.</summary>
     public void Drop() => process.StandardInput.WriteLine("drop");
 

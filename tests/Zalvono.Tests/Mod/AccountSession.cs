@@ -92,18 +92,7 @@ sealed class SteamPlayer : IDisposable
         System.IO.File.WriteAllBytes(Path.Combine(box, from + "-test.bin"), bytes);
     }
 
-    public JsonElement Call(object request)
-    {
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(request);
-        var header = new byte[4];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, bytes.Length);
-        stream.Write(header);
-        stream.Write(bytes);
-        stream.ReadExactly(header);
-        var payload = new byte[System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header)];
-        stream.ReadExactly(payload);
-        return JsonDocument.Parse(payload).RootElement.Clone();
-    }
+    public JsonElement Call(object request) => StandInServer.Call(stream, request);
 
     public void Dispose() => tcp.Dispose();
 }

@@ -1,6 +1,4 @@
-using System.Buffers.Binary;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using Zalvono.World.Protocol;
 
@@ -12,38 +10,24 @@ public class JoinTests
     public void AFixtureTicketJoinsOverLoopbackThroughTheStandInServer()
     {
         using var server = new StandInServer();
+        var profile = server.ProfileJson;
+        var options = new ProtocolOptions
         {
-            using var profile = JsonDocument.Parse(server.Profile);
-            var options = new ProtocolOptions
-            {
-                WorldId = profile.RootElement.GetProperty("worldId").GetString()!,
-                BuildHash = profile.RootElement.GetProperty("buildHash").GetString()!,
-                ContentHash = profile.RootElement.GetProperty("contentHash").GetString()!
-            };
-            using var tcp = new TcpClient("127.0.0.1", profile.RootElement.GetProperty("port").GetInt32());
-            var stream = tcp.GetStream();
-            JsonElement Frame(JsonElement request)
-            {
-                var bytes = Encoding.UTF8.GetBytes(request.GetRawText());
-                var header = new byte[4];
-                BinaryPrimitives.WriteInt32BigEndian(header, bytes.Length);
-                stream.Write(header);
-                stream.Write(bytes);
-                stream.ReadExactly(header);
-                var payload = new byte[BinaryPrimitives.ReadInt32BigEndian(header)];
-                stream.ReadExactly(payload);
-                return JsonDocument.Parse(payload).RootElement.Clone();
-            }
-            var client = new WorldClient(null!, Frame);
-            var hello = client.Hello(options, 1);
-            Assert.Contains("ordered-delta", hello.GetProperty("capabilities").EnumerateArray().Select(c => c.GetString()));
-            Assert.Equal(Worlds.First, client.Ok(new { op = "auth", ticket = StandInServer.FixtureTicket }).GetProperty("actorId").GetString());
-            client.Subscribe(options, Worlds.First, 1);
-            Assert.Equal(1000, client.Replica.Gold);
-            Assert.Equal(["grain"], client.Replica.Inventory);
-            Assert.Equal([Worlds.First, Worlds.Second], client.Replica.Parties.Keys.Order());
-            Assert.True(client.Replica.Towns.ContainsKey("lab_town"));
-        }
+            WorldId = profile.GetProperty("worldId").GetString()!,
+            BuildHash = profile.GetProperty("buildHash").GetString()!,
+            ContentHash = profile.GetProperty("contentHash").GetString()!
+        };
+        using var tcp = new TcpClient("127.0.0.1", profile.GetProperty("port").GetInt32());
+        var stream = tcp.GetStream();
+        var client = new WorldClient(null!, request => StandInServer.Call(stream, request));
+        var hello = client.Hello(options, 1);
+        Assert.Contains("ordered-delta", hello.GetProperty("capabilities").EnumerateArray().Select(c => c.GetString()));
+        Assert.Equal(Worlds.First, client.Ok(new { op = "auth", ticket = StandInServer.FixtureTicket }).GetProperty("actorId").GetString());
+        client.Subscribe(options, Worlds.First, 1);
+        Assert.Equal(1000, client.Replica.Gold);
+        Assert.Equal(["grain"], client.Replica.Inventory);
+        Assert.Equal([Worlds.First, Worlds.Second], client.Replica.Parties.Keys.Order());
+        Assert.True(client.Replica.Towns.ContainsKey("lab_town"));
     }
 
     [Theory]
