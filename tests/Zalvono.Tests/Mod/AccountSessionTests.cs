@@ -89,12 +89,12 @@ public class AccountOrderTests
     {
         using var session = new AccountSession();
         int Count(string text) => session.Game.Lines.Count(l => l.Contains(text));
-        session.Game.Until(() => Count("Соединение восстановлено.") == 1);
         var epoch = session.File("ready.json").GetProperty("streamEpoch").GetString();
         session.Server.Drop();
-        session.Game.Until(() => Count("Связь с миром прервана.") == 2 && Count("Соединение восстановлено.") == 2);
+        session.Game.Until(() => Count("Соединение восстановлено.") == 1);
         Assert.NotEqual(epoch, session.File("ready.json").GetProperty("streamEpoch").GetString());
         session.Game.Do("key Up", Party + " (2600, 541)");
+        Assert.Equal((1, 1), (Count("Связь с миром прервана."), Count("Соединение восстановлено.")));
     }
 }
 
@@ -120,13 +120,14 @@ public class AccountRuleTests
     }
 
     [Fact]
-    public void AHeroThatChangesOnReconnectEndsTheBridge()
+    public void AHeroThatChangesOnReconnectEndsTheBridgeAndTheGameIsTold()
     {
         using var session = new AccountSession();
         File.WriteAllText(Path.Combine(session.Steam, "user"), AccountSession.OtherSteamId);
         session.Server.Drop();
         Assert.True(session.Bridge.WaitForExit(30_000));
         Assert.NotEqual(0, session.Bridge.ExitCode);
+        session.Game.Expect("[message] Соединение с миром закрыто. Повторите вход через лаунчер.");
         Assert.Equal("00000000-0000-0000-0000-000000000013", session.File("view.json").GetProperty("heroId").GetString());
     }
 

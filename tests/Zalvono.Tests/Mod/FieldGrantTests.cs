@@ -38,7 +38,7 @@ public class FieldGrantTests
         {
             for (var attempt = 1; ; attempt++)
                 try { return client.Receive(CancellationToken.None); }
-                catch (TimeoutException) when (attempt < 10) { }
+                catch (Exception e) when (e is TimeoutException or IOException && attempt < 10) { }
         }
         Assert.Equal(grant.GetRawText(), System.Text.Encoding.UTF8.GetString(Receive()));
         SpinWait.SpinUntil(() => !delivery.NeedsOffer(encounter), 2000);

@@ -73,6 +73,7 @@ internal class Program {
         }
         recoveryAttempts++;
         if (recoveryAttempts > 5) {
+          WriteJson("bridge-ended.json", new { cycle });
           throw;
         }
         await Task.Delay(Math.Min(1000, 100 << Math.Min(recoveryAttempts - 1, 4)), gameLifetime.Token);
@@ -810,10 +811,12 @@ internal class Program {
       }
 
       async Task Resubscribe() {
-        WriteJson("ready.json", new {
-          cycle,
-          connection = "reconnecting"
-        });
+        if (joinedActor is not null) {
+          WriteJson("ready.json", new {
+            cycle,
+            connection = "reconnecting"
+          });
+        }
         var busyWait = Stopwatch.StartNew();
         var busyReplies = 0;
         var attempt = 0;
