@@ -63,7 +63,7 @@ namespace TaleWorlds.CampaignSystem
         public void AddGameMenuOption(string menuId, string optionId, string optionText, GameMenuOption.OnConditionDelegate condition,
             GameMenuOption.OnConsequenceDelegate consequence, bool isLeave = false, int index = -1, bool isRepeatable = false,
             object relatedObject = null) =>
-            Campaign.Current.GameMenuManager.Options(menuId).Add(new GameMenuOption(optionId, new TextObject(optionText), condition, consequence, isLeave));
+            Campaign.Current.GameMenuManager.Options(menuId).Add(new GameMenuOption(new TextObject(optionText), condition, consequence, isLeave));
     }
 
     public delegate void OnInitDelegate(MenuCallbackArgs args);
@@ -94,10 +94,7 @@ namespace TaleWorlds.CampaignSystem
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Tick()
-        {
-            foreach (var party in Parties) party.Ticks++;
-        }
+        public void Tick() { }
 
         internal void SetMainParty(MobileParty party) { MainParty = party; PlayerDefaultFaction = party.LeaderHero?.Clan; }
     }
@@ -131,7 +128,6 @@ namespace TaleWorlds.CampaignSystem
         public enum CharacterStates { NotSpawned, Active, Dead }
 
         readonly Dictionary<CharacterAttribute, int> attributes = [];
-        readonly Dictionary<SkillObject, int> skills = [];
         Clan clan;
 
         public Hero(string stringId, CharacterObject character, CampaignTime birthDay)
@@ -167,7 +163,7 @@ namespace TaleWorlds.CampaignSystem
         public void ChangeHeroGold(int changeAmount) => Gold = checked(Gold + changeAmount);
         public int GetAttributeValue(CharacterAttribute charAttribute) => attributes.GetValueOrDefault(charAttribute);
         void SetAttributeValueInternal(CharacterAttribute charAttribute, int value) => attributes[charAttribute] = value;
-        public void SetSkillValue(SkillObject skill, int value) => skills[skill] = value;
+        public void SetSkillValue(SkillObject skill, int value) { }
     }
 
     public sealed class Clan : MBObjectBase
@@ -209,7 +205,6 @@ namespace TaleWorlds.CampaignSystem
     public sealed class MapScene
     {
         internal readonly HashSet<(int, int)> Sea = [];
-        public MobileParty CameraFollows { get; internal set; }
 
         internal PathFaceRecord GetFace(CampaignVec2 position)
         {
@@ -392,9 +387,8 @@ namespace TaleWorlds.CampaignSystem.Party
         public MobileParty MobileParty { get; }
         public Settlement Settlement { get; }
         public List<Naval.Ship> Ships { get; } = [];
-        public int VisualVersion { get; private set; }
-        public void SetAsCameraFollowParty() => Campaign.Current.MapSceneWrapper.CameraFollows = MobileParty;
-        public void SetVisualAsDirty() => VisualVersion++;
+        public void SetAsCameraFollowParty() { }
+        public void SetVisualAsDirty() { }
     }
 
     public sealed class MobileParty : MBObjectBase
@@ -402,7 +396,6 @@ namespace TaleWorlds.CampaignSystem.Party
         public enum NavigationType { None, Default, Naval }
 
         Settlement currentSettlement;
-        internal long Ticks;
 
         public MobileParty() => Party = new PartyBase(this);
 
@@ -416,7 +409,6 @@ namespace TaleWorlds.CampaignSystem.Party
         public bool IsInspected { get; set; }
         public bool IsActive { get; set; } = true;
         public bool IsCurrentlyAtSea { get; set; }
-        public int NavalVisualVersion { get; private set; }
         public ItemRoster ItemRoster { get; } = new();
         public TroopRoster MemberRoster { get; } = new();
 
@@ -427,7 +419,7 @@ namespace TaleWorlds.CampaignSystem.Party
         }
 
         public void SetSailAtPosition(CampaignVec2 position) { IsCurrentlyAtSea = true; Position = position; }
-        public void SetNavalVisualAsDirty() => NavalVisualVersion++;
+        public void SetNavalVisualAsDirty() { }
     }
 }
 
@@ -458,12 +450,11 @@ namespace TaleWorlds.CampaignSystem.GameMenus
         public TextObject MenuTitle { get; set; }
     }
 
-    public sealed class GameMenuOption(string id, TextObject text, GameMenuOption.OnConditionDelegate condition,
+    public sealed class GameMenuOption(TextObject text, GameMenuOption.OnConditionDelegate condition,
         GameMenuOption.OnConsequenceDelegate consequence, bool isLeave)
     {
         public delegate bool OnConditionDelegate(MenuCallbackArgs args);
         public delegate void OnConsequenceDelegate(MenuCallbackArgs args);
-        public string IdString { get; } = id;
         public TextObject Text { get; } = text;
         internal readonly OnConditionDelegate Condition = condition;
         internal readonly OnConsequenceDelegate Consequence = consequence;

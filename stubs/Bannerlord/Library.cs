@@ -7,8 +7,6 @@ namespace TaleWorlds.Library
     public struct Vec2(float x, float y)
     {
         public float X = x, Y = y;
-        public float x => X;
-        public float y => Y;
         public override string ToString() => $"({X}, {Y})";
     }
 
@@ -37,7 +35,6 @@ namespace TaleWorlds.Library
         string affirmativeText, string negativeText, Action affirmativeAction, Action negativeAction)
     {
         public string TitleText = titleText, Text = text, AffirmativeText = affirmativeText, NegativeText = negativeText;
-        public bool IsAffirmativeOptionShown = isAffirmativeOptionShown, IsNegativeOptionShown = isNegativeOptionShown;
         public Action AffirmativeAction = affirmativeAction, NegativeAction = negativeAction;
     }
 
@@ -210,10 +207,9 @@ namespace TaleWorlds.Engine
 
     public sealed class Camera
     {
-        public Vec3 Position { get; private set; }
         public static Camera CreateCamera() => new();
         public void SetFovVertical(float verticalFov, float aspectRatio, float newDNear, float newDFar) { }
-        public void LookAt(Vec3 position, Vec3 target, Vec3 upVector) => Position = position;
+        public void LookAt(Vec3 position, Vec3 target, Vec3 upVector) { }
     }
 
     public static class Screen

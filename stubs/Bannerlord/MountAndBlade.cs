@@ -50,7 +50,6 @@ namespace TaleWorlds.MountAndBlade
     public sealed class Mission
     {
         public static Mission Current { get; internal set; }
-        public string SceneName { get; internal set; }
         public MissionState State { get; internal set; }
 
         public void EndMission()
@@ -74,13 +73,17 @@ namespace TaleWorlds.MountAndBlade
             bool addDefaultMissionBehaviors = true, bool needsMemoryCleanup = true)
         {
             var state = Game.Current.GameStateManager.CreateState<MissionState>();
-            state.CurrentMission = new Mission { SceneName = rec.SceneName, State = state };
+            state.CurrentMission = new Mission { State = state };
             Mission.Current = state.CurrentMission;
             Game.Current.GameStateManager.PushState(state);
             return state.CurrentMission;
         }
 
-        public void BeginDelayedDisconnectFromMission() => CurrentMission?.EndMission();
+        public void BeginDelayedDisconnectFromMission()
+        {
+            CurrentMission?.EndMission();
+            GameNetwork.IsSessionActive = false;
+        }
     }
 
     public static class BannerlordConfig
@@ -95,10 +98,9 @@ namespace TaleWorlds.MountAndBlade
 
     public static class CompressionInfo
     {
-        public sealed class UnsignedInteger(uint maximum, int numberOfBits)
+        public sealed class UnsignedInteger(uint maximum)
         {
             public uint Maximum { get; } = maximum;
-            public int NumberOfBits { get; } = numberOfBits;
         }
     }
 
@@ -120,10 +122,8 @@ namespace TaleWorlds.MountAndBlade
             }
         }
 
-        static readonly Dictionary<BasicCharacterObject, MPHeroClass> classes = [];
-
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static MPHeroClass GetMPHeroClassForCharacter(BasicCharacterObject character) => classes.GetValueOrDefault(character);
+        public static MPHeroClass GetMPHeroClassForCharacter(BasicCharacterObject character) => null;
     }
 }
 
@@ -172,8 +172,6 @@ namespace TaleWorlds.MountAndBlade.Diamond
     public sealed class JoinGameData(GameServerProperties gameServerProperties, int peerIndex, int sessionKey)
     {
         public GameServerProperties GameServerProperties { get; } = gameServerProperties;
-        public int PeerIndex { get; } = peerIndex;
-        public int SessionKey { get; } = sessionKey;
     }
 }
 
@@ -191,10 +189,7 @@ namespace TaleWorlds.MountAndBlade.Multiplayer
     }
 
     /// <summary>The custom game client between joining a server and its mission.</summary>
-    public sealed class LobbyGameStateCustomGameClient : GameState
-    {
-        public JoinGameData Joined { get; internal set; }
-    }
+    public sealed class LobbyGameStateCustomGameClient : GameState;
 
     public abstract class MultiplayerGameMode(string name)
     {
@@ -203,9 +198,7 @@ namespace TaleWorlds.MountAndBlade.Multiplayer
         /// <summary>No field server is reached here: joining opens the custom game client state, then its mission.</summary>
         public virtual void JoinCustomGame(JoinGameData joinGameData)
         {
-            var lobby = Game.Current.GameStateManager.CreateState<LobbyGameStateCustomGameClient>();
-            lobby.Joined = joinGameData;
-            Game.Current.GameStateManager.PushState(lobby);
+            Game.Current.GameStateManager.PushState(Game.Current.GameStateManager.CreateState<LobbyGameStateCustomGameClient>());
             GameNetwork.IsSessionActive = true;
             MissionState.OpenNew(joinGameData.GameServerProperties.Map, new MissionInitializerRecord(joinGameData.GameServerProperties.Map), _ => []);
         }

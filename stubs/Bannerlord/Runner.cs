@@ -158,7 +158,7 @@ public static class Runner
         });
         if (ScreenManager.TopScreen?.Layers.OfType<SceneLayer>().FirstOrDefault()?.Scene is { } scene)
             foreach (var entity in scene.Entities.ToList())
-                Section("entity " + entity.Name, $"{entity.Name} ({entity.Position.x:0.##}, {entity.Position.y:0.##})");
+                Section("entity " + entity.Name, entity.Visible ? $"{entity.Name} ({entity.Position.x:0.##}, {entity.Position.y:0.##})" : "");
         foreach (var party in TaleWorlds.CampaignSystem.Party.MobileParty.All.ToList())
             if (party != Campaign.Current.MainParty)
                 Section("map " + party.StringId, party.IsVisible ? $"{party.StringId} {party.Name} ({party.Position.X:0.##}, {party.Position.Y:0.##})" : "");

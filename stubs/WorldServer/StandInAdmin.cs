@@ -23,7 +23,12 @@ public sealed partial class StandInWorld : IWorldAdministration, IStoryControl
         return actor;
     }
 
-    object Entry(Actor actor) => new { actorId = actor.Id, heroName = actor.HeroName, role = actor.Role, expiresUtc = actor.BannedUntil?.ToString("O") };
+    object Entry(Actor actor) => new { actorId = actor.Id, heroName = actor.HeroName, role = actor.Role };
+
+    object Restriction(Actor actor) => new
+    {
+        actorId = actor.Id, heroName = actor.HeroName, expiresUtc = actor.BannedUntil == DateTimeOffset.MaxValue ? null : actor.BannedUntil?.ToString("O")
+    };
 
     public string AdminRole(ActorSession session) => Live(session.ActorId, session.SessionEpoch).Role;
 
@@ -42,7 +47,7 @@ public sealed partial class StandInWorld : IWorldAdministration, IStoryControl
         {
             ok = true, type = "adminRoster",
             online = online.Select(id => actors.GetValueOrDefault(id.ToString("D"))).OfType<Actor>().Select(Entry),
-            restrictions = banned.Take(RosterPage).Select(Entry),
+            restrictions = banned.Take(RosterPage).Select(Restriction),
             nextAfter = banned.Length > RosterPage ? banned[RosterPage - 1].Id : null
         });
     }

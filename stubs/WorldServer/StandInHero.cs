@@ -64,10 +64,10 @@ public sealed partial class StandInWorld : IHeroNames, IPlayerCulture, IHeroAllo
         var actor = Live(session.ActorId, session.SessionEpoch);
         return Json(new
         {
-            writerEpoch = Writer, appliedSeq = seq, level = actor.Level, totalXp = 0,
+            writerEpoch = Writer, appliedSeq = seq, level = actor.Level, totalXp = (int)actor.SkillXp.Values.Sum(),
             focusPoints = actor.FocusPoints, attributePoints = actor.AttributePoints, allocationRevision = actor.AllocationRevision,
             attributes = actor.Attributes.Select(a => new { id = a.Key, value = a.Value }),
-            skills = actor.Skills.Select(s => new { skillId = s.Key, level = s.Value, xp = 0f, focus = actor.Focus.GetValueOrDefault(s.Key) })
+            skills = actor.Skills.Select(s => new { skillId = s.Key, level = s.Value, xp = actor.SkillXp.GetValueOrDefault(s.Key), focus = actor.Focus.GetValueOrDefault(s.Key) })
         });
     }
 
@@ -97,17 +97,14 @@ public sealed partial class StandInWorld : IHeroNames, IPlayerCulture, IHeroAllo
         {
             var subject = actors.GetValueOrDefault(target.ToString("D")) ?? throw new ProtocolFault("unknown_actor");
             Refuse(!subject.Skills.ContainsKey(skill) || rawXp <= 0, "invalid_message");
-            subject.Skills[skill] += Math.Max(1, rawXp / 10);
+            subject.SkillXp[skill] = subject.SkillXp.GetValueOrDefault(skill) + rawXp;
             return new Applied(++seq, false);
         }).Tuple;
     }
 
-    public NpcArea ReadNativeParties(ActorSession session, int cellX, int cellY)
-    {
-        lock (npcs)
-            return new NpcArea(seq, 1, true, false, npcs.Where(n =>
-                Math.Abs(Math.Floor(n.X100 / 100_000.0) - cellX) <= 1 && Math.Abs(Math.Floor(n.Y100 / 100_000.0) - cellY) <= 1).ToArray());
-    }
+    public NpcArea ReadNativeParties(ActorSession session, int cellX, int cellY) =>
+        new(seq, 1, true, false, npcs.Where(n =>
+            Math.Abs(Math.Floor(n.X100 / 100_000.0) - cellX) <= 1 && Math.Abs(Math.Floor(n.Y100 / 100_000.0) - cellY) <= 1).ToArray());
 
     sealed record Applied(long Seq, bool Replay)
     {

@@ -245,7 +245,7 @@ public sealed partial class StandInWorld : ITownSaleData, IHouseRecruitmentData,
             Ship Moored()
             {
                 var ship = Own();
-                Refuse(ship.MooredAt is null, "ship_not_at_sea");
+                Refuse(ship.MooredAt is null, "ship_unavailable");
                 Refuse(actor.Settlement != ship.MooredAt, "not_in_port");
                 return ship;
             }

@@ -31,6 +31,7 @@ public sealed partial class StandInWorld : IEncounterWorldData, ITownMarketData,
         public bool PersonalMode;
         public DateTimeOffset? BannedUntil;
         public Dictionary<string, int> Attributes = [], Focus = [], Skills = [];
+        public Dictionary<string, float> SkillXp = [];
         public int Level = 1, AttributePoints, FocusPoints;
         public long AllocationRevision = 1;
     }

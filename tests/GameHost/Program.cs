@@ -11,11 +11,13 @@ using TaleWorlds.StandIn;
 Runner.Start(args[0], Console.Out);
 var commands = new BlockingCollection<string>();
 new Thread(() => { while (Console.ReadLine() is { } line) commands.Add(line); commands.CompleteAdding(); }) { IsBackground = true }.Start();
-while (!commands.IsCompleted)
+var quit = false;
+while (!quit && !commands.IsCompleted)
 {
     while (commands.TryTake(out var command))
     {
-        if (command == "begin") Begin();
+        if (command == "quit") quit = true;
+        else if (command == "begin") Begin();
         else if (command.StartsWith("value ")) Console.WriteLine("[value] " + typeof(Runner).Assembly.GetType(command.Split(' ')[1])!.GetProperty(command.Split(' ')[2])!.GetValue(null));
         else if (command.StartsWith("age "))
         {
