@@ -67,6 +67,7 @@ namespace TaleWorlds.Library
         public static void Answer(bool affirmative, string text = null, IEnumerable<int> chosen = null)
         {
             var inquiry = ActiveInquiry ?? throw new InvalidOperationException("No inquiry is shown");
+            var elements = (chosen ?? []).Select(i => ((TaleWorlds.Core.MultiSelectionInquiryData)inquiry).InquiryElements[i]).ToList();
             ActiveInquiry = null;
             switch (inquiry)
             {
@@ -78,7 +79,6 @@ namespace TaleWorlds.Library
                     if (affirmative) input.AffirmativeAction?.Invoke(text); else input.NegativeAction?.Invoke();
                     break;
                 case TaleWorlds.Core.MultiSelectionInquiryData multi:
-                    var elements = (chosen ?? []).Select(i => multi.InquiryElements[i]).ToList();
                     (affirmative ? multi.AffirmativeAction : multi.NegativeAction)?.Invoke(elements);
                     break;
             }

@@ -48,18 +48,23 @@ public class TownEconomyTests
     }
 
     [Fact]
-    public void TheSpecialTraderIsMetInHisTavernBeforeHeRecruits()
+    public void TheSpecialTraderIsMetOnOneVisitAndRecruitsOnTheNextAfterARefusal()
     {
         using var session = new AccountSession();
         var game = InWinterfell(session);
         game.Choose("Торговец: Торговец Иллирио", "[state] TaleWorlds.MountAndBlade.MissionState");
         game.Expect("Торговец Иллирио: Познакомиться с торговцем?");
         game.Do("yes", "[message] Знакомство сохранено. Вы можете обратиться к этому торговцу при следующем визите.");
-        game.Expect("[choice 2] Новобранец × 2 — 30 золота");
-        game.Do("choose 2", "[message] Нанятые бойцы зачислены в ваш отряд.");
+        game.Expect("[state] TaleWorlds.CampaignSystem.GameState.MapState");
+        Assert.DoesNotContain("Сколько бойцов нанять?", game.Window);
+        game.Choose("Нанять: Пехотинец", "gold 20,");
+        game.Choose("Торговец: Торговец Иллирио", "[choice 2] Новобранец × 2 — 30 золота");
+        game.Do("choose 2", "[message] Недостаточно золота.");
+        game.Expect("Сколько бойцов нанять?");
+        game.Do("choose 1", "[message] Нанятые бойцы зачислены в ваш отряд.");
         game.Expect("Сколько бойцов нанять?");
         game.Do("no", "[state] TaleWorlds.CampaignSystem.GameState.MapState");
-        game.Expect("gold 70, items grain×2, troops imperial_recruit×3");
+        game.Expect("gold 5, items grain×2, troops imperial_recruit×2 vlandian_footman×1");
     }
 
     [Fact]

@@ -19,6 +19,7 @@ internal sealed class NativeSpecialRecruiters : IDisposable
 {
     private JObject offer;
     private bool asked;
+    private string ordered;
     private Action<string, JObject> order;
     private Func<bool> available;
 
@@ -51,10 +52,18 @@ internal sealed class NativeSpecialRecruiters : IDisposable
         asked = false;
     }
 
-    /// <summary>In the trader's location: asks to meet, or which number of troops to recruit, again after each view.</summary>
+    /// <summary>In the trader's location: asks to meet, or which number of troops to recruit, again after each view
+    /// and after a recruitment's result; after the meeting's result the player leaves, to recruit on a later visit.</summary>
     internal void Tick()
     {
-        if (!InMission || asked || InformationManager.IsAnyInquiryActive() || !available()) return;
+        if (!InMission || InformationManager.IsAnyInquiryActive() || !available()) return;
+        if (ordered != null)
+        {
+            asked = ordered == "meetSpecialRecruiter";
+            ordered = null;
+            if (asked) Leave();
+        }
+        if (asked) return;
         asked = true;
         if (offer == null)
         {
@@ -65,7 +74,7 @@ internal sealed class NativeSpecialRecruiters : IDisposable
         if ((bool?)offer["met"] != true)
         {
             InformationManager.ShowInquiry(new InquiryData((string)offer["name"], "Познакомиться с торговцем?", true, true,
-                "Познакомиться", "Уйти", () => order("meetSpecialRecruiter", place), Leave));
+                "Познакомиться", "Уйти", () => Order("meetSpecialRecruiter", place), Leave));
             return;
         }
         var troop = TaleWorlds.ObjectSystem.MBObjectManager.Instance.GetObject<CharacterObject>((string)offer["troopId"]);
@@ -78,8 +87,14 @@ internal sealed class NativeSpecialRecruiters : IDisposable
                 place["troopId"] = offer["troopId"];
                 place["quantity"] = (int)selection[0].Identifier;
                 place["acceptedUnitPrice"] = offer["unitPrice"];
-                order("recruitSpecialTroop", place);
+                Order("recruitSpecialTroop", place);
             }, _ => Leave()), false, false);
+    }
+
+    private void Order(string op, JObject place)
+    {
+        ordered = op;
+        order(op, place);
     }
 
     private void Leave()
@@ -92,6 +107,7 @@ internal sealed class NativeSpecialRecruiters : IDisposable
     {
         InMission = false;
         asked = false;
+        ordered = null;
     }
 
     public void Dispose()
