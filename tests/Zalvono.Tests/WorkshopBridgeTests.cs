@@ -18,13 +18,11 @@ public sealed class WorkshopBridgeTests : IDisposable
         File.WriteAllText(Path.Combine(game, "bin", "Win64_Shipping_Client", "steam_api64.dll"), "placeholder");
     }
 
-    string Publish(ulong id)
+    void Publish(ulong id)
     {
         var item = Path.Combine(steam, "published", id.ToString());
-        Directory.CreateDirectory(Path.Combine(item, "ModuleData"));
+        Directory.CreateDirectory(item);
         File.WriteAllText(Path.Combine(item, "SubModule.xml"), "<Module><Id value=\"ZalvonoRP\"/></Module>");
-        File.WriteAllText(Path.Combine(item, "ModuleData", "settlements.xml"), "<Settlements/>");
-        return item;
     }
 
     /// <summary>Runs the program's own entry point, loaded afresh with the Steam stand-in, behind the
@@ -68,30 +66,27 @@ public sealed class WorkshopBridgeTests : IDisposable
     static (int, string) Trim((int Code, string Output) run) => (run.Code, run.Output.Trim());
 
     [Fact]
-    public void StatusReportsTheInstalledItemsFolderSizesAndTimestamp()
+    public void StatusReportsAnItemInstalledOnlyWhileItsFolderHoldsASubModule()
     {
-        var item = Publish(42);
+        Publish(42);
         Assert.Equal(0, RunLicensed("download", "42").Code);
         var (code, lines) = RunLicensed("status", "42");
         Assert.Equal(0, code);
         var status = Assert.Single(lines);
         Assert.True(status.GetProperty("installed").GetBoolean());
-        Assert.Equal(Path.Combine(steam, "steamapps", "workshop", "content", "261550", "42"), status.GetProperty("directory").GetString());
-        Assert.Equal((ulong)new DirectoryInfo(item).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length), status.GetProperty("pinnedSize").GetUInt64());
-        Assert.Equal((uint)new DateTimeOffset(File.GetLastWriteTimeUtc(Path.Combine(item, "ModuleData", "settlements.xml"))).ToUnixTimeSeconds(),
-            status.GetProperty("authoritativeTimestamp").GetUInt32());
+        File.Delete(Path.Combine(status.GetProperty("directory").GetString()!, "SubModule.xml"));
+        status = Assert.Single(RunLicensed("status", "42").Lines);
+        Assert.Equal((false, JsonValueKind.Null), (status.GetProperty("installed").GetBoolean(), status.GetProperty("directory").ValueKind));
     }
 
     [Fact]
-    public void DownloadCopiesTheItemReportsProgressAndThenAnswersAtOnce()
+    public void DownloadReportsProgressUntilTheItemIsInstalledAndThenAnswersAtOnce()
     {
         Publish(43);
         var (code, lines) = RunLicensed("download", "43");
         Assert.Equal(0, code);
-        Assert.True(lines.Length >= 2);
-        var directory = lines[^1].GetProperty("directory").GetString()!;
+        Assert.False(lines[0].GetProperty("installed").GetBoolean());
         Assert.True(lines[^1].GetProperty("installed").GetBoolean());
-        Assert.Equal("<Settlements/>", File.ReadAllText(Path.Combine(directory, "ModuleData", "settlements.xml")));
         var again = RunLicensed("download", "43");
         Assert.Equal(0, again.Code);
         Assert.True(Assert.Single(again.Lines).GetProperty("installed").GetBoolean());

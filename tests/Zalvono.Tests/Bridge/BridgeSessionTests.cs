@@ -35,16 +35,12 @@ public class BridgeSessionTests
         Assert.Equal("fixture", handoff.WaitFor("view.json", _ => true).GetProperty("bindingMode").GetString());
     }
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void ARendererSessionMovesThePartyAndEndsOnClosed(bool orderFile)
+    [Fact]
+    public void ARendererSessionMovesThePartyAndEndsOnClosed()
     {
         using var server = new StandInServer();
         using var handoff = new HandoffFolder();
-        var order = Path.Combine(handoff.Path, "order.json");
-        File.WriteAllText(order, """{"targetId":"party-a"}""");
-        using var bridge = handoff.StartBridge(server, orderFile: orderFile ? order : null);
+        using var bridge = handoff.StartBridge(server);
         var first = Render(handoff, _ => true);
         var epoch = first.GetProperty("streamEpoch").GetString();
         handoff.WaitFor("ready.json", r => r.TryGetProperty("streamEpoch", out var e) && e.GetString() == epoch);
@@ -55,6 +51,19 @@ public class BridgeSessionTests
         Assert.True(bridge.WaitForExit(20_000));
         Assert.Equal(0, bridge.ExitCode);
         Assert.Equal(1, handoff.WaitFor("transport.json", _ => true).GetProperty("subscriptions").GetInt32());
+    }
+
+    [Fact]
+    public void WithWaitOrderTheOrderIsReadFromItsFile()
+    {
+        using var server = new StandInServer();
+        using var handoff = new HandoffFolder();
+        var order = Path.Combine(handoff.Path, "order.json");
+        File.WriteAllText(order, """{"targetId":"party-b"}""");
+        using var bridge = handoff.StartBridge(server, orderFile: order);
+        Assert.Equal("party-b", Render(handoff, _ => true).GetProperty("self").GetString());
+        handoff.Write("closed.json", new { cycle = handoff.Cycle });
+        Assert.True(bridge.WaitForExit(20_000));
     }
 
     [Fact]

@@ -56,18 +56,17 @@ sealed class SteamPlayer : IDisposable
 {
     readonly System.Net.Sockets.TcpClient tcp;
     readonly Stream stream;
-    readonly string steam;
 
-    public SteamPlayer(StandInServer server, string steam, string steamId, bool prove = true, bool fields = false)
+    public SteamPlayer(StandInServer server, string steam, string steamId, bool fields = false)
     {
-        this.steam = steam;
         var profile = server.ProfileJson;
         tcp = new System.Net.Sockets.TcpClient("127.0.0.1", profile.GetProperty("port").GetInt32());
         stream = tcp.GetStream();
         Call(new { op = "hello", version = 5, worldId = profile.GetProperty("worldId").GetString(), buildHash = profile.GetProperty("buildHash").GetString(), contentHash = profile.GetProperty("contentHash").GetString() });
-        Challenge = Call(new { op = "steamBegin", steamId });
-        if (!prove) return;
-        Deliver(steamId, Convert.FromBase64String(Challenge.GetProperty("nonce").GetString()!));
+        var challenge = Call(new { op = "steamBegin", steamId });
+        var box = Path.Combine(steam, "messages", challenge.GetProperty("serverSteamId").GetString()!, "17");
+        Directory.CreateDirectory(box);
+        File.WriteAllBytes(Path.Combine(box, steamId + "-test.bin"), Convert.FromBase64String(challenge.GetProperty("nonce").GetString()!));
         Call(new { op = "steamFinish" });
         var snapshot = fields
             ? Call(new { op = "subscribe", siegeMissions = true, fieldContentSha256 = File.ReadAllText(Path.Combine(Repo.Root, "004_tools", "rot-field-contract.sha256")).Trim() })
@@ -81,16 +80,6 @@ sealed class SteamPlayer : IDisposable
 
     /// <summary>Acknowledges what the stream sent, as a player's bridge polls.</summary>
     public void Poll() => through = Call(new { op = "poll", streamEpoch = epoch, through }).GetProperty("through").GetInt64();
-
-    public JsonElement Challenge { get; }
-
-    /// <summary>Steam delivering bytes from an account to the world server on the proof port.</summary>
-    public void Deliver(string from, byte[] bytes)
-    {
-        var box = Path.Combine(steam, "messages", Challenge.GetProperty("serverSteamId").GetString()!, "17");
-        Directory.CreateDirectory(box);
-        System.IO.File.WriteAllBytes(Path.Combine(box, from + "-test.bin"), bytes);
-    }
 
     public JsonElement Call(object request) => StandInServer.Call(stream, request);
 

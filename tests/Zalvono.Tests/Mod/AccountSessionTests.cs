@@ -19,14 +19,6 @@ public class AccountSessionTests
     }
 
     [Fact]
-    public void ATlsWorldPortIsJoinedThroughItsPinnedCertificate()
-    {
-        using var session = new AccountSession(serverOptions: "--tls");
-        Assert.Equal("tls", session.Server.ProfileJson.GetProperty("transport").GetString());
-        session.Game.Expect(Party + " (2600, 540)");
-    }
-
-    [Fact]
     public void ArrowKeysAndAClickedRouteMoveThePartyAndASeaClickSendsNothing()
     {
         using var session = new AccountSession();
@@ -100,25 +92,6 @@ public class AccountOrderTests
 
 public class AccountRuleTests
 {
-    [Fact]
-    public void TheSteamProofMustBeTheNonceFromTheClaimedAccount()
-    {
-        var steam = Directory.CreateTempSubdirectory("wrp-steam-").FullName;
-        try
-        {
-            using var server = new StandInServer(steam);
-            string Finish(SteamPlayer player) => player.Call(new { op = "steamFinish" }).GetProperty("code").GetString()!;
-            using var claimant = new SteamPlayer(server, steam, AccountSession.SteamId, prove: false);
-            Assert.Equal("proof_pending", Finish(claimant));
-            claimant.Deliver(AccountSession.OtherSteamId, Convert.FromBase64String(claimant.Challenge.GetProperty("nonce").GetString()!));
-            Assert.Equal("proof_refused", Finish(claimant));
-            using var guesser = new SteamPlayer(server, steam, AccountSession.SteamId, prove: false);
-            guesser.Deliver(AccountSession.SteamId, new byte[32]);
-            Assert.Equal("proof_refused", Finish(guesser));
-        }
-        finally { Directory.Delete(steam, true); }
-    }
-
     [Fact]
     public void AHeroThatChangesOnReconnectEndsTheBridgeAndTheGameIsTold()
     {

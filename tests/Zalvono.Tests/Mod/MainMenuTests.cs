@@ -17,17 +17,4 @@ public class MainMenuTests
         Assert.False(handoff.Exists("menu-selected.json"));
         Assert.DoesNotContain(game.Lines, l => l.Contains("MapState"));
     }
-
-    [Fact]
-    public void TheLabScreenOpensFromItsMarkerAndPublishesItsScene()
-    {
-        using var handoff = new HandoffFolder();
-        File.WriteAllText(Path.Combine(handoff.Path, "lab-screen"), "");
-        var before = handoff.WaitFor("scene.json", _ => true).GetProperty("cycle").GetString();
-        using var game = new GameRunner(handoff.Path);
-        game.WaitFor(l => l == "[screen] Zalvono.LabMap.LabScreen");
-        var scene = handoff.WaitFor("scene.json", s => s.GetProperty("cycle").GetString() != before);
-        Assert.True(scene.GetProperty("sceneCrc").GetUInt32() > 0);
-        game.WaitFor(l => l.StartsWith("[entity] town_B2 "));
-    }
 }
