@@ -59,10 +59,7 @@ namespace TaleWorlds.MountAndBlade
         }
     }
 
-    public sealed class MissionInitializerRecord(string name)
-    {
-        public string SceneName = name;
-    }
+    public sealed class MissionInitializerRecord(string name);
 
     public sealed class MissionState : GameState
     {
