@@ -156,11 +156,11 @@ public sealed class WorldProtocol
                 foreach (var nearby in actors.Values)
                     LiveStream(nearby)?.PositionChanged(index, moved, head, tick, ref cache);
             }
-            else if (action is "grantItem" or "personalItem")
-                LiveStream(recipient!)?.ItemChanged(head, tick, itemId, null,
+            else if (action is "grantItem" or "personalItem" && recipient is not null)
+                LiveStream(recipient)?.ItemChanged(head, tick, itemId, null,
                     Wire.Int(result, "stack"), Wire.Int(result, "balance"));
-            else if (action is "grantGold" or "personalGold")
-                LiveStream(recipient!)?.GoldChanged(head, tick,
+            else if (action is "grantGold" or "personalGold" && recipient is not null)
+                LiveStream(recipient)?.GoldChanged(head, tick,
                     Wire.Int(result, "balance"), false);
             if (recipient != peer ||
                 action is "teleportTo" or "bring" or "setPersonalMode")
@@ -1230,8 +1230,8 @@ public sealed class WorldProtocol
                 peer.VerifiedSteamId != 0 && peer.CurrentIdentity?.Invoke() == true
                     ? siegeData.StartSiege(session.ActorId, session.SessionEpoch,
                         commandId, target, Wire.Str(request, "townId", 128),
-                        peer.FieldContentReady && stream.Npcs.VisibleBandit(
-                            visibleTarget!.ActorId))
+                        peer.FieldContentReady && visibleTarget is not null &&
+                            stream.Npcs.VisibleBandit(visibleTarget.ActorId))
                     : fields is null
                     ? encounters.StartEncounter(session.ActorId, session.SessionEpoch,
                         commandId, target, targetReady)

@@ -59,6 +59,19 @@ public class ErrorPathTests
     }
 
     [Fact]
+    public void ASiegeOfAPartyOutOfSightIsRefused()
+    {
+        var world = Worlds.Seed();
+        var options = Worlds.Options(world);
+        var client = new WorldClient(new WorldProtocol(world, options, new Zalvono.WorldServer.FieldServers(world, "127.0.0.1")).Connect(() => true));
+        client.Hello(options, 5);
+        client.Peer.AuthenticateVerified(Worlds.Steam);
+        var snapshot = client.Ok(new { op = "subscribe", siegeMissions = true, fieldContentSha256 = world.FieldContentSha256 });
+        client.Ok(new { op = "snapshotApplied", snapshotId = snapshot.GetProperty("snapshotId").GetString(), streamEpoch = snapshot.GetProperty("streamEpoch").GetString(), hash = snapshot.GetProperty("hash").GetString(), readyIfCurrent = true });
+        Assert.Equal("defender_not_inside", client.Refused(new { op = "startSiege", commandId = Guid.NewGuid(), targetPartyId = Guid.NewGuid(), townId = "town_B2" }));
+    }
+
+    [Fact]
     public void AnOverflowedStreamAsksForResyncAndAFreshSnapshotCatchesUp()
     {
         var world = Worlds.Seed();
