@@ -4,12 +4,13 @@ using System.Text.Json;
 using Zalvono.Field;
 
 /// <summary>The server end of FieldLocal's pipe: hands the game process the private field grant
-/// once both ends proved the shared key (WRP_NATIVE_FIELD_CHANNEL).</summary>
+/// once both ends proved the shared key (WRP_NATIVE_FIELD_CHANNEL); a challenge is answered once.</summary>
 internal sealed class LocalFieldDelivery : IDisposable {
   private readonly FieldLocal? channel = FieldLocal.FromEnvironment();
   private readonly Process? game;
   private readonly CancellationTokenSource stop;
   private readonly object gate = new();
+  private static readonly HashSet<string> answered = new();
   private byte[]? payload;
   private Guid? offered;
   private Guid? delivered;
@@ -59,6 +60,11 @@ internal sealed class LocalFieldDelivery : IDisposable {
         if (!FieldLocal.Matches(proof, channel.Sign(1, challenge, []))) {
           continue;
         }
+        lock (answered) {
+          if (!answered.Add(Convert.ToHexString(challenge))) {
+            continue;
+          }
+        }
         byte[]? grant;
         Guid? field;
         lock (gate) {
@@ -91,10 +97,14 @@ internal sealed class LocalFieldDelivery : IDisposable {
 
   public void Dispose() {
     stop.Cancel();
+    Task? running;
     lock (gate) {
       payload = null;
+      running = serving;
     }
+    running?.Wait();
     channel?.Dispose();
     stop.Dispose();
+    game?.Dispose();
   }
 }
