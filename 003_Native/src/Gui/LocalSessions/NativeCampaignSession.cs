@@ -547,6 +547,7 @@ namespace Zalvono.LabMap {
         : pendingOperation == "chooseHeroCulture" ? "Культура героя и клана сохранена."
         : pendingOperation == "startSiege" ? "Сервер готовит штурм Винтерфелла."
         : pendingOperation is "startEncounter" or "startBanditEncounter" ? "Сервер готовит сражение."
+        : pendingOperation == "joinWedding" ? "Сервер готовит спасение Робба Старка."
         : pendingOperation == "returnFromEncounter" ? "Ваш отряд вернулся на карту."
         : pendingOperation == "recruitTroop" ? "Боец поступил в отряд."
         : pendingOperation == "recruitHouseTroop" ? "Бойцы кастеляна поступили в ваш отряд."

@@ -27,6 +27,7 @@ internal sealed class SteamIdentity : IDisposable
     internal void Tick(string cycle)
     {
         if (proving is { IsCompleted: false }) return;
+        if (proving?.Exception != null) answered = null;
         var path = Path.Combine(folder, "steam-request.json");
         if (!File.Exists(path)) return;
         JObject request;
