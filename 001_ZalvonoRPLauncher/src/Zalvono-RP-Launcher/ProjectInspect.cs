@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -30,8 +32,8 @@ namespace Zalvono.ProjectMigration
         static readonly string[] Names = { "Bannerlord.Harmony", "Bannerlord.ButterLib", "Bannerlord.UIExtenderEx", "Bannerlord.MBOptionScreen", "ROT-Core", "ROT-Content", "ROT-Map", "ROT-Dragon", "Coop", "ZalvonoRP" };
         readonly string game;
         readonly string project;
-        readonly System.Collections.Generic.List<SafeFileHandle> held = new System.Collections.Generic.List<SafeFileHandle>();
-        readonly System.Collections.Generic.HashSet<string> locked = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        readonly List<SafeFileHandle> held = new List<SafeFileHandle>();
+        readonly HashSet<string> locked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         struct Info
         {
@@ -59,14 +61,14 @@ namespace Zalvono.ProjectMigration
 
         static void Win(bool ok)
         {
-            if (!ok) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+            if (!ok) throw new Win32Exception(Marshal.GetLastWin32Error());
         }
 
         static string Full(string path)
         {
-            if (String.IsNullOrEmpty(path) || path.StartsWith(@"\\") || !System.IO.Path.IsPathRooted(path) || path.IndexOf(':', 2) >= 0)
+            if (String.IsNullOrEmpty(path) || path.StartsWith(@"\\") || !Path.IsPathRooted(path) || path.IndexOf(':', 2) >= 0)
                 throw new IOException("Only absolute local paths are accepted");
-            var result = System.IO.Path.GetFullPath(path);
+            var result = Path.GetFullPath(path);
             return result.Length == 3 ? result : result.TrimEnd('\\');
         }
 
@@ -79,7 +81,7 @@ namespace Zalvono.ProjectMigration
             {
                 var error = Marshal.GetLastWin32Error();
                 handle.Dispose();
-                throw new System.ComponentModel.Win32Exception(error);
+                throw new Win32Exception(error);
             }
             return handle;
         }
@@ -133,8 +135,8 @@ namespace Zalvono.ProjectMigration
 
         void HoldAncestors(string path)
         {
-            var chain = new System.Collections.Generic.List<string>();
-            for (var current = Full(path); current != null; current = System.IO.Path.GetDirectoryName(current)) chain.Add(current);
+            var chain = new List<string>();
+            for (var current = Full(path); current != null; current = Path.GetDirectoryName(current)) chain.Add(current);
             chain.Reverse();
             foreach (var directory in chain) HoldPlain(directory);
         }
@@ -142,22 +144,22 @@ namespace Zalvono.ProjectMigration
         string Slot(string name, bool destination)
         {
             if (Array.IndexOf(Names, name) < 0) throw new IOException("Unmanaged module folder");
-            return System.IO.Path.Combine(destination ? project : game, "Modules", name);
+            return Path.Combine(destination ? project : game, "Modules", name);
         }
 
         public Native(string gameRoot, string projectRoot)
         {
             game = Full(gameRoot); project = Full(projectRoot);
-            if (!Same(project, System.IO.Path.Combine(game, "Zalvono RP"))) throw new IOException("Project must be the exact Zalvono RP child of GameRoot");
-            try { HoldAncestors(game); HoldPlain(System.IO.Path.Combine(game, "Modules")); Volume(game); }
+            if (!Same(project, Path.Combine(game, "Zalvono RP"))) throw new IOException("Project must be the exact Zalvono RP child of GameRoot");
+            try { HoldAncestors(game); HoldPlain(Path.Combine(game, "Modules")); Volume(game); }
             catch { Dispose(); throw; }
         }
 
         public void PrepareDirectories()
         {
-            foreach (var directory in new[] { project, System.IO.Path.Combine(project, "Modules"), System.IO.Path.Combine(project, "State") })
+            foreach (var directory in new[] { project, Path.Combine(project, "Modules"), Path.Combine(project, "State") })
             {
-                if (!System.IO.Directory.Exists(directory)) Win(CreateDirectory(directory, IntPtr.Zero));
+                if (!Directory.Exists(directory)) Win(CreateDirectory(directory, IntPtr.Zero));
                 HoldPlain(directory); if (Volume(directory) != Volume(game)) throw new IOException("Cross-volume project rejected");
             }
         }
@@ -165,19 +167,19 @@ namespace Zalvono.ProjectMigration
         public Entry Inspect(string name, bool destination)
         {
             var path = Slot(name, destination);
-            if (destination) { HoldPlain(project); HoldPlain(System.IO.Path.Combine(project, "Modules")); }
+            if (destination) { HoldPlain(project); HoldPlain(Path.Combine(project, "Modules")); }
             try
             {
-                using (var h = Open(path, 0)) { var i = Read(h); return new Entry { Path = path, Identity = Id(i), Volume = Volume(System.IO.Path.GetDirectoryName(path)), Reparse = (i.Attributes & ReparseAttribute) != 0, Target = (i.Attributes & ReparseAttribute) != 0 ? LinkTarget(h) : null }; }
+                using (var h = Open(path, 0)) { var i = Read(h); return new Entry { Path = path, Identity = Id(i), Volume = Volume(Path.GetDirectoryName(path)), Reparse = (i.Attributes & ReparseAttribute) != 0, Target = (i.Attributes & ReparseAttribute) != 0 ? LinkTarget(h) : null }; }
             }
-            catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 2 || ex.NativeErrorCode == 3) { return null; }
+            catch (Win32Exception ex) when (ex.NativeErrorCode == 2 || ex.NativeErrorCode == 3) { return null; }
         }
 
         public void Move(string name, bool forward, string identity)
         {
-            HoldPlain(project); HoldPlain(System.IO.Path.Combine(project, "Modules"));
+            HoldPlain(project); HoldPlain(Path.Combine(project, "Modules"));
             var source = Slot(name, !forward); var target = Slot(name, forward);
-            if (Volume(System.IO.Path.GetDirectoryName(source)) != Volume(System.IO.Path.GetDirectoryName(target))) throw new IOException("Cross-volume move rejected");
+            if (Volume(Path.GetDirectoryName(source)) != Volume(Path.GetDirectoryName(target))) throw new IOException("Cross-volume move rejected");
             using (var h = Open(source, Delete))
             {
                 var before = Read(h); if ((before.Attributes & ReparseAttribute) != 0 || Id(before) != identity) throw new IOException("Source identity changed");
@@ -197,7 +199,7 @@ namespace Zalvono.ProjectMigration
 
         public Entry Mount(string name, string identity)
         {
-            HoldPlain(project); HoldPlain(System.IO.Path.Combine(project, "Modules"));
+            HoldPlain(project); HoldPlain(Path.Combine(project, "Modules"));
             var mount = Slot(name, false); var target = Slot(name, true);
             using (var t = Open(target, 0))
             {
@@ -224,7 +226,7 @@ namespace Zalvono.ProjectMigration
 
         public void Unmount(string name, string identity, string mountIdentity)
         {
-            HoldPlain(project); HoldPlain(System.IO.Path.Combine(project, "Modules"));
+            HoldPlain(project); HoldPlain(Path.Combine(project, "Modules"));
             var mount = Slot(name, false); var target = Slot(name, true);
             using (var t = Open(target, 0))
             using (var m = Open(mount, Delete))
@@ -242,19 +244,19 @@ namespace Zalvono.ProjectMigration
         {
             string final; switch (record)
             {
-            case "journal": final = System.IO.Path.Combine(project, "State", "migration.json"); break;
-            case "layout": final = System.IO.Path.Combine(project, "install-layout.json"); break;
-            case "addonSlot": final = System.IO.Path.Combine(project, "State", "addon-slot.json"); break;
-            case "update": final = System.IO.Path.Combine(project, "State", "module-update.json"); break;
+            case "journal": final = Path.Combine(project, "State", "migration.json"); break;
+            case "layout": final = Path.Combine(project, "install-layout.json"); break;
+            case "addonSlot": final = Path.Combine(project, "State", "addon-slot.json"); break;
+            case "update": final = Path.Combine(project, "State", "module-update.json"); break;
             default: throw new IOException("Unknown metadata record");
             }
-            var prefix = System.IO.Path.GetFileName(final) + ".";
+            var prefix = Path.GetFileName(final) + ".";
             if (!temporaryName.StartsWith(prefix, StringComparison.Ordinal) || !temporaryName.EndsWith(".tmp", StringComparison.Ordinal) || !Guid.TryParse(temporaryName.Substring(prefix.Length, temporaryName.Length - prefix.Length - 4), out var ignored))
                 throw new IOException("Unexpected metadata temporary name");
-            HoldPlain(project); HoldPlain(System.IO.Path.GetDirectoryName(final));
-            var temporary = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(final), temporaryName);
+            HoldPlain(project); HoldPlain(Path.GetDirectoryName(final));
+            var temporary = Path.Combine(Path.GetDirectoryName(final), temporaryName);
             using (var h = Open(temporary, 0)) { Info info; Win(GetFileInformationByHandle(h, out info)); if ((info.Attributes & (ReparseAttribute | 0x10)) != 0) throw new IOException("Linked or non-file metadata rejected"); }
-            if (System.IO.File.Exists(final)) using (var h = Open(final, 0)) { Info info; Win(GetFileInformationByHandle(h, out info)); if ((info.Attributes & (ReparseAttribute | 0x10)) != 0) throw new IOException("Linked metadata target rejected"); }
+            if (File.Exists(final)) using (var h = Open(final, 0)) { Info info; Win(GetFileInformationByHandle(h, out info)); if ((info.Attributes & (ReparseAttribute | 0x10)) != 0) throw new IOException("Linked metadata target rejected"); }
             Win(MoveFileEx(temporary, final, 0x1 | 0x8));
         }
 
