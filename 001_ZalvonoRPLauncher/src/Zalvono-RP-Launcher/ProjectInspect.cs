@@ -104,7 +104,7 @@ namespace Zalvono.ProjectMigration
             var name = new StringBuilder(256); uint serial, max, flags;
             Win(GetVolumeInformation(root.ToString(), name, 256, out serial, out max, out flags, fs, 64));
             if (fs.ToString() != "NTFS") throw new IOException("Migration requires NTFS");
-            return (root.ToString().ToUpperInvariant() + "|" + serial.ToString("X8"));
+            return root.ToString().ToUpperInvariant() + "|" + serial.ToString("X8");
         }
 
         static string LinkTarget(SafeFileHandle h)
@@ -183,14 +183,14 @@ namespace Zalvono.ProjectMigration
             using (var h = Open(source, Delete))
             {
                 var before = Read(h); if ((before.Attributes & ReparseAttribute) != 0 || Id(before) != identity) throw new IOException("Source identity changed");
-                var chars = IntPtr.Size == 8 ? 20 : 12; var bytes = Encoding.Unicode.GetBytes(target);
-                var data = Marshal.AllocHGlobal(chars + bytes.Length + 2);
+                var nameOffset = IntPtr.Size == 8 ? 20 : 12; var bytes = Encoding.Unicode.GetBytes(target);
+                var data = Marshal.AllocHGlobal(nameOffset + bytes.Length + 2);
                 try
                 {
-                    Marshal.Copy(new byte[chars + bytes.Length + 2], 0, data, chars + bytes.Length + 2);
+                    Marshal.Copy(new byte[nameOffset + bytes.Length + 2], 0, data, nameOffset + bytes.Length + 2);
                     Marshal.WriteInt32(data, IntPtr.Size == 8 ? 16 : 8, bytes.Length);
-                    Marshal.Copy(bytes, 0, IntPtr.Add(data, chars), bytes.Length);
-                    Win(SetFileInformationByHandle(h, 3, data, (uint)(chars + bytes.Length + 2)));
+                    Marshal.Copy(bytes, 0, IntPtr.Add(data, nameOffset), bytes.Length);
+                    Win(SetFileInformationByHandle(h, 3, data, (uint)(nameOffset + bytes.Length + 2)));
                 }
                 finally { Marshal.FreeHGlobal(data); }
                 if (Id(Read(h)) != identity) throw new IOException("Moved identity changed");
@@ -251,7 +251,7 @@ namespace Zalvono.ProjectMigration
             default: throw new IOException("Unknown metadata record");
             }
             var prefix = Path.GetFileName(final) + ".";
-            if (!temporaryName.StartsWith(prefix, StringComparison.Ordinal) || !temporaryName.EndsWith(".tmp", StringComparison.Ordinal) || !Guid.TryParse(temporaryName.Substring(prefix.Length, temporaryName.Length - prefix.Length - 4), out var ignored))
+            if (!temporaryName.StartsWith(prefix, StringComparison.Ordinal) || !temporaryName.EndsWith(".tmp", StringComparison.Ordinal) || !Guid.TryParse(temporaryName.Substring(prefix.Length, temporaryName.Length - prefix.Length - 4), out _))
                 throw new IOException("Unexpected metadata temporary name");
             HoldPlain(project); HoldPlain(Path.GetDirectoryName(final));
             var temporary = Path.Combine(Path.GetDirectoryName(final), temporaryName);
