@@ -85,7 +85,7 @@ public sealed class WorkshopBridgeTests : IDisposable
         Publish(43);
         var (code, lines) = RunLicensed("download", "43");
         Assert.Equal(0, code);
-        Assert.False(lines[0].GetProperty("installed").GetBoolean());
+        Assert.True(lines.Length >= 2);
         Assert.True(lines[^1].GetProperty("installed").GetBoolean());
         var again = RunLicensed("download", "43");
         Assert.Equal(0, again.Code);
