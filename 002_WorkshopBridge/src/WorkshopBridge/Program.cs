@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.InteropServices;
+using Steamworks;
 
 const uint AppId = 261550;
 
@@ -18,39 +19,39 @@ if (!File.Exists(native))
     Write(new { error = "game-steam-library-missing", message = "Не найдена Steam-библиотека установленного Bannerlord." });
     return 3;
 }
-NativeLibrary.SetDllImportResolver(typeof(Steamworks.SteamAPI).Assembly, (name, assembly, search) =>
+NativeLibrary.SetDllImportResolver(typeof(SteamAPI).Assembly, (name, assembly, search) =>
     name.Contains("steam_api64", StringComparison.OrdinalIgnoreCase) ? NativeLibrary.Load(native) : IntPtr.Zero);
 
-if (!Steamworks.SteamAPI.Init())
+if (!SteamAPI.Init())
 {
     Write(new { error = "steam-unavailable", message = "Запустите Steam под владельцем Bannerlord." });
     return 3;
 }
 try
 {
-    if (Steamworks.SteamUtils.GetAppID().m_AppId != AppId || !Steamworks.SteamApps.BIsSubscribedApp(new(AppId)))
+    if (SteamUtils.GetAppID().m_AppId != AppId || !SteamApps.BIsSubscribedApp(new(AppId)))
     {
         Write(new { error = "wrong-app-or-license" });
         return 4;
     }
-    var id = new Steamworks.PublishedFileId_t(value);
+    var id = new PublishedFileId_t(value);
     if (args[0] == "status")
     {
         Write(Status(id, value, native));
         return 0;
     }
-    var state = (Steamworks.EItemState)(int)Steamworks.SteamUGC.GetItemState(id);
-    if ((state & Steamworks.EItemState.k_EItemStateInstalled) != 0
-        && (state & (Steamworks.EItemState.k_EItemStateDownloading | Steamworks.EItemState.k_EItemStateDownloadPending | Steamworks.EItemState.k_EItemStateNeedsUpdate)) == 0
-        && Steamworks.SteamUGC.GetItemInstallInfo(id, out _, out string? pinned, 32768, out _)
+    var state = (EItemState)(int)SteamUGC.GetItemState(id);
+    if ((state & EItemState.k_EItemStateInstalled) != 0
+        && (state & (EItemState.k_EItemStateDownloading | EItemState.k_EItemStateDownloadPending | EItemState.k_EItemStateNeedsUpdate)) == 0
+        && SteamUGC.GetItemInstallInfo(id, out _, out string? pinned, 32768, out _)
         && Directory.Exists(pinned) && File.Exists(Path.Combine(pinned, "SubModule.xml")))
     {
         Write(Status(id, value, native));
         return 0;
     }
     bool completed = false;
-    Steamworks.EResult result = Steamworks.EResult.k_EResultNone;
-    using var callback = Steamworks.Callback<Steamworks.DownloadItemResult_t>.Create(r =>
+    EResult result = EResult.k_EResultNone;
+    using var callback = Callback<DownloadItemResult_t>.Create(r =>
     {
         if (r.m_unAppID.m_AppId == AppId && r.m_nPublishedFileId == id)
         {
@@ -58,7 +59,7 @@ try
             result = r.m_eResult;
         }
     });
-    if (!Steamworks.SteamUGC.DownloadItem(id, false))
+    if (!SteamUGC.DownloadItem(id, false))
     {
         Write(new { error = "steam-download-rejected" });
         return 5;
@@ -67,7 +68,7 @@ try
     DateTime report = DateTime.MinValue;
     while (!completed && DateTime.UtcNow < deadline)
     {
-        Steamworks.SteamAPI.RunCallbacks();
+        SteamAPI.RunCallbacks();
         if (DateTime.UtcNow >= report)
         {
             Write(Status(id, value, native, completed));
@@ -75,7 +76,7 @@ try
         }
         Thread.Sleep(50);
     }
-    if (!completed || result != Steamworks.EResult.k_EResultOK)
+    if (!completed || result != EResult.k_EResultOK)
     {
         Write(new { error = "steam-download-failed", result = result.ToString(), timedOut = !completed });
         return 6;
@@ -85,25 +86,25 @@ try
 }
 finally
 {
-    Steamworks.SteamAPI.Shutdown();
+    SteamAPI.Shutdown();
 }
 
-static object Status(Steamworks.PublishedFileId_t id, ulong value, string native, bool allowInstallInfo = true)
+static object Status(PublishedFileId_t id, ulong value, string native, bool allowInstallInfo = true)
 {
-    var state = (Steamworks.EItemState)(int)Steamworks.SteamUGC.GetItemState(id);
-    bool installed = (state & Steamworks.EItemState.k_EItemStateInstalled) != 0
-        && (state & (Steamworks.EItemState.k_EItemStateDownloading | Steamworks.EItemState.k_EItemStateDownloadPending | Steamworks.EItemState.k_EItemStateNeedsUpdate)) == 0;
+    var state = (EItemState)(int)SteamUGC.GetItemState(id);
+    bool installed = (state & EItemState.k_EItemStateInstalled) != 0
+        && (state & (EItemState.k_EItemStateDownloading | EItemState.k_EItemStateDownloadPending | EItemState.k_EItemStateNeedsUpdate)) == 0;
     ulong pinnedSize = 0;
     string directory = "";
     uint authoritativeTimestamp = 0;
     installed &= allowInstallInfo;
     if (installed)
     {
-        installed = Steamworks.SteamUGC.GetItemInstallInfo(id, out pinnedSize, out string? installed_directory, 32768, out authoritativeTimestamp)
+        installed = SteamUGC.GetItemInstallInfo(id, out pinnedSize, out string? installed_directory, 32768, out authoritativeTimestamp)
             && Directory.Exists(installed_directory) && File.Exists(Path.Combine(installed_directory, "SubModule.xml"));
         directory = installed_directory ?? "";
     }
-    Steamworks.SteamUGC.GetItemDownloadInfo(id, out ulong downloaded, out ulong total);
+    SteamUGC.GetItemDownloadInfo(id, out ulong downloaded, out ulong total);
     return new { publishedFileId = value.ToString(), state = (uint)state, installed, directory = installed ? directory : null, pinnedSize, authoritativeTimestamp, downloaded, total };
 }
 
