@@ -40,11 +40,11 @@ try
         Write(Status(id, value, native));
         return 0;
     }
-    var state = (EItemState)(int)SteamUGC.GetItemState(id);
+    var state = (EItemState)SteamUGC.GetItemState(id);
     if ((state & EItemState.k_EItemStateInstalled) != 0
         && (state & (EItemState.k_EItemStateDownloading | EItemState.k_EItemStateDownloadPending | EItemState.k_EItemStateNeedsUpdate)) == 0
-        && SteamUGC.GetItemInstallInfo(id, out _, out string? pinned, 32768, out _)
-        && Directory.Exists(pinned) && File.Exists(Path.Combine(pinned, "SubModule.xml")))
+        && SteamUGC.GetItemInstallInfo(id, out _, out string? installedDirectory, 32768, out _)
+        && Directory.Exists(installedDirectory) && File.Exists(Path.Combine(installedDirectory, "SubModule.xml")))
     {
         Write(Status(id, value, native));
         return 0;
@@ -91,7 +91,7 @@ finally
 
 static object Status(PublishedFileId_t id, ulong value, string native, bool allowInstallInfo = true)
 {
-    var state = (EItemState)(int)SteamUGC.GetItemState(id);
+    var state = (EItemState)SteamUGC.GetItemState(id);
     bool installed = (state & EItemState.k_EItemStateInstalled) != 0
         && (state & (EItemState.k_EItemStateDownloading | EItemState.k_EItemStateDownloadPending | EItemState.k_EItemStateNeedsUpdate)) == 0;
     ulong pinnedSize = 0;
@@ -100,9 +100,9 @@ static object Status(PublishedFileId_t id, ulong value, string native, bool allo
     installed &= allowInstallInfo;
     if (installed)
     {
-        installed = SteamUGC.GetItemInstallInfo(id, out pinnedSize, out string? installed_directory, 32768, out authoritativeTimestamp)
-            && Directory.Exists(installed_directory) && File.Exists(Path.Combine(installed_directory, "SubModule.xml"));
-        directory = installed_directory ?? "";
+        installed = SteamUGC.GetItemInstallInfo(id, out pinnedSize, out string? installedDirectory, 32768, out authoritativeTimestamp)
+            && Directory.Exists(installedDirectory) && File.Exists(Path.Combine(installedDirectory, "SubModule.xml"));
+        directory = installedDirectory ?? "";
     }
     SteamUGC.GetItemDownloadInfo(id, out ulong downloaded, out ulong total);
     return new { publishedFileId = value.ToString(), state = (uint)state, installed, directory = installed ? directory : null, pinnedSize, authoritativeTimestamp, downloaded, total };
