@@ -26,7 +26,7 @@ public struct SteamNetworkingIdentity
 
 public static class SteamUser
 {
-    public static CSteamID GetSteamID() => new(ulong.Parse(File.ReadAllText(Path.Combine(SteamAPI.Running, "user")).Trim()));
+    public static CSteamID GetSteamID() => new(ulong.Parse(File.ReadAllText(Path.Combine(SteamAPI.RunningFolder, "user")).Trim()));
 }
 
 public static class SteamNetworkingMessages
@@ -38,7 +38,7 @@ public static class SteamNetworkingMessages
     {
         var bytes = new byte[cubData];
         System.Runtime.InteropServices.Marshal.Copy(pubData, bytes, 0, (int)cubData);
-        var box = Path.Combine(SteamAPI.Running, "messages", identityRemote.SteamID64.ToString(), nRemoteChannel.ToString());
+        var box = Path.Combine(SteamAPI.RunningFolder, "messages", identityRemote.SteamID64.ToString(), nRemoteChannel.ToString());
         Directory.CreateDirectory(box);
         var name = $"{SteamUser.GetSteamID().m_SteamID}-{Interlocked.Increment(ref sent)}";
         File.WriteAllBytes(Path.Combine(box, name + ".tmp"), bytes);
@@ -149,7 +149,7 @@ public static class SteamAPI
         }
     }
 
-    internal static string Running => Folder ?? throw new InvalidOperationException("SteamAPI.Init was not called");
+    internal static string RunningFolder => Folder ?? throw new InvalidOperationException("SteamAPI.Init was not called");
 }
 
 public static class SteamUtils
@@ -169,8 +169,8 @@ public static class SteamUGC
 {
     static readonly Dictionary<ulong, (ulong Done, ulong Total)> downloads = [];
 
-    static string Published(PublishedFileId_t id) => Path.Combine(SteamAPI.Running, "published", id.m_PublishedFileId.ToString());
-    static string Installed(PublishedFileId_t id) => Path.Combine(SteamAPI.Running, "steamapps", "workshop", "content",
+    static string Published(PublishedFileId_t id) => Path.Combine(SteamAPI.RunningFolder, "published", id.m_PublishedFileId.ToString());
+    static string Installed(PublishedFileId_t id) => Path.Combine(SteamAPI.RunningFolder, "steamapps", "workshop", "content",
         SteamAPI.AppId.ToString(), id.m_PublishedFileId.ToString());
 
     static FileInfo[] Files(string folder) => Directory.Exists(folder)
