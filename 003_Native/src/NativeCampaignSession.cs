@@ -212,8 +212,8 @@ namespace Zalvono.LabMap {
       if (session.owned.IsCurrentlyAtSea) {
         if (visualOfSelectedEntity?.IsMainEntity == true) return false;
         int targetX, targetY;
-        if (visualOfSelectedEntity is SettlementVisual sea) {
-          if (!session.fleet.TryPort(sea.MapEntity.Settlement.StringId, out targetX, out targetY))
+        if (visualOfSelectedEntity is SettlementVisual settlementVisual) {
+          if (!session.fleet.TryPort(settlementVisual.MapEntity.Settlement.StringId, out targetX, out targetY))
             return false;
         } else {
           if (visualOfSelectedEntity != null)
@@ -414,7 +414,7 @@ namespace Zalvono.LabMap {
       };
     }
 
-    void Order(string op, JObject adminCommand = null) {
+    void Order(string op, JObject args = null) {
       if (!inputReady || !accountView || pendingOrder != null ||
           File.Exists(Path.Combine(folder, "action.json"))) return;
       string commandId = Guid.NewGuid().ToString("D");
@@ -425,59 +425,59 @@ namespace Zalvono.LabMap {
             !insideTown || field.Reserved) return;
       } else if (NativePlayerMarket.IsOrder(op)) {
         if (!insideTown || interactionTown?.IsTown != true || !marketAvailable ||
-            adminCommand == null) return;
-        pendingMineOnly = (bool?)adminCommand["mineOnly"] ?? false;
-        foreach (var field in adminCommand.Properties()) body.Add(field.Name, field.Value.DeepClone());
+            args == null) return;
+        pendingMineOnly = (bool?)args["mineOnly"] ?? false;
+        foreach (var field in args.Properties()) body.Add(field.Name, field.Value.DeepClone());
       } else if (NativeFleet.IsOrder(op) || op == "sellItem") {
-        if (adminCommand == null) return;
-        foreach (var field in adminCommand.Properties()) body.Add(field.Name, field.Value.DeepClone());
+        if (args == null) return;
+        foreach (var field in args.Properties()) body.Add(field.Name, field.Value.DeepClone());
       } else if (op == "transferItem") {
-        if (adminCommand == null || fieldTarget == null ||
+        if (args == null || fieldTarget == null ||
             !recipientActors.TryGetValue(fieldTarget, out string actor) ||
-            actor != (string)adminCommand["toActorId"]) return;
+            actor != (string)args["toActorId"]) return;
         foreach (string field in new[] { "toActorId", "itemId", "modifierId", "quantity" })
-          body[field] = adminCommand[field]?.DeepClone();
+          body[field] = args[field]?.DeepClone();
       } else if (op == "chooseHeroCulture") {
-        string cultureId = (string)adminCommand?["cultureId"];
+        string cultureId = (string)args?["cultureId"];
         if (!cultures.CanChoose(cultureId)) return;
         body["cultureId"] = cultureId;
       } else if (op == "chooseHeroName") {
-        if (!canChooseHeroName || adminCommand == null) return;
-        body["name"] = (string)adminCommand["name"];
+        if (!canChooseHeroName || args == null) return;
+        body["name"] = (string)args["name"];
       } else if (op == "meetSpecialRecruiter" || op == "recruitSpecialTroop") {
-        if (!specialRecruiters.InMission || adminCommand == null || !insideTown ||
-            (string)adminCommand["townId"] != interactionTown?.StringId) return;
-        foreach (var field in adminCommand.Properties()) body.Add(field.Name,
+        if (!specialRecruiters.InMission || args == null || !insideTown ||
+            (string)args["townId"] != interactionTown?.StringId) return;
+        foreach (var field in args.Properties()) body.Add(field.Name,
           field.Value.DeepClone());
       } else if (op == "allocateHeroPoints") {
-        if (adminCommand == null ||
-            NativeHeroProgress.AllocationRevision != (long?)adminCommand["expectedRevision"]) return;
+        if (args == null ||
+            NativeHeroProgress.AllocationRevision != (long?)args["expectedRevision"]) return;
         foreach (string field in new[] { "expectedRevision", "attributes", "focus" })
-          body[field] = adminCommand[field].DeepClone();
+          body[field] = args[field].DeepClone();
       } else if (op == "adminGrantSkillXp") {
-        if (!adminAvailable || adminCommand == null ||
+        if (!adminAvailable || args == null ||
             adminList?["adminSkillIds"] is not JArray skills ||
-            !skills.Values<string>().Contains((string)adminCommand["skillId"],
+            !skills.Values<string>().Contains((string)args["skillId"],
               StringComparer.Ordinal)) return;
         foreach (string field in new[] { "targetActorId", "skillId", "rawXp" })
-          body[field] = adminCommand[field].DeepClone();
+          body[field] = args[field].DeepClone();
       } else if (op == "storyStatus" || op == "startStory") {
         if (!adminAvailable || (bool?)adminList?["storyAvailable"] != true) return;
         if (op == "startStory") {
-          if (adminCommand?["storyId"]?.Type != JTokenType.String) return;
-          body["storyId"] = (string)adminCommand["storyId"];
+          if (args?["storyId"]?.Type != JTokenType.String) return;
+          body["storyId"] = (string)args["storyId"];
           if ((string)body["storyId"] == "red_wedding")
-            body["allowRobbDeath"] = (bool?)adminCommand["allowRobbDeath"] == true;
+            body["allowRobbDeath"] = (bool?)args["allowRobbDeath"] == true;
         }
       } else if (op == "adminRoster" || op == "adminAction" || op == "adminBan" ||
           op == "adminResolve" || op == "adminGameplay") {
         if (!adminAvailable) return;
-        if (adminCommand != null) foreach (var field in adminCommand.Properties()) body.Add(field.Name, field.Value.DeepClone());
+        if (args != null) foreach (var field in args.Properties()) body.Add(field.Name, field.Value.DeepClone());
       } else if (op == "siegeTargets" || op == "startSiege") {
         if (!AtSiegeGate()) return;
         body["townId"] = interactionTown.StringId;
         if (op == "startSiege") {
-          if (!Guid.TryParseExact((string)adminCommand?["targetPartyId"], "D", out var partyId) ||
+          if (!Guid.TryParseExact((string)args?["targetPartyId"], "D", out var partyId) ||
               partyId == Guid.Empty) return;
           body["targetPartyId"] = partyId.ToString("D");
         }

@@ -16,7 +16,7 @@ namespace Zalvono.LabMap
 {
     internal static class NativeBinding
     {
-        private static Campaign session;
+        private static Campaign campaign;
         private static readonly Dictionary<Guid, AccountObjects> Accounts = new Dictionary<Guid, AccountObjects>();
         private sealed class AccountObjects
         {
@@ -32,7 +32,7 @@ namespace Zalvono.LabMap
         internal static void ReleaseCampaign()
         {
             Accounts.Clear();
-            session = null;
+            campaign = null;
         }
 
         public static MobileParty AccountParty(Guid actorId, Guid partyId, Settlement town, float x, float y, string heroName = null, bool atSea = false)
@@ -40,9 +40,9 @@ namespace Zalvono.LabMap
             ValidatePosition(x, y);
             if (actorId == Guid.Empty || partyId == Guid.Empty || town == null || !town.IsTown)
                 throw new InvalidDataException("Required account IDs and town");
-            if (session != Campaign.Current)
+            if (campaign != Campaign.Current)
             {
-                Accounts.Clear(); session = Campaign.Current;
+                Accounts.Clear(); campaign = Campaign.Current;
             }
             // Keep native object IDs short and re-run
             // under the same lab actor/party to restore rather than duplicating.
@@ -100,9 +100,9 @@ namespace Zalvono.LabMap
         {
             TextObject text = new TextObject(display, null);
             account.Hero.SetName(text, text);
-            TextObject half = new TextObject("Дом «" + display + "»", null);
-            AccessTools.PropertySetter(typeof(Clan), "Name").Invoke(account.Clan, new object[] { half });
-            AccessTools.PropertySetter(typeof(Clan), "InformalName").Invoke(account.Clan, new object[] { half });
+            TextObject clanName = new TextObject("Дом «" + display + "»", null);
+            AccessTools.PropertySetter(typeof(Clan), "Name").Invoke(account.Clan, new object[] { clanName });
+            AccessTools.PropertySetter(typeof(Clan), "InformalName").Invoke(account.Clan, new object[] { clanName });
             account.Name = display;
         }
 

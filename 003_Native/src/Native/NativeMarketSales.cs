@@ -11,17 +11,17 @@ namespace Zalvono.LabMap
 {
     internal sealed class NativeMarketSales
     {
-        JArray offers; string town, epoch; long gold; int item, quantity; JObject Bid => offers != null && item < offers.Count ? offers[item] as JObject : null;
+        JArray offers; string town, epoch; long gold; int offerIndex, quantityIndex; JObject Bid => offers != null && offerIndex < offers.Count ? offers[offerIndex] as JObject : null;
         int Max => (int?)Bid?["available"] ?? 0; int[] Quantities => new[] {1, 5, Max}.Where(n => n > 0 && n <= Max).Distinct().ToArray();
-        int Count => Quantities.ElementAtOrDefault(quantity);
+        int Count => Quantities.ElementAtOrDefault(quantityIndex);
         internal bool Observe(JObject packet)
         {
             JArray source = packet["saleOffers"] as JArray; string place = (string)packet["currentSettlementId"]; long funds = (long?)packet["townGold"] ?? 0; string stream = (string)packet["streamEpoch"];
             bool changed = town != place || epoch != stream || gold != funds || !JToken.DeepEquals(offers, source);
             string prior = town == place && epoch == stream ? (string)Bid?["itemId"] : null;
             string mod = (string)Bid?["modifierId"];
-            town = place; epoch = stream; offers = source; gold = funds; item = Math.Max(0, Array.FindIndex(offers?.OfType<JObject>().ToArray() ?? Array.Empty<JObject>(), b => (string)b["itemId"] == prior && (string)b["modifierId"] == mod));
-            if (prior != (string)Bid?["itemId"] || quantity >= Quantities.Length) quantity = 0;
+            town = place; epoch = stream; offers = source; gold = funds; offerIndex = Math.Max(0, Array.FindIndex(offers?.OfType<JObject>().ToArray() ?? Array.Empty<JObject>(), b => (string)b["itemId"] == prior && (string)b["modifierId"] == mod));
+            if (prior != (string)Bid?["itemId"] || quantityIndex >= Quantities.Length) quantityIndex = 0;
             return changed;
         }
         string ItemName()
@@ -56,11 +56,11 @@ namespace Zalvono.LabMap
             });
             starter.AddGameMenuOption(menu, "wrp_sell_choose", "Другой предмет для продажи", args => available(args) && offers?.Count > 1, _ =>
             {
-                item = (item + 1) % offers.Count; quantity = 0; GameMenu.SwitchToMenu(menu);
+                offerIndex = (offerIndex + 1) % offers.Count; quantityIndex = 0; GameMenu.SwitchToMenu(menu);
             });
             starter.AddGameMenuOption(menu, "wrp_sell_count", "Изменить количество на продажу", args => available(args) && Quantities.Length > 1, _ =>
             {
-                quantity = (quantity + 1) % Quantities.Length; GameMenu.SwitchToMenu(menu);
+                quantityIndex = (quantityIndex + 1) % Quantities.Length; GameMenu.SwitchToMenu(menu);
             });
         }
     }

@@ -41,8 +41,8 @@ internal static class NativeFieldObjects
             stream.CopyTo(memory);
             return memory.ToArray();
         });
-        var tuples = "wrp-field-content-v1\n" + string.Join("\n", names.Select(n => Hash(files[n]))) + "\n";
-        if (!string.Equals(Hash(Encoding.ASCII.GetBytes(tuples)), fingerprint, System.StringComparison.Ordinal))
+        var manifest = "wrp-field-content-v1\n" + string.Join("\n", names.Select(n => Hash(files[n]))) + "\n";
+        if (!string.Equals(Hash(Encoding.ASCII.GetBytes(manifest)), fingerprint, System.StringComparison.Ordinal))
         {
             throw new System.IO.InvalidDataException("Состав бойцов приватной миссии отличается от пакета клиента.");
         }
