@@ -260,8 +260,7 @@ namespace Zalvono.LabMap {
         dy = Math.Sign(Math.Round(target.Y) - current.Y);
         if (dx == 0 && dy == 0) { route.Dequeue(); continue; }
         if (owned.IsCurrentlyAtSea) {
-          var sea = current;
-          if (NativeSeaNavigation.CanStep((int)sea.X, (int)sea.Y, dx, dy)) return true;
+          if (NativeSeaNavigation.CanStep((int)current.X, (int)current.Y, dx, dy)) return true;
           route.Clear();
           break;
         }

@@ -62,7 +62,7 @@ namespace Zalvono.LabMap {
 					lifeRules = new CampaignLifeRules(current);
 				}
 				foreach (KeyValuePair<MethodBase, object> item in values) {
-					if (!Equals(((MethodInfo)item.Key).Invoke(null, null), item.Value)) {
+					if (!Equals(item.Key.Invoke(null, null), item.Value)) {
 						throw new InvalidDataException("Engine rejected world difficulty " + item.Key.Name);
 					}
 				}

@@ -137,7 +137,7 @@ namespace Zalvono.LabMap {
 				return;
 			}
 			if (!IPAddress.TryParse((string)grant["address"], out IPAddress address) ||
-					(int)grant["port"] < 1 || (int)grant["port"] > 65535 ||
+					(int)grant["port"] < 1 || (int)grant["port"] > IPEndPoint.MaxPort ||
 					(int)grant["peerIndex"] < 0 || (int)grant["peerIndex"] > 1023) {
 				return;
 			}

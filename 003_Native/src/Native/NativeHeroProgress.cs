@@ -59,8 +59,8 @@ namespace Zalvono.LabMap
             if (authoritative == null || Hero.MainHero != authoritative || __instance.Hero != authoritative) return true;
             if (!__instance.IsThereAnyChanges()) { return false; }
             if (__instance.PerkSelection.IsAnyPerkSelected()) { Notice("Сохранение перков в этом мире пока недоступно."); }
-            long p; if (!AllocationRevision.HasValue) { Notice("В этом мире распределение очков недоступно."); return false; } p = AllocationRevision.Value;
-            var body = NativeAllocation.Draft(__instance, p); if (body != null && Submit?.Invoke(body) != true) { Notice("Не удалось отправить выбор. Откройте экран персонажа после восстановления связи."); }
+            if (!AllocationRevision.HasValue) { Notice("В этом мире распределение очков недоступно."); return false; }
+            var body = NativeAllocation.Draft(__instance, AllocationRevision.Value); if (body != null && Submit?.Invoke(body) != true) { Notice("Не удалось отправить выбор. Откройте экран персонажа после восстановления связи."); }
             return false;
         }
         static bool AllowLocalXp(HeroDeveloper __instance) { return authoritative == null || authoritative != Hero.MainHero || __instance.Hero != authoritative; }
