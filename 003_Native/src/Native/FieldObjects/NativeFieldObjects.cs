@@ -11,8 +11,7 @@ using TaleWorlds.Core;
 using TaleWorlds.MountAndBlade;
 using static TaleWorlds.MountAndBlade.MultiplayerClassDivisions;
 using TaleWorlds.ObjectSystem;
-using NetworkMessage = TaleWorlds.MountAndBlade.Network.Messages.GameNetworkMessage;
-using CompressionInfo = TaleWorlds.MountAndBlade.CompressionInfo.UnsignedInteger;
+using TaleWorlds.MountAndBlade.Network.Messages;
 
 namespace Zalvono.LabMap;
 
@@ -73,11 +72,11 @@ internal static class NativeFieldObjects
                 try
                 {
                     foreach (var target in new[] {
-                        (Name: nameof(NetworkMessage.ReadObjectReferenceFromPacket), Patch: nameof(Read)),
-                        (Name: nameof(NetworkMessage.WriteObjectReferenceToPacket), Patch: nameof(Write))
+                        (Name: nameof(GameNetworkMessage.ReadObjectReferenceFromPacket), Patch: nameof(Read)),
+                        (Name: nameof(GameNetworkMessage.WriteObjectReferenceToPacket), Patch: nameof(Write))
                     })
                     {
-                        harmony.Patch(AccessTools.Method(typeof(NetworkMessage), target.Name), new HarmonyMethod(
+                        harmony.Patch(AccessTools.Method(typeof(GameNetworkMessage), target.Name), new HarmonyMethod(
                             typeof(NativeFieldObjects), target.Patch));
                     }
                     harmony.Patch(AccessTools.Method(typeof(MultiplayerClassDivisions),
@@ -106,7 +105,7 @@ internal static class NativeFieldObjects
         }
         return true;
     }
-    private static bool Read(MBObjectManager objectManager, CompressionInfo compressionInfo,
+    private static bool Read(MBObjectManager objectManager, CompressionInfo.UnsignedInteger compressionInfo,
         ref bool bufferReadValid, ref MBObjectBase __result)
     {
         var content = System.Threading.Volatile.Read(ref active);
@@ -114,20 +113,20 @@ internal static class NativeFieldObjects
         {
             return true;
         }
-        var identity = NetworkMessage.ReadUintFromPacket(compressionInfo, ref bufferReadValid);
+        var identity = GameNetworkMessage.ReadUintFromPacket(compressionInfo, ref bufferReadValid);
         __result = bufferReadValid && identity != 0
             ? content.Decode(identity, objectManager)
             : null;
         return false;
     }
-    private static bool Write(MBObjectBase value, CompressionInfo compressionInfo)
+    private static bool Write(MBObjectBase value, CompressionInfo.UnsignedInteger compressionInfo)
     {
         var content = System.Threading.Volatile.Read(ref active);
         if (content is null || value is null || !content.TryEncode(value, out var identity))
         {
             return true;
         }
-        NetworkMessage.WriteUintToPacket(identity, compressionInfo);
+        GameNetworkMessage.WriteUintToPacket(identity, compressionInfo);
         return false;
     }
 }
