@@ -7,16 +7,16 @@ namespace Zalvono.LabMap;
 internal static class NativeAdministration
 {
     internal static void Open(
-        Newtonsoft.Json.Linq.JObject roster,
+        JObject roster,
         Action<string, string, int> submit,
         Action<string> resolve,
         Action<string> nextPage,
-        Newtonsoft.Json.Linq.JObject resolved = null,
-        Action<Newtonsoft.Json.Linq.JObject> gameplay = null,
+        JObject resolved = null,
+        Action<JObject> gameplay = null,
         Action stories = null)
     {
-        var online = (Newtonsoft.Json.Linq.JArray)roster["online"];
-        var restrictions = (Newtonsoft.Json.Linq.JArray)roster["restrictions"];
+        var online = (JArray)roster["online"];
+        var restrictions = (JArray)roster["restrictions"];
         var choices = new List<TaleWorlds.Core.InquiryElement>();
         var available = gameplay != null && (bool?)roster["gameplayAvailable"] == true;
         var personal = (bool?)roster["personalMode"] == true;
@@ -96,7 +96,7 @@ internal static class NativeAdministration
             }
             if (target.Identifier is string key && (key == "mode" || key == "personalGold" || key == "personalItem"))
             {
-                var args = new Newtonsoft.Json.Linq.JObject
+                var args = new JObject
                 {
                     ["action"] = key == "mode" ? "setPersonalMode" : key
                 };
@@ -135,10 +135,10 @@ internal static class NativeAdministration
                         "Нужны 17 цифр.")));
                 return;
             }
-            Target((Newtonsoft.Json.Linq.JObject)target.Identifier);
+            Target((JObject)target.Identifier);
         }
 
-        void Target(Newtonsoft.Json.Linq.JObject entry)
+        void Target(JObject entry)
         {
             var id = (string)entry["actorId"];
             var actions = new List<TaleWorlds.Core.InquiryElement>();
@@ -156,7 +156,7 @@ internal static class NativeAdministration
             {
                 actions.Add(new TaleWorlds.Core.InquiryElement("grantGold", "Выдать золото", null));
                 actions.Add(new TaleWorlds.Core.InquiryElement("grantItem", "Выдать предмет", null));
-                if ((roster["adminSkillIds"] as Newtonsoft.Json.Linq.JArray)?.Count > 0)
+                if ((roster["adminSkillIds"] as JArray)?.Count > 0)
                 {
                     actions.Add(new TaleWorlds.Core.InquiryElement("grantSkillXp", "Выдать опыт навыка", null));
                 }
@@ -197,7 +197,7 @@ internal static class NativeAdministration
             Choose(Label(entry), id, actions, selected =>
             {
                 var action = (string)selected.Identifier;
-                var args = new Newtonsoft.Json.Linq.JObject
+                var args = new JObject
                 {
                     ["action"] = action,
                     ["targetActorId"] = id
@@ -256,7 +256,7 @@ internal static class NativeAdministration
             });
         }
 
-        void ConfirmAmount(Newtonsoft.Json.Linq.JObject args, string recipient)
+        void ConfirmAmount(JObject args, string recipient)
         {
             var action = (string)args["action"];
 
@@ -293,7 +293,7 @@ internal static class NativeAdministration
             if (action == "grantSkillXp")
             {
                 var skills = new List<TaleWorlds.Core.InquiryElement>();
-                foreach (var token in (Newtonsoft.Json.Linq.JArray)roster["adminSkillIds"])
+                foreach (var token in (JArray)roster["adminSkillIds"])
                 {
                     var skillId = (string)token;
                     var skill = TaleWorlds.ObjectSystem.MBObjectManager.Instance
@@ -314,8 +314,8 @@ internal static class NativeAdministration
             }
             else if (action == "personalItem" || action == "grantItem")
             {
-                var ids = (roster["adminItemIds"] as Newtonsoft.Json.Linq.JArray) ??
-                    new Newtonsoft.Json.Linq.JArray();
+                var ids = (roster["adminItemIds"] as JArray) ??
+                    new JArray();
                 var catalogue = new List<TaleWorlds.Core.InquiryElement>();
                 foreach (var token in ids)
                 {
@@ -344,7 +344,7 @@ internal static class NativeAdministration
             }
         }
 
-        void Confirm(Newtonsoft.Json.Linq.JObject args, string summary)
+        void Confirm(JObject args, string summary)
         {
             TaleWorlds.Library.InformationManager.ShowInquiry(new TaleWorlds.Library.InquiryData(
                 "Подтверждение",
@@ -358,17 +358,17 @@ internal static class NativeAdministration
         }
     }
 
-    internal static void Stories(Newtonsoft.Json.Linq.JObject page, Action<Newtonsoft.Json.Linq.JObject> start)
+    internal static void Stories(JObject page, Action<JObject> start)
     {
         if (page["canStart"]?.Value<bool?>() != true ||
-            page["stories"] is not Newtonsoft.Json.Linq.JArray stories)
+            page["stories"] is not JArray stories)
         {
             return;
         }
         var choices = new List<TaleWorlds.Core.InquiryElement>();
         foreach (var token in stories)
         {
-            var story = (Newtonsoft.Json.Linq.JObject)token;
+            var story = (JObject)token;
             var status = (string)story["status"] switch
             {
                 "waiting" => "ожидает запуска",
@@ -388,7 +388,7 @@ internal static class NativeAdministration
             choices,
             element =>
             {
-                var story = (Newtonsoft.Json.Linq.JObject)element.Identifier;
+                var story = (JObject)element.Identifier;
                 var id = (string)story["id"];
                 var name = (string)story["name"];
                 var requirement = (string)story["requirement"];
@@ -420,7 +420,7 @@ internal static class NativeAdministration
                 }
                 void Start(bool death)
                 {
-                    var args = new Newtonsoft.Json.Linq.JObject { ["storyId"] = id };
+                    var args = new JObject { ["storyId"] = id };
                     if (id == "red_wedding")
                     {
                         args["allowRobbDeath"] = death;
@@ -459,7 +459,7 @@ internal static class NativeAdministration
             .GetObject<TaleWorlds.Core.ItemObject>(id)?.Name?.ToString() ?? id;
     }
 
-    private static string Label(Newtonsoft.Json.Linq.JToken entry)
+    private static string Label(JToken entry)
     {
         return (string)entry["heroName"] ?? "Странник " + ((string)entry["actorId"]).Substring(0, 8);
     }

@@ -105,7 +105,7 @@ namespace Zalvono.LabMap {
     bool canChooseHeroName;
     bool nameHintShown;
     JObject adminList;
-    readonly Queue<TaleWorlds.Library.Vec2> route = new Queue<TaleWorlds.Library.Vec2>();
+    readonly Queue<Vec2> route = new Queue<Vec2>();
     MobileParty fieldTarget;
     bool targetWasNear;
     long nextRouteStep;

@@ -230,7 +230,7 @@ namespace Zalvono.LabMap {
 			try {
 				return JObject.Parse(System.Text.Encoding.UTF8.GetString(bytes));
 			} finally {
-				System.Array.Clear(bytes, 0, bytes.Length);
+				Array.Clear(bytes, 0, bytes.Length);
 			}
 		}
 

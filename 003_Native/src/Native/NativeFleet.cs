@@ -137,7 +137,7 @@ internal sealed class NativeFleet
                 GameMenu.SwitchToMenu(menu);
             });
         Add("select", "Выбрать судно", () => Moored.Length > 1, () => true,
-            () => "Ваши суда: " + TaleWorlds.ObjectSystem.MBObjectManager.Instance
+            () => "Ваши суда: " + MBObjectManager.Instance
                 .GetObject<ShipHull>((string)Docked["hullId"])?.Name
                 + $" ({selected + 1} из {Moored.Length})",
             () =>
