@@ -1,4 +1,4 @@
-// Test host: the Bannerlord stand-in's runner with the mod, as its own process, plus two commands of the
+// Test host: the Bannerlord stand-in's runner with the mod, as its own process, plus commands of the
 // tests' own: "begin" does what the mod's Begin does once the digest of day-one.sav matched (the session is
 // selected and the campaign is loaded through the Coop mod's GameStateInterface, here the stand-in's save),
 // "value <type> <property>" prints a static engine value as "[value] ...", "age <heroId>" lets a hero die of
