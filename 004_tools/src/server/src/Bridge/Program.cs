@@ -34,7 +34,7 @@ internal class Program {
     using var commandsArrived = new SemaphoreSlim(0, 1);
     using var rendererArrived = new SemaphoreSlim(0, 1);
     using var gameLifetime = new CancellationTokenSource();
-    using var endpointSource = new FileArrival(folder, SignalArrival);
+    using var arrivals = new FileArrival(folder, SignalArrival);
     var waitTimeout = TimeSpan.FromMilliseconds(
       order.TryGetProperty("timeoutMs", out var timeoutValue) && timeoutValue.TryGetInt32(out var parsedWaitTimeout)
         ? Math.Clamp(parsedWaitTimeout, 5_000, 300_000)
@@ -153,8 +153,8 @@ internal class Program {
       long? connectedMs = null;
       long? authenticatedMs = null;
       long? firstSnapshotMs = null;
-      var opening = Environment.GetEnvironmentVariable("WRP_PEER_SERVER") ?? throw new ArgumentException("WRP_PEER_SERVER");
-      using var document = JsonDocument.Parse(opening);
+      var serverProfile = Environment.GetEnvironmentVariable("WRP_PEER_SERVER") ?? throw new ArgumentException("WRP_PEER_SERVER");
+      using var document = JsonDocument.Parse(serverProfile);
       var server = document.RootElement;
       var options = new ProtocolOptions {
         WorldId = Str(server, "worldId"),
@@ -911,10 +911,7 @@ internal class Program {
             measuringJoin = false;
             return;
           } catch (ProtocolFault fault) when (fault.Code == "join_busy" && busyWait.Elapsed < options.MaxJoinAge) {
-            var cap = 1000;
-            var initial = 100;
-            var shift = Math.Min(busyReplies++, 4);
-            var bound = Math.Min(cap, initial << shift);
+            var bound = Math.Min(1000, 100 << Math.Min(busyReplies++, 4));
             await Task.Delay(Random.Shared.Next(bound / 2, bound + 1), gameLifetime.Token);
           } catch (ProtocolFault fault) when (fault.Code == "resync_required") {
             attempt++;
@@ -990,16 +987,16 @@ internal class Program {
         }
         var gold = response.TryGetProperty("townGold", out var goldValue) && goldValue.ValueKind == JsonValueKind.Number
             ? goldValue.GetInt64() : (long?)null;
-        var exceptionalOffer = false;
+        var specialOfferChanged = false;
         if (capabilities.Contains("special-recruiters") && (specialTown != townId || shopTown != townId)) {
           var details = Call(new { op = "specialRecruitOffers" }).GetProperty("view");
           if (Str(details, "townId") != townId) throw new ProtocolFault("resync_required");
           var current = details.GetProperty("offer");
-          exceptionalOffer = !JsonElement.DeepEquals(specialOffer, current);
+          specialOfferChanged = !JsonElement.DeepEquals(specialOffer, current);
           specialOffer = current.Clone();
           specialTown = townId;
         }
-        var changed = exceptionalOffer || townId != shopTown || !JsonElement.DeepEquals(items, shopItems) ||
+        var changed = specialOfferChanged || townId != shopTown || !JsonElement.DeepEquals(items, shopItems) ||
             !JsonElement.DeepEquals(houseRecruitment, houseOffer) ||
             !JsonElement.DeepEquals(bids, saleOffers) || gold != townGold;
         saleOffers = bids.Clone();
@@ -1044,7 +1041,7 @@ internal class Program {
           .ThenBy(t => t.Id, StringComparer.Ordinal)
           .FirstOrDefault()?.Id;
         revision = ++projectionRevision;
-        var bagChanged = !bagReferences || bagEpoch != replica.StreamEpoch || renderedBag != (object)replica.ItemStacks;
+        var bagChanged = !bagReferences || bagEpoch != replica.StreamEpoch || renderedBag != replica.ItemStacks;
         if (bagChanged) {
           bagRevision = revision;
           bagEpoch = replica.StreamEpoch;
