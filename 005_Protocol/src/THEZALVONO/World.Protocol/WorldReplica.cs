@@ -8,10 +8,10 @@ namespace Zalvono.World.Protocol;
 
 public sealed class WorldReplica
 {
-	string wh;
-	ProtocolOptions wi; int wj; bool wk;
+	string actorId;
+	ProtocolOptions options; int schemaVersion; bool positionBatches;
 	public WorldReplica(string actorId,ProtocolOptions options,int schemaVersion=1,bool positionBatches=false)
-	=>(wh,wi,wj,wk)=(actorId,options,schemaVersion,positionBatches);
+	=>(this.actorId,this.options,this.schemaVersion,this.positionBatches)=(actorId,options,schemaVersion,positionBatches);
 	public string? StreamEpoch{get;private set;}
 	public string? SnapshotId{get;private set;}
 	public string? Hash{get;private set;}
@@ -39,10 +39,10 @@ public sealed class WorldReplica
 	{
 		Wire.Fields(row,"actorId","x","y","partyId","heroName","shipHull","shipModel");
 		return new WorldParty(Wire.Str(row,"actorId"),Wire.Int(row,"x"),Wire.Int(row,"y"),
-			row.TryGetProperty("partyId",out var party)?Wire.Str(row,"partyId"):null)
-		{HeroName=row.TryGetProperty("heroName",out var heroName)?Wire.Str(row,"heroName",32):null,
-		ShipHull=row.TryGetProperty("shipHull",out var hull)?Wire.Str(row,"shipHull"):null,
-		ShipModel=row.TryGetProperty("shipModel",out var model)?Wire.Str(row,"shipModel",64):null};
+			row.TryGetProperty("partyId",out _)?Wire.Str(row,"partyId"):null)
+		{HeroName=row.TryGetProperty("heroName",out _)?Wire.Str(row,"heroName",32):null,
+		ShipHull=row.TryGetProperty("shipHull",out _)?Wire.Str(row,"shipHull"):null,
+		ShipModel=row.TryGetProperty("shipModel",out _)?Wire.Str(row,"shipModel",64):null};
 	}
 	static WorldTown Town(JsonElement row)
 	{
@@ -57,36 +57,36 @@ public sealed class WorldReplica
 		// A protocol fault aborts the caller's command without mutating this
 		// replica.
 		Require(StreamEpoch is null&&Wire.Get(packet,"ok").ValueKind==JsonValueKind.True&&Wire.Str(packet,"type")=="snapshot"&&
-			Wire.Str(packet,"worldId")==wi.WorldId&&Wire.Str(packet,"buildHash")==wi.BuildHash&&
-			Wire.Str(packet,"contentHash")==wi.ContentHash&&wj is>=1 and<=5&&
-			Wire.Int(packet,"schemaVersion")==wj&&Wire.Number(packet,"writerEpoch")>0);
+			Wire.Str(packet,"worldId")==options.WorldId&&Wire.Str(packet,"buildHash")==options.BuildHash&&
+			Wire.Str(packet,"contentHash")==options.ContentHash&&schemaVersion is>=1 and<=5&&
+			Wire.Int(packet,"schemaVersion")==schemaVersion&&Wire.Number(packet,"writerEpoch")>0);
 		var state=Wire.Get(packet,"body");
 		var body=Wire.Bytes(state);
 		var hash=Wire.Str(packet,"hash");
-		Require(body.Length<=wi.MaxSnapshotBytes&&body.Length==Wire.Int(packet,"snapshotBytes")&&
-			Wire.Hash(body)==hash&&Wire.Str(state,"actorId")==wh);
+		Require(body.Length<=options.MaxSnapshotBytes&&body.Length==Wire.Int(packet,"snapshotBytes")&&
+			Wire.Hash(body)==hash&&Wire.Str(state,"actorId")==actorId);
 		string? town=null;
 		EncounterView? encounter=null;
 		var troops=new Dictionary<string,TroopStack>();
 		var offers=new Dictionary<string,RecruitOffer>();
-		if(wj>=4)
+		if(schemaVersion>=4)
 		{
-			Wire.Fields(state,wj==5?["actorId","gold","itemStacks","parties","towns","generation",
+			Wire.Fields(state,schemaVersion==5?["actorId","gold","itemStacks","parties","towns","generation",
 				"cellX","cellY","currentSettlementId","ownTroops","recruitOffers","ownEncounter"]
 			:["actorId","gold","itemStacks","parties","towns","generation","cellX","cellY",
 			"currentSettlementId","ownTroops","recruitOffers"]);
-			if(wj==5)encounter=ReadEncounter(state);
+			if(schemaVersion==5)encounter=ReadEncounter(state);
 			town=Settlement(state);offers=ReadOffers(state,town);
 			foreach(var row in Array(state,"ownTroops")){Wire.Fields(row,"troopId","quantity");
 			var troopStack=new TroopStack(Wire.Str(row,"troopId"),Wire.Int(row,"quantity"));
 			Require(troopStack.Quantity>0&&troops.TryAdd(troopStack.TroopId,troopStack));}
 		}
-		else if(wj==3)
+		else if(schemaVersion==3)
 		{
 			Wire.Fields(state,"actorId","gold","itemStacks","parties","towns","generation","cellX","cellY","currentSettlementId");
 			town=Settlement(state);
 		}
-		else Wire.Fields(state,"actorId","gold",wj==1?"inventory":"itemStacks","parties","towns","generation","cellX","cellY");
+		else Wire.Fields(state,"actorId","gold",schemaVersion==1?"inventory":"itemStacks","parties","towns","generation","cellX","cellY");
 		var parties=new Dictionary<string,WorldParty>(StringComparer.Ordinal);
 		foreach(var row in Array(state,"parties"))
 		{
@@ -97,9 +97,9 @@ public sealed class WorldReplica
 		{
 			var entity=Town(row);Require(towns.TryAdd(entity.Id,entity));
 		}
-		Require(parties.ContainsKey(wh)&&parties.Count+towns.Count<=wi.MaxSnapshotEntities);
+		Require(parties.ContainsKey(actorId)&&parties.Count+towns.Count<=options.MaxSnapshotEntities);
 		var inventory=new List<string>();var stacks=new Dictionary<(string,string),ItemStack>();
-		if(wj==1)foreach(var item in Array(state,"inventory"))
+		if(schemaVersion==1)foreach(var item in Array(state,"inventory"))
 		{
 			Require(item.ValueKind==JsonValueKind.String);inventory.Add(item.GetString()!);
 		}
@@ -139,7 +139,7 @@ public sealed class WorldReplica
 			Wire.Str(packet,"streamEpoch")==StreamEpoch);
 		var through=Wire.Number(packet,"through");
 		long? age=WorldAgeMs;
-		if(wj>=4&&packet.TryGetProperty("worldAgeMs",out _))
+		if(schemaVersion>=4&&packet.TryGetProperty("worldAgeMs",out _))
 		{
 			var incoming=Wire.Number(packet,"worldAgeMs");Require(incoming>=0);
 			age=Math.Max(incoming,WorldAgeMs??0);
@@ -162,12 +162,12 @@ public sealed class WorldReplica
 		{
 			var seq=Wire.Number(entry,"seq");Require(seq>0&&(lastSeq==-1||seq==lastSeq+1));
 			lastSeq=seq;if(seq<=Through)continue;Require(seq==nextThrough+1);nextThrough=seq;
-			var entryTick=Wire.Number(entry,"tick");var stream=Wire.Number(entry,"appliedSeq");
-			Require(entryTick>=tick&&stream>=appliedSeq);
-			tick=entryTick;appliedSeq=stream;
+			var entryTick=Wire.Number(entry,"tick");var entryAppliedSeq=Wire.Number(entry,"appliedSeq");
+			Require(entryTick>=tick&&entryAppliedSeq>=appliedSeq);
+			tick=entryTick;appliedSeq=entryAppliedSeq;
 			if(entry.TryGetProperty("positions",out var batch))
 			{
-				Require(wj==5&&wk&&Wire.Number(entry,"generation")==generation);
+				Require(schemaVersion==5&&positionBatches&&Wire.Number(entry,"generation")==generation);
 				Wire.Fields(entry,"seq","tick","appliedSeq","generation","positions");
 				Require(!entry.TryGetProperty("op",out _)&&batch.ValueKind==JsonValueKind.Array&&
 					batch.GetArrayLength()>0&&batch.GetArrayLength()<=parties.Count);
@@ -177,11 +177,11 @@ public sealed class WorldReplica
 					Require(pair.ValueKind==JsonValueKind.Array&&pair.GetArrayLength()==3&&
 						pair[0].ValueKind==JsonValueKind.String&&pair[1].ValueKind==JsonValueKind.Number&&
 						pair[2].ValueKind==JsonValueKind.Number);
-					var partyId=pair[0].GetString()!;
-					if(!seen.Add(partyId)||!parties.TryGetValue(partyId,out var current)||
+					var partyActorId=pair[0].GetString()!;
+					if(!seen.Add(partyActorId)||!parties.TryGetValue(partyActorId,out var current)||
 						!pair[1].TryGetInt32(out var x)||!pair[2].TryGetInt32(out var y))
 						throw new ProtocolFault("invalid_projection");
-					parties[partyId]=current with{X=x,Y=y};
+					parties[partyActorId]=current with{X=x,Y=y};
 				}
 				continue;
 			}
@@ -190,7 +190,7 @@ public sealed class WorldReplica
 			if(entity=="interest")
 			{
 				// A room move begins a new visibility envelope.
-				Require(kind=="change"&&id==wh&&Wire.Number(value,"generation")==generation+1);
+				Require(kind=="change"&&id==actorId&&Wire.Number(value,"generation")==generation+1);
 				generation++;
 				cellX=Wire.Int(value,"cellX");cellY=Wire.Int(value,"cellY");
 			}
@@ -200,27 +200,27 @@ public sealed class WorldReplica
 				case "interest":
 					continue;
 				case "private":
-					Require(kind=="update"&&id==wh);
-					if(wj==5&&value.TryGetProperty("ownEncounter",out _))
+					Require(kind=="update"&&id==actorId);
+					if(schemaVersion==5&&value.TryGetProperty("ownEncounter",out _))
 					{
 						Wire.Fields(value,"ownEncounter");encounter=ReadEncounter(value);continue;
 					}
-					if(wj>=3&&value.TryGetProperty("currentSettlementId",out _))
+					if(schemaVersion>=3&&value.TryGetProperty("currentSettlementId",out _))
 					{
-						if(wj>=4)Wire.Fields(value,"currentSettlementId","recruitOffers");
+						if(schemaVersion>=4)Wire.Fields(value,"currentSettlementId","recruitOffers");
 						else Wire.Fields(value,"currentSettlementId");
 						town=Settlement(value);
-						if(wj<4)continue;
+						if(schemaVersion<4)continue;
 						offers=ReadOffers(value,town);continue;
 					}
-					if(wj==5&&value.TryGetProperty("houseTroop",out var house))
+					if(schemaVersion==5&&value.TryGetProperty("houseTroop",out var house))
 					{
 						Wire.Fields(value,"houseTroop","gold");Wire.Fields(house,"troopId","quantity");
-						var houseId=Wire.Str(house,"troopId");var quantity=Wire.Int(house,"quantity");
+						var troopId=Wire.Str(house,"troopId");var quantity=Wire.Int(house,"quantity");
 						gold=Wire.Int(value,"gold");Require(quantity>0&&gold>=0&&town is not null);
-						troops[houseId]=new TroopStack(houseId,quantity);continue;
+						troops[troopId]=new TroopStack(troopId,quantity);continue;
 					}
-					if(wj>=4&&value.TryGetProperty("troopId",out _))
+					if(schemaVersion>=4&&value.TryGetProperty("troopId",out _))
 					{
 						var hasTroop=value.TryGetProperty("gold",out _);
 						if(hasTroop)Wire.Fields(value,"townId","troopId","available","gold","quantity");
@@ -232,7 +232,7 @@ public sealed class WorldReplica
 						gold=Wire.Int(value,"gold");var quantity=Wire.Int(value,"quantity");
 						Require(gold>=0&&quantity>0);troops[troopId]=new TroopStack(troopId,quantity);continue;
 					}
-					if(wj>=2&&value.TryGetProperty("stack",out var stackValue))
+					if(schemaVersion>=2&&value.TryGetProperty("stack",out var stackValue))
 					{
 						Wire.Fields(value,"gold","stack");
 						var stack=Stack(stackValue);var key=(stack.ItemId,stack.ModifierId);
@@ -252,7 +252,7 @@ public sealed class WorldReplica
 			}
 		}
 		Require(through>=0&&(lastSeq==-1?through<=Through:through==lastSeq)&&
-			parties.ContainsKey(wh)&&parties.Count+towns.Count<=wi.MaxSnapshotEntities);
+			parties.ContainsKey(actorId)&&parties.Count+towns.Count<=options.MaxSnapshotEntities);
 		OwnTroops=troops;RecruitOffers=offers;Parties=parties;Towns=towns;Gold=gold;
 		if(stacks is not null)ItemStacks=stacks;
 		CurrentSettlementId=town;CellX=cellX;CellY=cellY;Generation=generation;Through=nextThrough;
@@ -273,8 +273,8 @@ public sealed class WorldReplica
 		var encounter=new EncounterView(encounterId,attacker,defender,attackerParty,defenderParty,phase,winner);
 		Require(encounter.AttackerActorId!=encounter.DefenderActorId&&
 			encounter.AttackerPartyId!=encounter.DefenderPartyId&&
-			(encounter.AttackerActorId.ToString("D")==wh||
-			encounter.DefenderActorId.ToString("D")==wh));
+			(encounter.AttackerActorId.ToString("D")==actorId||
+			encounter.DefenderActorId.ToString("D")==actorId));
 		Require(encounter.Phase switch
 		{
 			"active"=>!encounter.WinnerPartyId.HasValue,
