@@ -317,9 +317,9 @@ public sealed class WorldProtocol
             Wire.Fields(request, "commandId", "shipId");
             command = Wire.Json(new { shipId = Id("shipId") });
         }
-        var command_id = Id("commandId");
+        var commandId = Id("commandId");
         var result = fleets.FleetCommand(actor.ActorId, actor.SessionEpoch,
-            command_id, op, command);
+            commandId, op, command);
         if (PublishReceipt(result.AppliedSeq, result.Replayed))
         {
             if (op == "buyShip")
@@ -355,7 +355,7 @@ public sealed class WorldProtocol
         {
             ok = true,
             type = op,
-            commandId = command_id,
+            commandId,
             appliedSeq = result.AppliedSeq,
             shipId = result.ShipId,
             replay = result.Replayed
@@ -820,7 +820,7 @@ public sealed class WorldProtocol
                 Wire.Fields(request, "positionBatches", "heroNames", "shipHulls",
                     "shipModels", "siegeMissions", "fieldContentSha256");
             else Wire.Fields(request);
-            bool PositionBatch(string name)
+            bool Flag(string name)
             {
                 if (!request.TryGetProperty(name, out var value))
                     return false;
@@ -828,17 +828,17 @@ public sealed class WorldProtocol
                     throw new ProtocolFault("invalid_fields");
                 return value.GetBoolean();
             }
-            var positionBatches = PositionBatch("positionBatches");
-            var heroNames = PositionBatch("heroNames");
-            var siegeMissions = PositionBatch("siegeMissions");
+            var positionBatches = Flag("positionBatches");
+            var heroNames = Flag("heroNames");
+            var siegeMissions = Flag("siegeMissions");
             if (siegeMissions && (fields?.SupportsSiege != true ||
                 data is not ISiegeWorldData || peer.CurrentIdentity is null))
                 throw new ProtocolFault("siege_unavailable");
             if (heroNames && data is not IHeroNames) throw new ProtocolFault("version_required");
-            var shipHulls = PositionBatch("shipHulls");
+            var shipHulls = Flag("shipHulls");
             if (shipHulls && data is not IFleetWorldData)
                 throw new ProtocolFault("version_required");
-            var shipModels = PositionBatch("shipModels");
+            var shipModels = Flag("shipModels");
             if (shipModels && !shipHulls) throw new ProtocolFault("invalid_fields");
             foreach (var other in actors.Values) other.Stream?.Expire();
             if (peer.Attempts >= options.MaxSnapshotAttempts)
@@ -1187,15 +1187,15 @@ public sealed class WorldProtocol
                 peer.VerifiedSteamId == 0 || peer.CurrentIdentity?.Invoke() != true ||
                 data is not ISiegeWorldData siegeData)
                 throw new ProtocolFault("siege_unavailable");
-            var status = Wire.Str(request, "townId", 128);
+            var townId = Wire.Str(request, "townId", 128);
             var targets = siegeData.SiegeTargets(session.ActorId, session.SessionEpoch,
-                status, stream.VisibleParties.Where(p =>
+                townId, stream.VisibleParties.Where(p =>
                     p.PlayerOwned && actors.GetValueOrDefault(p.ActorId) is
                     { Version: 5, SiegeMissions: true, Stream: { Ready: true, Overflow: false } } holder
                     && holder.VerifiedSteamId != 0 && holder.FieldContentReady
                     && holder.CurrentIdentity?.Invoke() == true
                 ).Select(p => Guid.Parse(p.PartyId)).ToArray());
-            return Wire.Json(new { ok = true, type = op, townId = status, targets });
+            return Wire.Json(new { ok = true, type = op, townId, targets });
         }
 
         if (op is "startEncounter" or "startSiege" or "returnFromEncounter")
@@ -1203,8 +1203,8 @@ public sealed class WorldProtocol
             if (peer.Version != 5 ||
                 data is not IEncounterWorldData encounters)
                 throw new ProtocolFault("version_required");
-            var returning = op != "returnFromEncounter";
-            var targetField = returning ? "targetPartyId" : "encounterId";
+            var starting = op != "returnFromEncounter";
+            var targetField = starting ? "targetPartyId" : "encounterId";
             if (op == "startSiege")
                 Wire.Fields(request, "commandId", targetField, "townId");
             else Wire.Fields(request, "commandId", targetField);
@@ -1214,14 +1214,14 @@ public sealed class WorldProtocol
             if (!Guid.TryParseExact(Wire.Str(request, targetField, 128),
                 "D", out var target) || target == Guid.Empty)
                 throw new ProtocolFault("invalid_encounter_target");
-            var visibleTarget = returning ? stream.VisibleParty(target) : null;
+            var visibleTarget = starting ? stream.VisibleParty(target) : null;
             var targetReady = visibleTarget is { PlayerOwned: false } ||
                 visibleTarget is { PlayerOwned: true } &&
                 actors.TryGetValue(visibleTarget.ActorId, out var holder) &&
                 holder.Version == 5 && !holder.Closed &&
                 holder.Stream is { Ready: true, Overflow: false } &&
                 (holder.CurrentIdentity is null || HasLiveProof(holder));
-            var result = !returning
+            var result = !starting
                 ? encounters.ReturnFromEncounter(session.ActorId,
                     session.SessionEpoch, commandId, target)
                 : op == "startSiege"
@@ -1246,12 +1246,12 @@ public sealed class WorldProtocol
             if (PublishReceipt(result.AppliedSeq, result.Replay))
             {
                 LiveStream(peer)?.EncounterChanged(head, tick,
-                    returning ? result.Encounter : null);
-                if (!returning &&
+                    starting ? result.Encounter : null);
+                if (!starting &&
                     data is IBanditWorldData banditData &&
                     banditData.BanditStage(target) == "closed")
                     peer.Stream?.Invalidate();
-                if (returning &&
+                if (starting &&
                     result.Encounter is { } publishedEncounter &&
                     actors.TryGetValue(publishedEncounter.DefenderActorId.ToString("D"), out var defender))
                     LiveStream(defender)?.EncounterChanged(head, tick,
@@ -1462,8 +1462,7 @@ public sealed class WorldProtocol
             JsonElement cache = default;
             foreach (var other in actors.Values)
             {
-                var otherStream = LiveStream(other);
-                otherStream?.PositionChanged(index, next, eventSeq, tick, ref cache);
+                LiveStream(other)?.PositionChanged(index, next, eventSeq, tick, ref cache);
             }
             peer.MoveSeq = seq;
             peer.LastX = x; peer.LastY = y;
