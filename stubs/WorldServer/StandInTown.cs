@@ -54,7 +54,7 @@ public sealed partial class StandInWorld : ITownSaleData, IHouseRecruitmentData,
         {
             Refuse(actor.Settlement != townId, "not_in_settlement");
             var town = towns[townId];
-            Refuse(modifierId is not null || !prices.TryGetValue(itemId, out var price), "offer_unavailable");
+            Refuse(modifierId is not null || !prices.TryGetValue(itemId, out _), "offer_unavailable");
             Refuse(acceptedUnitPrice != SalePrice(prices[itemId]), "price_changed");
             Refuse(actor.Items.GetValueOrDefault(itemId) < quantity, "insufficient_items");
             var total = Cost(acceptedUnitPrice, quantity);

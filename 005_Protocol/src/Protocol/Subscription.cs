@@ -159,7 +159,7 @@ internal sealed class Subscription
         return Wire.Json(new { seq = ++last, tick, appliedSeq, generation, kind, entity, id, value });
     }
     private static int Digits(long number) { int n = 1; while (number >= 10) { number /= 10; n++; } return n; }
-    private int PositionBytes(int rowBytes, long seq, long tick) => System.Text.Encoding.UTF8.GetByteCount("{\"seq\":,\"tick\":,\"appliedSeq\":,\"generation\":,\"positions\":[]}") + Digits(last + 1) + Digits(tick) + Digits(seq) + Digits(generation) + rowBytes;
+    private int PositionBytes(int rowBytes, long seq, long tick) => Encoding.UTF8.GetByteCount("{\"seq\":,\"tick\":,\"appliedSeq\":,\"generation\":,\"positions\":[]}") + Digits(last + 1) + Digits(tick) + Digits(seq) + Digits(generation) + rowBytes;
     private void QueuePosition(string id, JsonElement row, long seq, long tick)
     {
         int delta = Wire.Bytes(row).Length + 1, next = rowsBytes + delta;

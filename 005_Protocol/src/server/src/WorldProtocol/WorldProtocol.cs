@@ -66,7 +66,7 @@ public sealed class WorldPeer : IDisposable
     public JsonElement Handle(JsonElement request) => world.Handle(this, request, null);
 
     public JsonElement AuthenticateVerified(string subject) =>
-        world.Handle(this, default, (subject ?? throw new ArgumentNullException(nameof(subject))));
+        world.Handle(this, default, subject ?? throw new ArgumentNullException(nameof(subject)));
 
     public void Dispose() => world.Close(this);
 }
